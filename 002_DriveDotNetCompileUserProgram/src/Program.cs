@@ -1,0 +1,189 @@
+using System;
+using DraleLix.Drive.EASComponents.DriveCompiler;
+using System.Threading;
+
+namespace DriveDotNetCompileUserProgram
+{
+    class Program
+    {
+        /// <summary>
+        /// Set to true by the callback when a Finished response arrives; the waits in Main spin
+        /// only while it is false.
+        /// </summary>
+        private static bool Done = true;
+        private static Random _r = new Random();
+
+        /// <summary>
+        /// Six options: cases 0 to 4 each have their own settings, and 5 falls to the default case.
+        /// </summary>
+        private static readonly int MAX_OPTIONS = 6;
+
+        static void Main(string[] args)
+        {
+            // Upper bound on runs, so the loop stops after 50000 passes even without a key press.
+            int lo = 50000;
+            ConsoleKeyInfo key = default(ConsoleKeyInfo);
+            while (key.KeyChar != 'x' && lo > 0)
+            {
+                while (!Done) Thread.Sleep(200);
+
+                // Next() is never negative, so the remainder is always 0 to 5. For example,
+                // 1234567 % 6 gives 1.
+                int _o = _r.Next() % MAX_OPTIONS;
+
+                CompilerSettings settings = CreateSettings(_o);
+                // Every compiler response is also passed to OnCompilerRespopnce as it is produced.
+                var res = DriveCompiler.Build(settings, OnCompilerRespopnce);
+                // On a Warning result, wait for the Finished response before printing the exit
+                // line, so it follows the callback output.
+                if (res != null && res.Response == ResponseType.Warning)
+                {
+                    while (!Done) Thread.Sleep(100);
+                    Console.WriteLine("Exit Compile ... }");
+                }
+                else
+                {
+                    Console.WriteLine(res.ToString());
+                    Thread.Sleep(200);
+                }
+
+                while (!Done) Thread.Sleep(200);
+
+                lo--;
+            }
+        }
+
+        static CompilerSettings CreateSettings(int num)
+        {
+            switch (num)
+            {
+                // Cases 0 and 1 use the SimplIQ personality without applying it and reuse the
+                // existing compiler files.
+                case 0:
+                    {
+                        Console.WriteLine("# {0} - SimplIQ Compile", num);
+
+                        var settings = new CompilerSettings()
+                        {
+                            ProgramPath = @"..\..\Data\000000.ehl",
+                            PersonalityPath = @"..\..\Data\SimplIQ_2.02.09.50 09Aug2012.xml",
+                            CompilerFolder = @"c:\temp\compilers\dspcompiler",
+                            ApplyPersonalityInfo = false,
+                            ForceRecreationOfCompilerFiles = false,
+                            ProgramImagePath = @"c:\temp\output\000000.img",
+                        };
+                        return settings;
+                    }
+                case 1:
+                    {
+                        Console.WriteLine("# {0} - SimplIQ Compile", num);
+
+                        var settings = new CompilerSettings()
+                        {
+                            ProgramPath = @"..\..\Data\MoveProject.ehl",
+                            PersonalityPath = @"..\..\Data\SimplIQ_2.02.09.50 09Aug2012.xml",
+                            CompilerFolder = @"c:\temp\compilers\dspcompiler",
+                            ApplyPersonalityInfo = false,
+                            ForceRecreationOfCompilerFiles = false,
+                            ProgramImagePath = @"c:\temp\output\MoveProject.img",
+                        };
+                        return settings;
+                    }
+                // Cases 2 to 4 apply the Gold personality and force the compiler files to be
+                // recreated in their shared folder.
+                case 2:
+                    {
+                        Console.WriteLine("# {0} - Gold_01.01.04.83 17June2012B02G", num);
+                        var settings = new CompilerSettings()
+                        {
+                            ProgramPath = @"..\..\Data\000000.ehl",
+                            PersonalityPath = @"..\..\Data\Gold_01.01.04.83 17June2012B02G.xml",
+                            CompilerFolder = @"c:\temp\compilers\1",
+                            ApplyPersonalityInfo = true,
+                            ForceRecreationOfCompilerFiles = true,
+                            ProgramImagePath = @"c:\temp\output\000000.img",
+                        };
+                        return settings;
+                    }
+                case 3:
+                    {
+                        Console.WriteLine("# {0} - Gold_01.01.04.83 17June2012B02G", num);
+                        var settings = new CompilerSettings()
+                        {
+                            ProgramPath = @"..\..\Data\MoveProject.ehl",
+                            PersonalityPath = @"..\..\Data\Gold_01.01.04.83 17June2012B02G.xml",
+                            CompilerFolder = @"c:\temp\compilers\1",
+                            ApplyPersonalityInfo = true,
+                            ForceRecreationOfCompilerFiles = true,
+                            ProgramImagePath = @"c:\temp\output\MoveProject.img",
+                        };
+                        return settings;
+                    }
+                // Same as case 3, except that DebugMode is set explicitly to false.
+                case 4:
+                    {
+                        Console.WriteLine("# {0} - Gold_01.01.04.83 17June2012B02G", num);
+                        var settings = new CompilerSettings()
+                        {
+                            ProgramPath = @"..\..\Data\MoveProject.ehl",
+                            PersonalityPath = @"..\..\Data\Gold_01.01.04.83 17June2012B02G.xml",
+                            CompilerFolder = @"c:\temp\compilers\1",
+                            ApplyPersonalityInfo = true,
+                            ForceRecreationOfCompilerFiles = true,
+                            ProgramImagePath = @"c:\temp\output\MoveProject.img",
+                            DebugMode = false
+                        };
+                        return settings;
+                    }
+                // Reached only for 5. It uses its own Default compiler folder but writes the same
+                // image path as cases 1, 3 and 4.
+                default:
+                    {
+                        // defaults
+                        Console.WriteLine("# {0} - Gold_01.01.04.83 17June2012B02G", num);
+                        var settings = new CompilerSettings()
+                        {
+                            ProgramPath = @"..\..\Data\MoveProject.ehl",
+                            PersonalityPath = @"..\..\Data\Gold_01.01.04.83 17June2012B02G.xml",
+                            CompilerFolder = @"c:\temp\compilers\Default",
+                            ApplyPersonalityInfo = true,
+                            ForceRecreationOfCompilerFiles = true,
+                            ProgramImagePath = @"c:\temp\output\MoveProject.img",
+                        };
+                        return settings;
+                    }
+            }
+        }
+
+        static void OnCompilerRespopnce(CompileResponse response)
+        {
+            // Keep the current color so the finally block restores it even if formatting or
+            // writing throws.
+            var color = Console.ForegroundColor;
+            try
+            {
+                // Only Error responses are shown in red. Every other type keeps the color that was
+                // in effect.
+                if (response.Response == ResponseType.Error)
+                {
+                    Console.ForegroundColor = ConsoleColor.Red;
+                }
+                // The timestamp comes first, then the Id, then the text. "hh" is a 12-hour clock
+                // and FFF drops trailing zeros, so 9.500 s prints as "09.5".
+                string txt = string.Format("{2} >>>{0}>>> {1}", response.Id, response.ToString(), DateTime.Now.ToString("hh:mm:ss.FFF"));
+                Console.WriteLine(txt);
+                System.Diagnostics.Debug.WriteLine(txt);
+                // Finished releases the waits in Main so the next run can start.
+                if(response.Response == ResponseType.Finished )
+                {
+                    Console.WriteLine("finished compiling");
+                    Done = true;
+                }
+            }
+            finally
+            {
+                Console.ForegroundColor = color;
+            }
+        }
+    }
+}

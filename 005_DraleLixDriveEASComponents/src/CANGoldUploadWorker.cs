@@ -1,0 +1,38 @@
+using DraleLix.Drive.EASComponents.UploadsAndDownloads;
+using DraleLix.Drive.EASComponents.Properties;
+
+namespace DraleLix.Drive.EASComponents
+{
+    /// <summary>
+    /// Upload worker that reads each piece through the CAN link instead of text commands.
+    /// </summary>
+    internal class CANGoldUploadWorker : GoldUploadWorker
+    {
+
+        protected override byte[] UploadPortion(string cmd)
+        {
+            // Without a CAN link this returns null quietly, so the base reader stops without
+            // setting a failure status.
+            if (updownModel.Communication == null)
+            { 
+                return null; 
+            }
+            DriveCANCommunication cc = updownModel.Communication as DriveCANCommunication;
+            if (cc == null)
+            {
+                return null;
+            }
+            return cc.UploadPortion(cmd);
+        }
+
+        protected override byte[] UploadDataFromAdress(uint address, uint size, int percentageOfTheProcess)
+        {
+            // Odd sizes are rounded up by one byte, so every CAN request asks for whole 16-bit
+            // words.
+            if ((size % 2) != 0)
+            { return base.UploadDataFromAdress(address, size + 1, percentageOfTheProcess); }
+            else
+            { return base.UploadDataFromAdress(address, size, percentageOfTheProcess); }
+        }
+    }
+}

@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml.Linq;
+using DraleLix.Drive.EASComponents.Personality;
+using DraleLix.Drive.EASComponents.UploadsAndDownloads;
+
+namespace DraleLix.Drive.EASComponents
+{
+    /// <summary>
+    /// Recovers a user program's source text from a binary memory image and saves it to a text
+    /// file.
+    /// </summary>
+    class ProgramWriter
+    {
+        private string Path;
+        private byte[] data;
+        public ProgramWriter(string path, byte[] data)
+        {
+            this.Path = path;
+            this.data = data;
+
+        }
+
+        /// <summary>
+        /// The caller must pass the same drive family the image came from, since it selects both
+        /// the word decoding and the character decoding.
+        /// </summary>
+        public void WriteProgram(bool isSimpliq)
+
+        {
+            if (File.Exists(this.Path))
+            {
+                File.Delete(this.Path);
+            }
+            // Bytes 12 and 16 hold the start offset and length of the text backup section in data.
+            UInt32 sec_4 = BitConverter.ToUInt32(data, 12);
+            UInt32 sec_5 = BitConverter.ToUInt32(data, 16);
+            if (isSimpliq)
+            {
+                sec_4 = DataConverter.convertBig2LittelEndian(sec_4);
+                sec_4 = DataConverter.InvertSwap_4(sec_4);
+                sec_5 = DataConverter.convertBig2LittelEndian(sec_5);
+                sec_5 = DataConverter.InvertSwap_4(sec_5);
+            }
+            // A length of 0 or all ones means no text backup is stored.
+            if (sec_5 == 0 || sec_5 == 0xffffffff)
+            {
+                throw new Exception("Program is in Release mode or not exist");
+            }
+            //convert the section textBackup to string
+            string programContent;
+            if (isSimpliq)
+            {
+                programContent = BinaryToStringSimpliq(sec_4, sec_5);
+            }
+            else
+            {
+                programContent = BinaryToStringGold(sec_4, sec_5);
+            }
+
+
+            //Remove the "Nul" and " " (0x0d)
+            int position = -1;
+            String ProgramText = String.Empty;
+            // After each newline the next two characters are discarded, so "a\n\0\0b" becomes
+            // "a\nb". The 3 assumes the Gold layout, per the inline note.
+            while ((position = programContent.IndexOf('\n')) != -1)
+            {
+                ProgramText = ProgramText + programContent.Substring(0, position + 1);
+                if (programContent.Length < 3)
+                {
+                    break;
+                }
+                try
+                {
+                    programContent = programContent.Remove(0, position + 3);   //2 - for Simpliq 3-for Gold
+                }
+                catch (Exception)
+                {
+
+                    programContent = String.Empty;
+                    break;
+
+                }
+            }
+            ProgramText = ProgramText + programContent;
+            ProgramText.TrimEnd();
+
+            TextWriter Programtext = null;
+            Programtext = new StreamWriter(this.Path);
+            Programtext.Write(ProgramText);
+            Programtext.Close();
+            return;
+        }
+        /// <summary>
+        /// Text starts 82 bytes past the section start. Characters are stored in swapped pairs, so
+        /// bytes "BA" read as "AB".
+        /// </summary>
+        private string BinaryToStringGold(UInt32 TextBackupSegAddr, UInt32 TextBackupSegLeng)	//TextBackupSegment  based on zero
+
+        {
+            char temp1, temp2;
+            string temp = string.Empty;
+
+            for (UInt32 j = TextBackupSegAddr + 82; j < TextBackupSegAddr + TextBackupSegLeng; j += 2)//TextBackupSegment  based on zero, first 8 byte format
+            {
+                temp1 = (char)this.data[j];
+                temp2 = (char)this.data[j + 1];
+                temp = temp + temp2;
+                temp = temp + temp1;
+
+            }
+            // With an odd section length, the last pair holds only one real character, so the
+            // extra one is dropped.
+            if (TextBackupSegLeng % 2 != 0)
+            {
+                temp = temp.Substring(0, temp.Length - 1);
+            }
+            return (temp);
+        }
+        /// <summary>
+        /// Same 82-byte skip as the Gold layout, but one byte per character with no swapping.
+        /// </summary>
+        private string BinaryToStringSimpliq(UInt32 TextBackupSegAddr, UInt32 TextBackupSegLeng)	//TextBackupSegment  based on zero
+
+        {
+            char temp1;
+            string temp = string.Empty;
+
+            for (UInt32 j = TextBackupSegAddr + 82; j < TextBackupSegAddr + TextBackupSegLeng; j++)//TextBackupSegment  based on zero, first 8 byte format
+            {
+                temp1 = (char)this.data[j];
+                temp = temp + temp1;
+            }
+            return (temp);
+        }
+
+    }
+
+}
