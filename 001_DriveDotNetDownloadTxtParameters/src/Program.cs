@@ -1,5 +1,4 @@
 using DraleLix.Drive.EASComponents;
-using DraleLix.Drive.EASComponents.Exceptions;
 using DraleLix.Drive.EASComponents.UploadsAndDownloads;
 using System;
 using System.IO.Ports;

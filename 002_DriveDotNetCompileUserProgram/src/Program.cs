@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using DraleLix.Drive.EASComponents.DriveCompiler;
 using System.Threading;
 
@@ -31,9 +32,13 @@ namespace DriveDotNetCompileUserProgram
                 // 1234567 % 6 gives 1.
                 int _o = _r.Next() % MAX_OPTIONS;
 
-                CompilerSettings settings = CreateSettings(_o);
+                CompileSettings settings = CreateSettings(_o);
+                MapPaths(settings);
                 // Every compiler response is also passed to OnCompilerRespopnce as it is produced.
+                // Only an InProcess result is followed by a Finished response that sets Done again.
+                Done = false;
                 var res = DriveCompiler.Build(settings, OnCompilerRespopnce);
+                if (res == null || res.Response != ResponseType.InProcess) Done = true;
                 // On a Warning result, wait for the Finished response before printing the exit
                 // line, so it follows the callback output.
                 if (res != null && res.Response == ResponseType.Warning)
@@ -53,7 +58,7 @@ namespace DriveDotNetCompileUserProgram
             }
         }
 
-        static CompilerSettings CreateSettings(int num)
+        static CompileSettings CreateSettings(int num)
         {
             switch (num)
             {
@@ -63,7 +68,7 @@ namespace DriveDotNetCompileUserProgram
                     {
                         Console.WriteLine("# {0} - SimplIQ Compile", num);
 
-                        var settings = new CompilerSettings()
+                        var settings = new CompileSettings()
                         {
                             ProgramPath = @"..\..\Data\000000.ehl",
                             PersonalityPath = @"..\..\Data\SimplIQ_2.02.09.50 09Aug2012.xml",
@@ -78,7 +83,7 @@ namespace DriveDotNetCompileUserProgram
                     {
                         Console.WriteLine("# {0} - SimplIQ Compile", num);
 
-                        var settings = new CompilerSettings()
+                        var settings = new CompileSettings()
                         {
                             ProgramPath = @"..\..\Data\MoveProject.ehl",
                             PersonalityPath = @"..\..\Data\SimplIQ_2.02.09.50 09Aug2012.xml",
@@ -94,7 +99,7 @@ namespace DriveDotNetCompileUserProgram
                 case 2:
                     {
                         Console.WriteLine("# {0} - Gold_01.01.04.83 17June2012B02G", num);
-                        var settings = new CompilerSettings()
+                        var settings = new CompileSettings()
                         {
                             ProgramPath = @"..\..\Data\000000.ehl",
                             PersonalityPath = @"..\..\Data\Gold_01.01.04.83 17June2012B02G.xml",
@@ -108,7 +113,7 @@ namespace DriveDotNetCompileUserProgram
                 case 3:
                     {
                         Console.WriteLine("# {0} - Gold_01.01.04.83 17June2012B02G", num);
-                        var settings = new CompilerSettings()
+                        var settings = new CompileSettings()
                         {
                             ProgramPath = @"..\..\Data\MoveProject.ehl",
                             PersonalityPath = @"..\..\Data\Gold_01.01.04.83 17June2012B02G.xml",
@@ -123,7 +128,7 @@ namespace DriveDotNetCompileUserProgram
                 case 4:
                     {
                         Console.WriteLine("# {0} - Gold_01.01.04.83 17June2012B02G", num);
-                        var settings = new CompilerSettings()
+                        var settings = new CompileSettings()
                         {
                             ProgramPath = @"..\..\Data\MoveProject.ehl",
                             PersonalityPath = @"..\..\Data\Gold_01.01.04.83 17June2012B02G.xml",
@@ -141,7 +146,7 @@ namespace DriveDotNetCompileUserProgram
                     {
                         // defaults
                         Console.WriteLine("# {0} - Gold_01.01.04.83 17June2012B02G", num);
-                        var settings = new CompilerSettings()
+                        var settings = new CompileSettings()
                         {
                             ProgramPath = @"..\..\Data\MoveProject.ehl",
                             PersonalityPath = @"..\..\Data\Gold_01.01.04.83 17June2012B02G.xml",
@@ -153,6 +158,33 @@ namespace DriveDotNetCompileUserProgram
                         return settings;
                     }
             }
+        }
+
+        /// <summary>
+        /// The settings hold Windows paths. Where '\' is not the folder separator, it becomes one,
+        /// "c:\temp" becomes the system's temporary folder, and a relative path is taken from the
+        /// program's folder (bin\Debug, so ..\..\Data is the project's Data folder).
+        /// </summary>
+        static void MapPaths(CompileSettings settings)
+        {
+            settings.ProgramPath = LocalPath(settings.ProgramPath);
+            settings.PersonalityPath = LocalPath(settings.PersonalityPath);
+            settings.CompilerFolder = LocalPath(settings.CompilerFolder);
+            settings.ProgramImagePath = LocalPath(settings.ProgramImagePath);
+        }
+
+        static string LocalPath(string path)
+        {
+            if (Path.DirectorySeparatorChar == '\\')
+            {
+                return path;
+            }
+            path = path.Replace('\\', '/');
+            if (path.StartsWith("c:/temp/", StringComparison.OrdinalIgnoreCase))
+            {
+                return Path.Combine(Path.GetTempPath(), path.Substring("c:/temp/".Length));
+            }
+            return Path.GetFullPath(path, AppContext.BaseDirectory);
         }
 
         static void OnCompilerRespopnce(CompileResponse response)

@@ -77,7 +77,7 @@ namespace DriveDotNetRecording
             IDriveErrorObject error;
             // Every command gets the same 500 ms reply timeout. A timeout or drive error comes
             // back as false with the reason already printed.
-            if (!communication.SendCommandAnalyzeError(command, out response, out error, 500))
+            if (!communication.SendCommandAnalizeError(command, out response, out error, 500))
             {
                 Console.WriteLine(string.Format("Error sending '{0}' command: {1}", command, GetErrorDesc(error)));
                 return false;

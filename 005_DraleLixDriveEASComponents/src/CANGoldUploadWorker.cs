@@ -22,7 +22,15 @@ namespace DraleLix.Drive.EASComponents
             {
                 return null;
             }
-            return cc.UploadPortion(cmd);
+            byte[] res = cc.UploadPortion(cmd);
+            // A failed piece is reported here, as the text path does, so the upload ends FAILED
+            // instead of stopping silently.
+            if (res == null)
+            {
+                updownModel.ChangeDescriptionWithoutEvent("Communication Failure");
+                updownModel.OperationStatus = OPERATION_STATUS.FAILED;
+            }
+            return res;
         }
 
         protected override byte[] UploadDataFromAdress(uint address, uint size, int percentageOfTheProcess)

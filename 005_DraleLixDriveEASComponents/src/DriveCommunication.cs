@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Globalization;
-using DraleLix.Drive.EASComponents.Errors;
 using DraleLix.Drive.EASComponents.Personality;
 using DraleLix.Drive.EASComponents.ProductInfo;
 using DraleLix.Drive.EASComponents.Recording;

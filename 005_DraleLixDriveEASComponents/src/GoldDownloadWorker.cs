@@ -7,7 +7,6 @@ using System.Linq;
 
 
 
-using System.Management;
 
 
 using DraleLix.Drive.EASComponents.UploadsAndDownloads;

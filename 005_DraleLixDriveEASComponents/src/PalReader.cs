@@ -2,16 +2,6 @@ using System;
 using System.Collections.Generic;
 using DraleLix.Drive.EASComponents.UploadsAndDownloads;
 using DraleLix.Drive.EASComponents.Personality;
-using System.Windows.Forms;
-using System.Management;
-using System.DirectoryServices;
-using DraleLix.Drive.EASComponents.Drivers;
-using DraleLix.Drive.EASComponents.Personality.Phase;
-using DraleLix.Drive.EASComponents.PersonalityComponents;
-using System.Runtime.Serialization.Json;
-using System.Security;
-using DraleLix.Drive.EASComponents.Personality.View;
-using DraleLix.Drive.EASComponents.CMM;
 
 namespace DraleLix.Drive.EASComponents
 {

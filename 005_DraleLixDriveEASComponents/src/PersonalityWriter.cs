@@ -5,6 +5,7 @@ using System.Xml;
 using System.IO;
 using System.Threading;
 using ZIP.Zip;
+using DraleLix.Drive.EASComponents.UploadsAndDownloads;
 
 namespace DraleLix.Drive.EASComponents
 {

@@ -101,8 +101,8 @@ namespace DraleLix.Drive.EASComponents
         public uint StartUserProgramPartition; //Start of NV memory recorded User Program partition  
 
         /// <summary>
-        /// Fixed byte size of the marshalled layout: 26 ushorts (52) + two uint starts (8) + 16
-        /// reserved + three uint partition starts (12) = 88 under Pack = 1, so this returned value
+        /// Fixed byte size of the marshalled layout: 28 ushorts (56) + two uint starts (8) + 16
+        /// reserved + three uint partition starts (12) = 92 under Pack = 1; this returned value
         /// is not derived from the field list and must be kept in step by hand.
         /// </summary>
         public static uint Size()

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Diagnostics;
-using SerialPortObj.System.IO.Ports;
+using System.IO.Ports;
 using System.Text;
 using System.Linq;
 using DraleLix.Drive.EASComponents.UploadsAndDownloads;

@@ -376,6 +376,7 @@ namespace DraleLix.Drive.EASComponents
                                         numberOfParams += (parameterData as DriveSimpleArray).Size - 1; // Upload all of the array.
                                         continue;
                                     case ArrayFilterType.PartialUpload:
+                                    case ArrayFilterType.UploadIndexesAbove:
                                         int fromIndex = filter.FromIndex;
                                         // ToIndex is inclusive, so a filter from 2 to 5 counts 4
                                         // items; when past the end, the range is clipped to Size -
@@ -459,8 +460,8 @@ namespace DraleLix.Drive.EASComponents
                     return true;
                 }
 
-                // PARTIAL UPLOAD CASE
-                if (filter.FilterType == ArrayFilterType.PartialUpload)
+                // PARTIAL UPLOAD CASE (UploadIndexesAbove keeps FromIndex..ToIndex the same way)
+                if (filter.FilterType == ArrayFilterType.PartialUpload || filter.FilterType == ArrayFilterType.UploadIndexesAbove)
                 {
                     // Check if the index string was sent. 
                     int indexParam;

@@ -81,7 +81,7 @@ namespace DriveDotNetGetAndParseDeviceStatusRegister
                 string response;
                 // Sends the "sr" command and waits up to 2000 for the reply; on failure
                 // errorObject holds the drive's error.
-                success = driveCommunication.SendCommandAnalyzeError("sr", out response, out errorObject, 2000);
+                success = driveCommunication.SendCommandAnalizeError("sr", out response, out errorObject, 2000);
                 if (false == success)
                 {
                     Console.WriteLine("Failed to get Status Register from the drive. error = " + errorObject);

@@ -152,7 +152,7 @@ namespace DriveDotNetUploadPersonalityAndSendCommands
                 IDriveErrorObject errorObject;
                 // A false result with a null error object and a false result with an error object
                 // are reported differently below.
-                bool isSentSuccessfully = communication.SendCommandAnalyzeError(commandName, out response, out errorObject, 500);
+                bool isSentSuccessfully = communication.SendCommandAnalizeError(commandName, out response, out errorObject, 500);
                 if(isSentSuccessfully)
                 {
                     Console.WriteLine("[" + commandName + " sent successfully with response] " + response);

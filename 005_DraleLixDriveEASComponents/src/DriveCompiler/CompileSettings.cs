@@ -18,7 +18,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
         {
             EntryPoint = "main";
             DebugMode = true;
-            ApplayPersonalityInfo = false;
+            ApplyPersonalityInfo = false;
             ForceRecreationOfCompilerFiles = true;
             ProgramImagePath = string.Empty;
             // The counter is static and not locked, so Num values can repeat if instances are
@@ -35,7 +35,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
         public string EntryPoint { get; set; }
         public string TargetFolder { get; set; }
         public string CompilerFolder { get; set; }
-        public bool ApplayPersonalityInfo { get; set; }
+        public bool ApplyPersonalityInfo { get; set; }
         public bool ForceRecreationOfCompilerFiles { get; set; }
         public string Tag { get; set; }
         public bool Verbose { get; set; }
@@ -58,7 +58,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
             sb.AppendFormat("\tEntryPoint                     {0}\n", EntryPoint);
             sb.AppendFormat("\tCompilerFolder                 {0}\n", CompilerFolder);
             sb.AppendFormat("\tPersonalityPath                {0}\n", PersonalityPath);
-            sb.AppendFormat("\tApplayPersonalityInfo          {0}\n", ApplayPersonalityInfo);
+            sb.AppendFormat("\tApplyPersonalityInfo           {0}\n", ApplyPersonalityInfo);
             sb.AppendFormat("\tForceRecreationOfCompilerFiles {0}\n", ForceRecreationOfCompilerFiles);
             sb.AppendFormat("=======================================\n");
             return sb.ToString();

@@ -78,7 +78,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
             // has a default folder, but Build never reaches it with an empty value.
             if (string.IsNullOrEmpty(settings.CompilerFolder))
             {
-                return new CompileResponse(-1) { Response = ResponseType.Error, ErrorCode = LibraryErrorCodes.CompilerFolderNotValid, Message = LibraryErrorDescriptions.LibraryErrorCodes_CompilerFolderNotValid };
+                return new CompileResponse(-1) { Response = ResponseType.Error, ErrorCode = (int)LibraryErrorCodes.CompilerFolderNotValid, Message = LibraryErrorDescriptions.LibraryErrorCodes_CompilerFolderNotValid };
             }
 
             CompileResponse ret = CheckSettings(settings);
@@ -284,7 +284,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 // 1. Check Program Path
                 if (ret == null && string.IsNullOrEmpty(settings.ProgramPath))
                 {
-                    ret = new CompileResponse(settings.Num) { Response = ResponseType.Error, ErrorCode = LibraryErrorCodes.CompileProgramNotValid, Message = LibraryErrorDescriptions.LibraryErrorCodes_CompileProgramNotValid };
+                    ret = new CompileResponse(settings.Num) { Response = ResponseType.Error, ErrorCode = (int)LibraryErrorCodes.CompileProgramNotValid, Message = LibraryErrorDescriptions.LibraryErrorCodes_CompileProgramNotValid };
                 }
 
                 if (ret == null && !File.Exists(settings.ProgramPath))
@@ -299,7 +299,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                     {
                         // This return and the one below use request number -1 rather than
                         // settings.Num.
-                        return new CompileResponse(-1) { Response = ResponseType.Error, ErrorCode = LibraryErrorCodes.CompileImagePathNotValid, Message = LibraryErrorDescriptions.LibraryErrorCodes_CompileImagePathNotValid };
+                        return new CompileResponse(-1) { Response = ResponseType.Error, ErrorCode = (int)LibraryErrorCodes.CompileImagePathNotValid, Message = LibraryErrorDescriptions.LibraryErrorCodes_CompileImagePathNotValid };
                     }
 
                     try
@@ -314,7 +314,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                     }
                     catch (Exception)
                     {
-                        return new CompileResponse(-1) { Response = ResponseType.Error, ErrorCode = LibraryErrorCodes.CompileImagePathNotValid, Message = LibraryErrorDescriptions.LibraryErrorCodes_CompileImagePathNotValid };
+                        return new CompileResponse(-1) { Response = ResponseType.Error, ErrorCode = (int)LibraryErrorCodes.CompileImagePathNotValid, Message = LibraryErrorDescriptions.LibraryErrorCodes_CompileImagePathNotValid };
                     }
                 }
 
@@ -326,7 +326,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                     // return null, and the resulting exception is turned into an error response.
                     if (ret == null && !File.Exists(settings.PersonalityPath))
                     {
-                        ret = new CompileResponse(settings.Num) { Response = ResponseType.Error, ErrorCode = LibraryErrorCodes.CompilePersonalityFileNotFound, Message = string.Format(LibraryErrorDescriptions.LibraryErrorCodes_CompilePersonalityFileNotFound, settings.PersonalityPath) };
+                        ret = new CompileResponse(settings.Num) { Response = ResponseType.Error, ErrorCode = (int)LibraryErrorCodes.CompilePersonalityFileNotFound, Message = string.Format(LibraryErrorDescriptions.LibraryErrorCodes_CompilePersonalityFileNotFound, settings.PersonalityPath) };
                     }
 
                     if (ret == null)
@@ -391,7 +391,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 NotifayCallback(ResponseType.Info, string.Format("Deleting folder '{0}' ", _settings.CompilerFolder));
                 // CleanFolder can fail, for example while a file is open. Failure is only
                 // reported, and the existing folder is reused.
-                if (Utils.Utils.CleanFolder(_settings.CompilerFolder))
+                if (Utils.CleanFolder(_settings.CompilerFolder))
                 {
                     if (!Directory.Exists(_settings.CompilerFolder))
                     {
@@ -436,7 +436,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 // The headers are overlaid only when the definitions file supplied a non-empty
                 // Flags text. These writes replace the bundled headers until the next forced
                 // recreation.
-                if (_settings.ApplayPersonalityInfo && !string.IsNullOrEmpty(_Flags))
+                if (_settings.ApplyPersonalityInfo && !string.IsNullOrEmpty(_Flags))
                 {
                     NotifayCallback(ResponseType.Info, string.Format("Apply Personality on compiler files ... ", _settings.CompilerFolder));
 
@@ -467,6 +467,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
             {
                 string file = Path.Combine(_settings.CompilerFolder, "DamaCompiler.exe");
                 File.WriteAllBytes(file, DriveCompilerFiles.DamaCompiler);
+                if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(file, File.GetUnixFileMode(file) | UnixFileMode.UserExecute);
 
                 file = Path.Combine(_settings.CompilerFolder, "ConvSyn.exe");
                 File.WriteAllBytes(file, DriveCompilerFiles.ConvSyn);
@@ -705,7 +706,8 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
         /// <summary>
         /// Reads CompileStat.txt line by line and reports each line it recognizes. A success line
         /// triggers the image copy and the debug table. The finally block always restores the
-        /// directory, sends Finish, and releases the lock this run created.
+        /// directory, releases the lock this run created, and sends Finish last, so a caller may
+        /// start the next build in the same folder as soon as Finish arrives.
         /// </summary>
         private void compileProc_Exited()
         {
@@ -753,7 +755,6 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
             finally
             {
                 Directory.SetCurrentDirectory(_savedWorkingDirectory);
-                NotifayCallback(ResponseType.Finish, "Finish ...");
 
                 try
                 {
@@ -765,6 +766,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 catch (Exception)
                 {
                 }
+                NotifayCallback(ResponseType.Finish, "Finish ...");
             }
         }
 

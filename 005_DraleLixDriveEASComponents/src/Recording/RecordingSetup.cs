@@ -11,10 +11,22 @@ namespace DraleLix.Drive.EASComponents.Recording
         None
     }
 
+    /// <summary>
+    /// Trigger kinds. Immediate, Begin and Combination send their value to the drive as RP[3];
+    /// Digital sends the code 5 and Analog sends its TriggerSlope code (1 to 3) instead. The codes
+    /// other than 5 are this library's choice. BeginMotion and Signal are the programs' names for
+    /// Begin and Analog.
+    /// </summary>
     public enum TriggerSetupType
     {
-        Signal,
-        Time
+        Signal = Analog,
+        Time = 7,
+        Immediate = 0,
+        Analog = 1,
+        Begin = 4,
+        Digital = 5,
+        Combination = 6,
+        BeginMotion = Begin
     }
 
     public class TriggerSetup

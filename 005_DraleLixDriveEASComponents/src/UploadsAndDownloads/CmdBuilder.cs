@@ -1,5 +1,4 @@
 using System;
-using DraleLix.GMAS.MMCLibDotNET;
 using System.Text;
 using DraleLix.Drive.EASComponents.Utils;
 

@@ -1,7 +1,8 @@
 namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
 {
     /// <summary>
-    /// Only PartialUpload reads FromIndex and ToIndex, and both bounds are inclusive.
+    /// Only PartialUpload (UploadFromIndex) and UploadIndexesAbove read FromIndex and ToIndex, and
+    /// both bounds are inclusive.
     /// </summary>
     public class ParametersFilter
     {
@@ -17,6 +18,14 @@ namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
         {
             FromIndex = fromIndex;
             ToIndex = toIndex;
+        }
+
+        /// <summary>
+        /// For UploadIndexesAbove: keeps the indexes above aboveIndex. ToIndex stays one below
+        /// int.MaxValue so that ToIndex + 1 in the parameter count does not overflow.
+        /// </summary>
+        public ParametersFilter(string name, ArrayFilterType filterType, int aboveIndex) : this(name, filterType, aboveIndex + 1, int.MaxValue - 1)
+        {
         }
         public string Name { get; set; }
         public ArrayFilterType FilterType { get; set; }

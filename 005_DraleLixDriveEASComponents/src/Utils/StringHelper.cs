@@ -382,7 +382,7 @@ namespace DraleLix.Drive.EASComponents.Utils
             return sbyte.TryParse(str, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out val);
         }
 
-        public static short ParseInt16(string str)
+        public static short ParseInt16(this string str)
         {
             return short.Parse(str, NumberStyles.Any, CultureInfo.InvariantCulture);
         }
@@ -426,7 +426,7 @@ namespace DraleLix.Drive.EASComponents.Utils
             return ushort.TryParse(str, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out val);
         }
 
-        public static int ParseInt32(string str)
+        public static int ParseInt32(this string str)
         {
             return int.Parse(str, NumberStyles.Any, CultureInfo.InvariantCulture);
         }
@@ -522,7 +522,7 @@ namespace DraleLix.Drive.EASComponents.Utils
             return ulong.TryParse(str, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out val);
         }
 
-        public static float ParseFloat(string str)
+        public static float ParseFloat(this string str)
         {
             return float.Parse(str, NumberStyles.Any, CultureInfo.InvariantCulture);
         }

@@ -1,0 +1,11 @@
+namespace DraleLix.Drive.EASComponents.DriveCAN
+{
+    /// <summary>
+    /// The bus operation that raised a CANException.
+    /// </summary>
+    public enum CAN_OP_TYPE
+    {
+        SEND_FRAME,
+        RECEIVE_FRAME
+    }
+}

@@ -1,0 +1,30 @@
+namespace ZIP.Zip
+{
+    /// <summary>
+    /// One entry of a zip archive read by ZipInputStream
+    /// </summary>
+    public class ZipEntry
+    {
+        internal ZipEntry(string name, long size, bool isFile)
+        {
+            Name = name;
+            Size = size;
+            IsFile = isFile;
+        }
+
+        /// <summary>
+        /// The entry's name inside the archive
+        /// </summary>
+        public string Name { get; private set; }
+
+        /// <summary>
+        /// The uncompressed size in bytes
+        /// </summary>
+        public long Size { get; private set; }
+
+        /// <summary>
+        /// True for a file, false for a folder
+        /// </summary>
+        public bool IsFile { get; private set; }
+    }
+}

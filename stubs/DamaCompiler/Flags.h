@@ -1,0 +1,1 @@
+// Stand-in for the compiler's default flag definitions; a personality's Flags.h replaces it.

@@ -1,0 +1,1 @@
+// Stand-in for the compiler's default mnemonic table; a personality's MenemTab.h replaces it.

@@ -1,0 +1,97 @@
+// Stand-in drive (stubs/DriveSimulator): starts the stand-in drive's interpreter and links, runs until SIGINT/SIGTERM/SIGHUP, then cleans up.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+namespace DriveSimulator
+{
+    /// <summary>
+    /// Entry point. Settings: see SimulatorSettings (DRIVE_ADDRESS, DRIVE_PORT, DRIVE_HARDWARE,
+    /// DRIVE_BOOT, DRIVE_SERIAL_NUMBER, DRIVE_PERSONALITY). Prints "DriveSimulator ready" once
+    /// every link is open.
+    /// </summary>
+    public static class Program
+    {
+        #region Functions
+
+        public static int Main(string[] args)
+        {
+            SimulatorSettings settings;
+            try
+            {
+                settings = new SimulatorSettings(args);
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine("DriveSimulator: " + ex.Message);
+                return 2;
+            }
+            var personality = settings.Get("DRIVE_PERSONALITY", Path.Combine(AppContext.BaseDirectory, "Personality.xml"));
+            var interpreter = new DriveInterpreter(settings.Hardware, settings.BootMode, settings.SerialNumber, personality);
+
+            var stop = new ManualResetEventSlim();
+            var registrations = new List<PosixSignalRegistration>();
+            foreach (var signal in new[] { PosixSignal.SIGINT, PosixSignal.SIGTERM, PosixSignal.SIGHUP })
+            {
+                registrations.Add(PosixSignalRegistration.Create(signal, context =>
+                {
+                    context.Cancel = true;
+                    stop.Set();
+                }));
+            }
+
+            var links = new List<IDriveLink>();
+            var exitCode = 0;
+            try
+            {
+                foreach (var type in LinkTypes())
+                {
+                    var link = (IDriveLink)Activator.CreateInstance(type, interpreter, settings);
+                    links.Add(link);
+                    Console.WriteLine("DriveSimulator: " + link.Start());
+                }
+                Console.WriteLine("DriveSimulator ready (" + settings.Hardware + ", " + interpreter.Execute("VR").Split('\r')[1].TrimEnd(';') + ")");
+                stop.Wait();
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine("DriveSimulator: " + ex.Message);
+                exitCode = 1;
+            }
+            finally
+            {
+                for (var i = links.Count - 1; i >= 0; i--)
+                {
+                    try
+                    {
+                        links[i].Dispose();
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.Error.WriteLine("DriveSimulator: " + ex.Message);
+                    }
+                }
+                Console.WriteLine("DriveSimulator stopped");
+            }
+            return exitCode;
+        }
+
+        /// <summary>
+        /// Every IDriveLink of this assembly with a (DriveInterpreter, SimulatorSettings)
+        /// constructor, in name order (so a link added in its own file starts with the others).
+        /// </summary>
+        private static IEnumerable<Type> LinkTypes()
+        {
+            return Assembly.GetExecutingAssembly().GetTypes()
+                .Where(t => typeof(IDriveLink).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface
+                    && t.GetConstructor(new[] { typeof(DriveInterpreter), typeof(SimulatorSettings) }) != null)
+                .OrderBy(t => t.Name, StringComparer.Ordinal);
+        }
+
+        #endregion
+    }
+}
