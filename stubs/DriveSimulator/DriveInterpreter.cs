@@ -21,20 +21,20 @@ namespace DriveSimulator
     {
         #region Constants
 
-        // Drive error codes (the code byte before '?'); the personality's error table (Text_10)
-        // should hold a text for each.
+        // Drive error codes (the code byte before '?'); each has its text in the personality's
+        // error table (Text_10 of Personality.xml).
         /// <summary>Unknown command.</summary>
         public const int ErrorBadCommand = 21;
         /// <summary>Index missing, not allowed or out of range.</summary>
         public const int ErrorBadIndex = 22;
-        /// <summary>Value missing or not a number, or not accepted.</summary>
-        public const int ErrorBadValue = 23;
         /// <summary>The command cannot be set.</summary>
-        public const int ErrorReadOnly = 24;
+        public const int ErrorReadOnly = 23;
         /// <summary>Motion command while the motor is off.</summary>
         public const int ErrorMotorOff = 25;
         /// <summary>Recorder upload without recorded data.</summary>
         public const int ErrorRecorderNotReady = 26;
+        /// <summary>Value missing or not a number, or not accepted.</summary>
+        public const int ErrorBadValue = 58;
 
         // Status register bits (SR and sr; the same register for every hardware type).
         public const int SrFault = 1 << 0;
@@ -104,6 +104,11 @@ namespace DriveSimulator
         /// </summary>
         public RawInputHandler RawInput { get; set; }
 
+        /// <summary>
+        /// Called after each Execute with the command and its reply (null: no trace).
+        /// </summary>
+        public Action<string, string> Trace { get; set; }
+
         #endregion
 
         #region Fields
@@ -154,15 +159,24 @@ namespace DriveSimulator
             {
                 var now = Now;
                 _recorder.Update(now);
+                string reply = null;
                 foreach (var handler in _handlers)
                 {
-                    var reply = handler(command);
+                    reply = handler(command);
                     if (reply != null)
                     {
-                        return reply;
+                        break;
                     }
                 }
-                return ExecuteBuiltIn(command, now);
+                if (reply == null)
+                {
+                    reply = ExecuteBuiltIn(command, now);
+                }
+                if (Trace != null)
+                {
+                    Trace(command, reply);
+                }
+                return reply;
             }
         }
 

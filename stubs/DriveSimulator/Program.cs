@@ -11,7 +11,8 @@ namespace DriveSimulator
 {
     /// <summary>
     /// Entry point. Settings: see SimulatorSettings (DRIVE_ADDRESS, DRIVE_PORT, DRIVE_HARDWARE,
-    /// DRIVE_BOOT, DRIVE_SERIAL_NUMBER, DRIVE_PERSONALITY). Prints "DriveSimulator ready" once
+    /// DRIVE_BOOT, DRIVE_SERIAL_NUMBER), DRIVE_PERSONALITY (personality file, default
+    /// Personality.xml beside the program) and DRIVE_TRACE (file that logs every command). Prints "DriveSimulator ready" once
     /// every link is open.
     /// </summary>
     public static class Program
@@ -32,6 +33,20 @@ namespace DriveSimulator
             }
             var personality = settings.Get("DRIVE_PERSONALITY", Path.Combine(AppContext.BaseDirectory, "Personality.xml"));
             var interpreter = new DriveInterpreter(settings.Hardware, settings.BootMode, settings.SerialNumber, personality);
+            // DRIVE_TRACE=<file>: every command and its reply is appended to that file.
+            var trace = settings.Get("DRIVE_TRACE", "");
+            if (trace.Length > 0)
+            {
+                var traceLock = new object();
+                interpreter.Trace = (command, reply) =>
+                {
+                    lock (traceLock)
+                    {
+                        var shown = reply.Length > 200 ? reply.Substring(0, 200) + "...(" + reply.Length + " chars)" : reply;
+                        File.AppendAllText(trace, DateTime.Now.ToString("HH:mm:ss.fff") + " " + Escape(command) + " -> " + Escape(shown) + "\n");
+                    }
+                };
+            }
 
             var stop = new ManualResetEventSlim();
             var registrations = new List<PosixSignalRegistration>();
@@ -78,6 +93,23 @@ namespace DriveSimulator
                 Console.WriteLine("DriveSimulator stopped");
             }
             return exitCode;
+        }
+
+        private static string Escape(string text)
+        {
+            var escaped = new System.Text.StringBuilder();
+            foreach (var c in text)
+            {
+                if (c < 32 || c > 126)
+                {
+                    escaped.Append("\\x").Append(((int)c).ToString("X2"));
+                }
+                else
+                {
+                    escaped.Append(c);
+                }
+            }
+            return escaped.ToString();
         }
 
         /// <summary>
