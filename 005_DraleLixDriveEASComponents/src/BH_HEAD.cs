@@ -10,7 +10,8 @@ namespace DraleLix.Drive.EASComponents
         public int itemSize;
         public int dataLength;
         public int timeMultiplier;
-        public float fFactor;
+        // double, so that a 32-bit sample times the factor keeps all its digits (float keeps 24 bits).
+        public double fFactor;
 
         /// <summary>
         /// Sample width in bytes; the same value as itemSize.

@@ -47,6 +47,7 @@ namespace DraleLix.Drive.EASComponents
         private void startDownloadFirmware()
         {
             string toPrint;
+            model.OperationStatus = OPERATION_STATUS.STARTED;
 
             FileWithoutFormatReader reader = new FileWithoutFormatReader();
             if (!reader.Read(model.StorePath, out toPrint))

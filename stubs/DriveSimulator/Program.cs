@@ -69,7 +69,7 @@ namespace DriveSimulator
                     links.Add(link);
                     Console.WriteLine("DriveSimulator: " + link.Start());
                 }
-                Console.WriteLine("DriveSimulator ready (" + settings.Hardware + ", " + interpreter.Execute("VR").Split('\r')[1].TrimEnd(';') + ")");
+                Console.WriteLine("DriveSimulator ready (VR " + settings.Hardware + " " + DriveInterpreter.FirmwareVersion + (settings.BootMode ? " Boot" : "") + ")");
                 stop.Wait();
             }
             catch (Exception ex)
@@ -116,7 +116,7 @@ namespace DriveSimulator
         /// Every IDriveLink of this assembly with a (DriveInterpreter, SimulatorSettings)
         /// constructor, in name order (so a link added in its own file starts with the others).
         /// </summary>
-        private static IEnumerable<Type> LinkTypes()
+        public static IEnumerable<Type> LinkTypes()
         {
             return Assembly.GetExecutingAssembly().GetTypes()
                 .Where(t => typeof(IDriveLink).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface

@@ -84,14 +84,14 @@ namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
                 filelength = len;
                 byte[] TempSmallBuff = new byte[2];
                 // The file is checksummed as 16-bit words made from byte pairs, low byte first, so
-                // the file length is read two bytes at a time.
-                UInt16[] TempBigBuf = new UInt16[len/2];
+                // the file length is read two bytes at a time; an odd last byte is a low byte.
+                UInt16[] TempBigBuf = new UInt16[(len + 1)/2];
                 for (int i =0, j=0; j < len; i++)
                 {
                     TempSmallBuff[0] = buff[j]; j++;
-                    TempSmallBuff[1] = buff[j]; TempBigBuf[i] = BitConverter.ToUInt16(TempSmallBuff, 0); j++;
+                    TempSmallBuff[1] = j < len ? buff[j] : (byte)0; TempBigBuf[i] = BitConverter.ToUInt16(TempSmallBuff, 0); j++;
                 }
-                fileCheckSum = CmdBuilder.CalculateChecksum(TempBigBuf, len/2);
+                fileCheckSum = CmdBuilder.CalculateChecksum(TempBigBuf, (len + 1)/2);
 
                 sourthPathLength = 2; sourthPath[0] = 0; sourthPath[0] = 0;
                 target = 0x0000; downLoadType = (UInt16)dt;
@@ -188,8 +188,9 @@ namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
                     packet[i + _headerSize] = data[i];
                 }
                 // The checksum covers the header and the data as words. For 100 data bytes that is
-                // 52 words, and the footer is excluded.
-                UInt16[] DataPacketBuff = new UInt16[(datalength + _headerSize) / 2];
+                // 52 words, and the footer is excluded. An odd last data byte is a low byte (the
+                // checksum bytes are still zero when it is read).
+                UInt16[] DataPacketBuff = new UInt16[(datalength + _headerSize + 1) / 2];
                 byte[] TmpBuf = new byte[2];
                 int j=0;
                 for (int i = 0; i < datalength + _headerSize; j++)

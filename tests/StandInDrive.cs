@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using DraleLix.Drive.EASComponents;
+using DriveSimulator;
+
+namespace DriveTests
+{
+    /// <summary>
+    /// The stand-in drive from stubs/DriveSimulator, started in this process on a free loopback
+    /// port with its UDP and TCP links and every other part it starts (not the serial ports or the
+    /// CAN node), as `stubs/with-drive` starts it.
+    /// </summary>
+    public sealed class StandInDrive : IDisposable
+    {
+        private readonly List<IDriveLink> _links = new List<IDriveLink>();
+
+        public StandInDrive(string hardware = "Gold")
+        {
+            using (UdpClient probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                Port = (ushort)((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            }
+            SimulatorSettings settings = new SimulatorSettings(new[] { "--DRIVE_PORT=" + Port, "--DRIVE_HARDWARE=" + hardware });
+            Interpreter = new DriveInterpreter(settings.Hardware, false, settings.SerialNumber,
+                Path.Combine(AppContext.BaseDirectory, "Personality.xml"));
+            foreach (Type type in Program.LinkTypes().Where(t => t != typeof(SerialPorts) && t != typeof(CanNode)))
+            {
+                IDriveLink link = (IDriveLink)Activator.CreateInstance(type, Interpreter, settings);
+                _links.Add(link);
+                link.Start();
+            }
+        }
+
+        public ushort Port { get; private set; }
+
+        public DriveInterpreter Interpreter { get; private set; }
+
+        /// <summary>
+        /// A connected DriveCommunication over UDP (or TCP), made by the factory as the programs make it.
+        /// </summary>
+        public IDriveCommunication Connect(bool tcp = false)
+        {
+            IDriveCommunicationInfo info = tcp
+                ? DriveCommunicationFactory.CreateTCPCommunicationInfo(IPAddress.Loopback, IPAddress.Loopback, Port)
+                : DriveCommunicationFactory.CreateUDPCommunicationInfo(IPAddress.Loopback, IPAddress.Loopback, Port);
+            IDriveCommunication communication = DriveCommunicationFactory.CreateCommunication(info);
+            IDriveErrorObject error;
+            if (!communication.Connect(out error))
+            {
+                throw new InvalidOperationException(error.ToString());
+            }
+            return communication;
+        }
+
+        public void Dispose()
+        {
+            foreach (IDriveLink link in _links)
+            {
+                link.Dispose();
+            }
+        }
+    }
+}
