@@ -73,12 +73,12 @@ namespace DriveTests
 
                 RecordingData data = recording.UploadRecordingData();
 
-                // Keys are the RC bits (0, 1, 2 for signals 1, 2, 10).
-                Assert.Equal(new[] { 0, 1, 2 }, data.Data.Keys.OrderBy(k => k));
+                // Keys are the signal indexes that RV[1..3] hold.
+                Assert.Equal(new[] { 1, 2, 10 }, data.Data.Keys.OrderBy(k => k));
                 Assert.All(data.Data.Values, values => Assert.Equal(2000, values.Length));
-                double[] position = data.Data[0];
-                double[] velocity = data.Data[1];
-                double[] current = data.Data[2];
+                double[] position = data.Data[1];
+                double[] velocity = data.Data[2];
+                double[] current = data.Data[10];
                 // 10% (200 samples of 0.2 ms) before BG: at rest at 0.
                 Assert.Equal(0.0, position[0]);
                 Assert.Equal(0.0, velocity[199]);
@@ -298,17 +298,18 @@ namespace DriveTests
         #region Helpers
 
         /// <summary>
-        /// Sets RC=1 and RL=length on the drive, then uploads signal 0 through the library.
+        /// Sets RC=1, RV[1]=1 and RL=length on the drive, then uploads signal 1 through the library.
         /// </summary>
         private static double[] Upload(StandInDrive drive, int length)
         {
             drive.Interpreter.SetNumber("RC", 0, 1);
+            drive.Interpreter.SetNumber("RV", 1, 1);
             drive.Interpreter.SetNumber("RL", 0, length);
             IDriveCommunication communication = drive.Connect();
             RecordingData data = communication.GetRecordingObject().UploadRecordingData();
-            Assert.Equal(new[] { 0 }, data.Data.Keys);
-            Assert.Equal(length, data.Data[0].Length);
-            return data.Data[0];
+            Assert.Equal(new[] { 1 }, data.Data.Keys);
+            Assert.Equal(length, data.Data[1].Length);
+            return data.Data[1];
         }
 
         /// <summary>

@@ -6,6 +6,11 @@ using System.Net;
 using System.Net.Sockets;
 using DraleLix.Drive.EASComponents;
 using DriveSimulator;
+using Xunit;
+
+// Several tests change the process's current folder or environment (the compiler, the serial
+// links, the device table), so the test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DriveTests
 {

@@ -65,7 +65,7 @@ namespace DriveDotNetRecording
             // Worked example: with TS=50 µs and resolution 4, res = 4*50/1000 = 0.2 ms per sample,
             // and 2000 samples span 0.4 s.
             double res = setup.TimeResolution * ts / 1000.0;
-            Console.WriteLine(string.Format("Drive TS = {0} usec, recording resolution = {1} msec and recording time = {2} sec", ts, res, setup.RecordingDuration / 1000.0));
+            Console.WriteLine(string.Format("Drive TS = {0} usec, recording resolution = {1} msec and recording time = {2} sec", ts, res, setup.RecordingDuration / 1000000.0));
 
             TriggerSetup trigger = new TriggerSetup();
             trigger.TriggerMode = TriggerMode.Single;

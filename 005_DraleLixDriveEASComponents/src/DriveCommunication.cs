@@ -399,8 +399,10 @@ namespace DraleLix.Drive.EASComponents
                             converted += pc;
                         }
                         // Inserting at index 0 puts the results back in the drive's declared type
-                        // order.
-                        retVal.Insert(0, Convert.ChangeType(converted, t));
+                        // order. Floating types take the bits as they are; signed types are
+                        // narrowed so a negative value keeps its sign.
+                        retVal.Insert(0, t == typeof(float) ? BitConverter.ToSingle(parsed, 0) : t == typeof(double) ? BitConverter.ToDouble(parsed, 0)
+                            : Convert.ChangeType(t == typeof(short) ? (short)converted : t == typeof(int) ? (int)converted : converted, t));
                     }
                 }
                 catch

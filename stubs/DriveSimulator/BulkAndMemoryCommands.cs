@@ -257,7 +257,8 @@ namespace DriveSimulator
             int buffer = index >= 20 ? index - 20 : index - 10;
             if (index < 10 || buffer < 0 || buffer > 3)
             {
-                return DriveInterpreter.ErrorReply(command, DriveInterpreter.ErrorBadIndex);
+                // Not a bulk buffer of this drive: left to the other handlers (or a bad command).
+                return null;
             }
             string[] names;
             byte[] types;

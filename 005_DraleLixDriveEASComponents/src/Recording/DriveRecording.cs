@@ -158,8 +158,9 @@ namespace DraleLix.Drive.EASComponents.Recording
 
         /// <summary>
         /// Reads RC and RL back from the drive rather than trusting the last setup. Each reply is
-        /// parsed as decimal first, then as hex. The loop uses i both as the bit in the BH mask and
-        /// as the key in Data, so the RC bits must be contiguous from bit 0, as FormRc builds them.
+        /// parsed as decimal first, then as hex. The loop uses i as the bit in the BH mask, so the RC
+        /// bits must be contiguous from bit 0, as FormRc builds them; the key in Data is the signal
+        /// index that RV[i+1] holds for that bit.
         /// </summary>
         public RecordingData UploadRecordingData()
         {
@@ -201,7 +202,11 @@ namespace DraleLix.Drive.EASComponents.Recording
                 {
                     UploadRecordingData(i, ref dataValues, recordingLength, signalNumber);
                 }
-                data.Data.Add(i, dataValues);
+                string rvStr;
+                int signalIndex;
+                SendRecorderCommand(string.Format("RV[{0}]", i + 1), out rvStr, out error, 2500);
+                DriveCommunication.TryParseInt32(rvStr, out signalIndex);
+                data.Data.Add(signalIndex, dataValues);
             }
             return data;
         }
