@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using DraleLix.Drive.EASComponents;
+using DraleLix.Drive.EASComponents.DriveCompiler;
 using DraleLix.Drive.EASComponents.Personality;
 using DraleLix.Drive.EASComponents.UploadsAndDownloads;
 using DriveSimulator;
@@ -80,22 +81,39 @@ namespace DriveTests
         }
 
         /// <summary>
-        /// A program image as 002's compiler writes it: twelve little-endian 32-bit words
-        /// (compilation done, code, text backup address and length, symbol tables, last address),
-        /// then the program text padded to an even length.
+        /// Compiles the program through DriveCompiler.Build as 002 calls it (the personality
+        /// applied, the compiler files written anew) with a personality whose headers name the
+        /// drive family, as 002's sample personalities do; returns the image's path.
         /// </summary>
-        private static byte[] CompiledImage(string program)
+        private string Compile(string program, string family)
         {
-            byte[] text = Encoding.ASCII.GetBytes(program);
-            int last = 48 + text.Length + text.Length % 2;
-            uint[] table = { 1, 48, 0, 48, (uint)text.Length, (uint)last, 0, (uint)last, 0, (uint)last, 0, (uint)last };
-            byte[] image = new byte[last];
-            for (int i = 0; i < table.Length; i++)
+            string personality = PathOf(family + ".xml");
+            File.WriteAllText(personality, "<ROOT><Flags.h>// Flags.h of the sample personality " + family + "</Flags.h>" +
+                "<MenemTab.h>m</MenemTab.h><OpCod.h>o</OpCod.h><Sys_Funcs.h>s</Sys_Funcs.h><CompilerSetup.ini>c</CompilerSetup.ini></ROOT>");
+            string source = PathOf("MoveProject.ehl");
+            File.WriteAllText(source, program);
+            var settings = new CompileSettings()
             {
-                BitConverter.GetBytes(table[i]).CopyTo(image, 4 * i);
-            }
-            text.CopyTo(image, 48);
-            return image;
+                ProgramPath = source,
+                PersonalityPath = personality,
+                CompilerFolder = PathOf("compiler"),
+                ApplyPersonalityInfo = true,
+                ForceRecreationOfCompilerFiles = true,
+                ProgramImagePath = PathOf("MoveProject.img"),
+            };
+            var results = new List<ResponseType>();
+            ManualResetEventSlim finished = new ManualResetEventSlim();
+            DriveCompiler.Build(settings, r =>
+            {
+                lock (results) results.Add(r.Response);
+                if (r.Response == ResponseType.Finished)
+                {
+                    finished.Set();
+                }
+            });
+            Assert.True(finished.Wait(30000), "the compiler did not finish");
+            lock (results) Assert.Contains(ResponseType.Success, results);
+            return settings.ProgramImagePath;
         }
 
         #endregion
@@ -289,15 +307,18 @@ namespace DriveTests
             }
         }
 
-        [Fact]
-        public void Program_DownloadedThenUploaded_IsTheImageOnTheDrive()
+        [Theory]
+        [InlineData("Gold")]
+        [InlineData("SimplIQ")]
+        public void Program_CompiledDownloadedThenUploaded_GivesBackTheProgramText(string hardware)
         {
-            using (StandInDrive drive = new StandInDrive())
+            using (StandInDrive drive = new StandInDrive(hardware))
             {
                 IDriveCommunication communication = drive.Connect();
-                byte[] image = CompiledImage("##MOVE\nPR=1000\nBG\nEND\n");
-                string imagePath = PathOf("CompileCode.img");
-                File.WriteAllBytes(imagePath, image);
+                // CRLF and LF lines, no newline at the end, an odd number of stored text bytes.
+                const string program = "// Sample user program\r\nfunction main()\r\nPR=10000\nBG\nreturn";
+                string imagePath = Compile(program, hardware);
+                byte[] image = File.ReadAllBytes(imagePath);
                 IDriveErrorObject error;
 
                 Assert.Equal("Finish", Run(communication.DownloadProgram(imagePath, out error), error).Last());
@@ -306,7 +327,7 @@ namespace DriveTests
                 string textPath = PathOf("program.txt");
                 IUploadDownloadModel upload = communication.UploadProgram(textPath, out error);
                 Assert.Equal("Finish", Run(upload, error).Last());
-                Assert.True(File.Exists(textPath));
+                Assert.Equal(program, File.ReadAllText(textPath));
             }
         }
 

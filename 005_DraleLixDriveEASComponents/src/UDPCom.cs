@@ -7,18 +7,18 @@ namespace DraleLix.Drive.EASComponents
 {
     /// <summary>
     /// UDP transport: each command goes out as one datagram, and replies are read datagram by
-    /// datagram until IPCom finds the ';'.
+    /// datagram until IPCom finds the ';'. TCPCom reuses the sending and reading over its stream.
     /// </summary>
     internal class UDPCom : IPCom
     {
         #region Fields
 
         /// <summary>
-        /// Largest datagram the drive can send.
+        /// Largest datagram the drive can send, and the most read from a stream at once.
         /// </summary>
-        private const int MAX_DATAGRAM = 65536;
+        protected const int MAX_DATAGRAM = 65536;
 
-        private Socket _socket;
+        protected Socket _socket;
 
         #endregion
 
@@ -90,7 +90,8 @@ namespace DraleLix.Drive.EASComponents
         }
 
         /// <summary>
-        /// Waits up to timeout ms for one datagram and returns its bytes; null on timeout or error.
+        /// Waits up to timeout ms for one datagram (or what a stream holds) and returns its bytes;
+        /// null on timeout, error or a closed connection.
         /// </summary>
         protected override byte[] ActuallyReadBinary(int timeout)
         {
@@ -102,6 +103,10 @@ namespace DraleLix.Drive.EASComponents
                 }
                 byte[] buffer = new byte[MAX_DATAGRAM];
                 int count = _socket.Receive(buffer);
+                if (count <= 0)
+                {
+                    return null;
+                }
                 byte[] data = new byte[count];
                 Array.Copy(buffer, data, count);
                 return data;

@@ -1,1 +1,1 @@
-// Stand-in for the compiler's default flag definitions; a personality's Flags.h replaces it.
+// Stand-in for the compiler's default flag definitions (SimplIQ's); a personality's Flags.h replaces it.
