@@ -13,15 +13,6 @@ using Xunit;
 namespace DriveTests
 {
     /// <summary>
-    /// The CAN tests set DRIVE_PORT for the whole process (the stand-in CAN libraries read it),
-    /// so they run alone.
-    /// </summary>
-    [CollectionDefinition("CAN", DisableParallelization = true)]
-    public class CanCollection
-    {
-    }
-
-    /// <summary>
     /// Starts the stand-in drive's interpreter and its CAN node in this process, listening where
     /// the stand-in CAN libraries send (127.0.0.1:DRIVE_PORT+1). DRIVE_PORT is set so that
     /// DRIVE_PORT+1 is a free port, and restored afterwards.
@@ -39,8 +30,7 @@ namespace DriveTests
             }
             Environment.SetEnvironmentVariable("DRIVE_PORT", (canPort - 1).ToString());
             Settings = new SimulatorSettings(new string[0]);
-            string personality = Path.Combine(AppContext.BaseDirectory, "Personality.xml");
-            Interpreter = new DriveInterpreter("Gold", false, 7001234, File.Exists(personality) ? personality : null);
+            Interpreter = new DriveInterpreter("Gold", Path.Combine(AppContext.BaseDirectory, "Personality.xml"));
             Node = new CanNode(Interpreter, Settings);
             Node.Start();
         }
@@ -62,7 +52,6 @@ namespace DriveTests
     /// Job 10 (and the Kvaser link of job 4): commands travel to the stand-in drive as CANopen
     /// frames and come back as on the text links.
     /// </summary>
-    [Collection("CAN")]
     public class CanDriveTests : IClassFixture<CanDriveFixture>
     {
         private readonly CanDriveFixture _drive;

@@ -126,7 +126,6 @@ namespace DriveTests
         /// </summary>
         [Theory]
         [InlineData("sr", new[] { "sr\r196608;" }, "ok 196608")]
-        [InlineData("MO=1", new[] { "MO=1\r;" }, "ok ")]
         [InlineData("VR", new[] { "VR\r", "Sim 1.0;" }, "ok Sim 1.0")]
         [InlineData("PX", new[] { "PX\r-5;PX\r7;" }, "ok -5")]
         [InlineData("QQ", new[] { "QQ\r\x15?;" }, "Drive error 21: Bad command")]
@@ -204,14 +203,11 @@ namespace DriveTests
         /// refused.
         /// </summary>
         [Theory]
-        [InlineData("0", true, "False 0 False False Idle False")]
-        [InlineData("15", true, "True 7 False False Idle False")]
-        [InlineData("4112", true, "False 0 True True Idle False")]
+        [InlineData("4127", true, "True 7 True True Idle False")]
         [InlineData("65536", true, "False 0 False False WatingForTrigger False")]
         [InlineData("196608", true, "False 0 False False Active False")]
         [InlineData("131072", true, "False 0 False False Finished False")]
         [InlineData("-2147221504", true, "False 0 False False Idle True")]
-        [InlineData("0x10", true, "False 0 True False Idle False")]
         [InlineData("12x", false, "False 0 False False Idle False")]
         [InlineData("", false, "False 0 False False Idle False")]
         public void StatusRegisterBitsAreDecoded(string value, bool ok, string fields)

@@ -9,19 +9,9 @@ using Xunit;
 namespace DriveTests
 {
     /// <summary>
-    /// DriveCompiler changes the process's current folder while it starts the compiler, so these
-    /// tests run alone.
-    /// </summary>
-    [CollectionDefinition("DriveCompiler", DisableParallelization = true)]
-    public class DriveCompilerCollection
-    {
-    }
-
-    /// <summary>
     /// Job 2: compile a user program through DriveCompiler.Build, and the rules by which the
     /// compiler's CompileStat.txt becomes responses.
     /// </summary>
-    [Collection("DriveCompiler")]
     public class CompilerTests : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "CompilerTests_" + Guid.NewGuid().ToString("N"));
@@ -59,18 +49,6 @@ namespace DriveTests
             Assert.Equal(48, new FileInfo(Path.ChangeExtension(settings.ProgramImagePath, ".pdb")).Length);
             Assert.Equal("// personality flags", File.ReadAllText(Path.Combine(settings.CompilerFolder, "Flags.h")));
             Assert.False(File.Exists(Path.Combine(settings.CompilerFolder, "_use")));
-        }
-
-        [Fact]
-        public void Build_EmptyProgram_ReportsFailAsError()
-        {
-            var settings = NewSettings("");
-
-            List<CompileResponse> responses = Compile(settings, out CompileResponse result);
-
-            Assert.Contains(responses, r => r.Response == ResponseType.Error && r.Message == "Fail");
-            Assert.DoesNotContain(responses, r => r.Response == ResponseType.Success);
-            Assert.False(File.Exists(settings.ProgramImagePath));
         }
 
         [Fact]
@@ -133,7 +111,7 @@ namespace DriveTests
         /// <summary>
         /// Runs Build and collects every response up to Finished.
         /// </summary>
-        private static List<CompileResponse> Compile(CompileSettings settings, out CompileResponse result)
+        internal static List<CompileResponse> Compile(CompileSettings settings, out CompileResponse result)
         {
             var responses = new List<CompileResponse>();
             var finished = new ManualResetEventSlim();

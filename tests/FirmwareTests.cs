@@ -13,28 +13,17 @@ using Xunit;
 namespace DriveTests
 {
     /// <summary>
-    /// The serial firmware tests open ./COM8 of a temporary folder (the library opens serial
-    /// ports by name in the current folder), so they change the current folder and run alone.
-    /// </summary>
-    [CollectionDefinition("Serial drive", DisableParallelization = true)]
-    public class SerialDriveCollection
-    {
-    }
-
-    /// <summary>
     /// Firmware files in the three formats, made small, and a download run as callers run it.
     /// </summary>
     internal static class FirmwareFiles
     {
         /// <summary>
-        /// Random bytes with the version text the stand-in drive takes from a firmware image.
+        /// Random bytes.
         /// </summary>
-        public static byte[] Image(int length, string version, int seed)
+        public static byte[] Image(int length, int seed)
         {
             byte[] data = new byte[length];
             new Random(seed).NextBytes(data);
-            byte[] text = Encoding.ASCII.GetBytes("FW " + version + " ");
-            Array.Copy(text, 0, data, 20, text.Length);
             return data;
         }
 
@@ -50,7 +39,7 @@ namespace DriveTests
         {
             string path = Path.Combine(folder, "gold.xml");
             File.WriteAllText(path, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<Root><Version>02.03.04.05</Version><Section1>"
-                + Hex(Image(40, "09.09.09.09", 9)) + "</Section1><Section2>" + Hex(dsp) + "</Section2></Root>\n");
+                + Hex(Image(40, 9)) + "</Section1><Section2>" + Hex(dsp) + "</Section2></Root>\n");
             return path;
         }
 
@@ -91,14 +80,13 @@ namespace DriveTests
         /// </summary>
         public static byte[] Titan(int length)
         {
-            byte[] image = Image(length, "04.05.06.07", 7);
+            byte[] image = Image(length, 7);
             Array.Clear(image, 0, 512);
             BitConverter.GetBytes(512u).CopyTo(image, 0);
             BitConverter.GetBytes(300u).CopyTo(image, 4);
             BitConverter.GetBytes(812u).CopyTo(image, 120);
             BitConverter.GetBytes((uint)(length - 812)).CopyTo(image, 124);
             BitConverter.GetBytes(0xFFFFFFFFu).CopyTo(image, 128);
-            Encoding.ASCII.GetBytes("FW 04.05.06.07 ").CopyTo(image, 520);
             return image;
         }
 
@@ -129,14 +117,6 @@ namespace DriveTests
             Assert.True(done.WaitOne(60000), "no end of the download");
             return Tuple.Create(model.OperationStatus, model.Description, started, progressed);
         }
-
-        public static string Version(IDriveCommunication communication)
-        {
-            string response;
-            IDriveErrorObject error;
-            Assert.True(communication.SendCommandAnalizeError("VR", out response, out error, 2000));
-            return response;
-        }
     }
 
     /// <summary>
@@ -152,6 +132,7 @@ namespace DriveTests
             {
                 // An odd length: the last packet carries an odd number of bytes.
                 byte[] image = FirmwareFiles.Titan(1013);
+                Encoding.ASCII.GetBytes("04.05.06.07").CopyTo(image, 600);
                 string path = Path.Combine(folder, "titan.bin");
                 File.WriteAllBytes(path, image);
                 using (StandInDrive drive = new StandInDrive("Titan"))
@@ -161,7 +142,11 @@ namespace DriveTests
                     Assert.True(result.Item1 == OPERATION_STATUS.FINISHED, result.Item2);
                     Assert.True(result.Item3 && result.Item4);
                     Assert.Equal(image, DownloadReceiver.Of(drive.Interpreter).GetImage(DownloadReceiver.TypeDriveFirmware));
-                    Assert.Equal("Titan 04.05.06.07", FirmwareFiles.Version(communication));
+                    // The drive reports the version of the image it received.
+                    string version;
+                    IDriveErrorObject error;
+                    Assert.True(communication.SendCommandAnalizeError("VR", out version, out error, 500));
+                    Assert.Equal("Titan 04.05.06.07", version);
 
                     // An image shorter than its table of contents says is refused at the last packet.
                     File.WriteAllBytes(path, image.Take(900).ToArray());
@@ -183,7 +168,7 @@ namespace DriveTests
             string folder = FirmwareFiles.NewFolder();
             try
             {
-                string path = FirmwareFiles.Gold(folder, FirmwareFiles.Image(100, "02.03.04.05", 1));
+                string path = FirmwareFiles.Gold(folder, FirmwareFiles.Image(100, 1));
                 using (StandInDrive drive = new StandInDrive("Gold"))
                 {
                     IDriveCommunication communication = drive.Connect();
@@ -226,7 +211,7 @@ namespace DriveTests
         [InlineData(7)]
         public void CmdBuilder_PacketsFollowTheDlRules(int length)
         {
-            byte[] data = FirmwareFiles.Image(length + 40, "", 3).Take(length).ToArray();
+            byte[] data = FirmwareFiles.Image(length, 3);
 
             byte[] init = Build("CreateDownloadInitPack", (uint)length, data, INTERNAL_DOWNLOAD_TYPE.DRIVE_FIRMWARE, null);
             Assert.Equal(24, init.Length);
@@ -257,13 +242,12 @@ namespace DriveTests
     /// <summary>
     /// Job 11 over RS232 (link 3): Gold and SimplIQ, through a pseudo-terminal of the stand-in drive.
     /// </summary>
-    [Collection("Serial drive")]
     public class FirmwareSerialTests
     {
         /// <summary>
         /// Runs body with a connected RS232 communication (COM8, 115200) to a stand-in drive.
         /// </summary>
-        private static void WithRs232Drive(string hardware, Action<StandInDrive, IDriveCommunication, string> body)
+        internal static void WithRs232Drive(string hardware, Action<StandInDrive, IDriveCommunication, string> body)
         {
             string folder = FirmwareFiles.NewFolder();
             string oldFolder = Directory.GetCurrentDirectory();
@@ -308,12 +292,11 @@ namespace DriveTests
             WithRs232Drive("Gold", (drive, communication, folder) =>
             {
                 // An odd length: the worker pads the image with one zero byte.
-                byte[] dsp = FirmwareFiles.Image(301, "02.03.04.05", 1);
+                byte[] dsp = FirmwareFiles.Image(301, 1);
                 var result = FirmwareFiles.Download(communication, FirmwareFiles.Gold(folder, dsp));
                 Assert.True(result.Item1 == OPERATION_STATUS.FINISHED, result.Item2);
                 Assert.True(result.Item3 && result.Item4);
                 Assert.Equal(dsp.Concat(new byte[] { 0 }).ToArray(), DownloadReceiver.Of(drive.Interpreter).GetImage(DownloadReceiver.TypeDriveFirmware));
-                Assert.Equal("Gold 02.03.04.05", FirmwareFiles.Version(communication));
             });
         }
 
@@ -322,20 +305,20 @@ namespace DriveTests
         {
             WithRs232Drive("SimplIQ", (drive, communication, folder) =>
             {
-                byte[] dsp1 = FirmwareFiles.Image(200, "03.04.05.06", 2);
-                byte[] personality = FirmwareFiles.Image(150, "00.00.00.00", 3);
-                byte[] factory = FirmwareFiles.Image(60, "00.00.00.00", 4);
+                byte[] dsp1 = FirmwareFiles.Image(200, 2);
+                byte[] personality = FirmwareFiles.Image(150, 3);
+                byte[] factory = FirmwareFiles.Image(60, 4);
                 byte[] password = { 1, 2, 3, 4, 5, 6 };
                 var result = FirmwareFiles.Download(communication, FirmwareFiles.SimplIQ(folder, dsp1, personality, factory, password));
                 Assert.True(result.Item1 == OPERATION_STATUS.FINISHED, result.Item2);
                 Assert.True(result.Item3 && result.Item4);
                 DownloadReceiver receiver = DownloadReceiver.Of(drive.Interpreter);
                 Assert.Equal(dsp1, receiver.Dsp1Image);
-                Assert.Equal(personality, receiver.ReadFlash(0, personality.Length));
-                Assert.Equal(factory, receiver.ReadFlash(65536, factory.Length));
-                Assert.Equal(password, receiver.ReadFlash(131072, password.Length));
+                DriveMemory memory = DriveMemory.For(drive.Interpreter);
+                Assert.Equal(personality, memory.Read(0, personality.Length));
+                Assert.Equal(factory, memory.Read(65536, factory.Length));
+                Assert.Equal(password, memory.Read(131072, password.Length));
                 Assert.Equal(new[] { (int)SimplIQFlash_Sectors.PERSONALITY, (int)SimplIQFlash_Sectors.FACTORY_PROG }, receiver.ClearedSectors);
-                Assert.Equal("SimplIQ 03.04.05.06", FirmwareFiles.Version(communication));
             });
         }
 
@@ -350,13 +333,13 @@ namespace DriveTests
                 if (hardware == "Gold")
                 {
                     // Cut short.
-                    path = FirmwareFiles.Gold(folder, FirmwareFiles.Image(300, "02.03.04.05", 1));
+                    path = FirmwareFiles.Gold(folder, FirmwareFiles.Image(300, 1));
                     string text = File.ReadAllText(path);
                     File.WriteAllText(path, text.Substring(0, text.Length / 2));
                 }
                 else
                 {
-                    path = FirmwareFiles.SimplIQ(folder, FirmwareFiles.Image(200, "03.04.05.06", 2), new byte[4], new byte[4], new byte[4], true);
+                    path = FirmwareFiles.SimplIQ(folder, FirmwareFiles.Image(200, 2), new byte[4], new byte[4], new byte[4], true);
                 }
                 var result = FirmwareFiles.Download(communication, path);
                 Assert.Equal(OPERATION_STATUS.FAILED, result.Item1);

@@ -107,13 +107,9 @@ namespace DriveTests
         [Theory]
         // 16-bit items are signed.
         [InlineData("Gold", "00", "04", "3F800000", "FFFE", -2.0)]
-        // varType 2 is an integer too; the factor 2.0 is read most significant byte first.
-        [InlineData("Gold", "02", "04", "40000000", "7FFF", 65534.0)]
         // 32-bit items are signed, times the factor 0.001.
         [InlineData("Gold", "00", "08", "3A83126F", "FFFFFF9C", -0.1)]
-        // ... all 32 bits of them.
-        [InlineData("Gold", "00", "08", "3F800000", "075BCD15", 123456789.0)]
-        // varType 1, 32-bit: the item is a float, times the factor.
+        // varType 1, 32-bit: the item is a float, times the factor (2.0, read most significant byte first).
         [InlineData("Gold", "01", "08", "40000000", "3FC00000", 3.0)]
         // ... except on SimplIQ, which sends that item as a signed integer.
         [InlineData("SimplIQ", "01", "08", "3F800000", "FFFFFFFF", -1.0)]

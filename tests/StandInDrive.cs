@@ -30,8 +30,7 @@ namespace DriveTests
                 Port = (ushort)((IPEndPoint)probe.Client.LocalEndPoint).Port;
             }
             SimulatorSettings settings = new SimulatorSettings(new[] { "--DRIVE_PORT=" + Port, "--DRIVE_HARDWARE=" + hardware });
-            Interpreter = new DriveInterpreter(settings.Hardware, false, settings.SerialNumber,
-                Path.Combine(AppContext.BaseDirectory, "Personality.xml"));
+            Interpreter = new DriveInterpreter(settings.Hardware, Path.Combine(AppContext.BaseDirectory, "Personality.xml"));
             foreach (Type type in Program.LinkTypes().Where(t => t != typeof(SerialPorts) && t != typeof(CanNode)))
             {
                 IDriveLink link = (IDriveLink)Activator.CreateInstance(type, Interpreter, settings);

@@ -101,18 +101,7 @@ namespace DriveTests
                 ForceRecreationOfCompilerFiles = true,
                 ProgramImagePath = PathOf("MoveProject.img"),
             };
-            var results = new List<ResponseType>();
-            ManualResetEventSlim finished = new ManualResetEventSlim();
-            DriveCompiler.Build(settings, r =>
-            {
-                lock (results) results.Add(r.Response);
-                if (r.Response == ResponseType.Finished)
-                {
-                    finished.Set();
-                }
-            });
-            Assert.True(finished.Wait(30000), "the compiler did not finish");
-            lock (results) Assert.Contains(ResponseType.Success, results);
+            Assert.Contains(CompilerTests.Compile(settings, out CompileResponse result), r => r.Response == ResponseType.Success);
             return settings.ProgramImagePath;
         }
 
@@ -382,50 +371,8 @@ namespace DriveTests
         }
 
         #endregion
-    }
 
-    /// <summary>
-    /// The PAL download runs over RS232 only (not over IP): these tests open the stand-in drive's
-    /// serial ports (./COM7, ./COM8 and ./PnPDevices.txt in the current folder), so they run alone.
-    /// </summary>
-    [CollectionDefinition("UploadDownloadSerial", DisableParallelization = true)]
-    public class UploadDownloadSerialCollection
-    {
-    }
-
-    [Collection("UploadDownloadSerial")]
-    public class UploadDownloadSerialTests : IDisposable
-    {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "UploadDownloadSerialTests-" + Guid.NewGuid().ToString("N"));
-
-        public UploadDownloadSerialTests()
-        {
-            Directory.CreateDirectory(_folder);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_folder, true);
-        }
-
-        private string PathOf(string name)
-        {
-            return Path.Combine(_folder, name);
-        }
-
-        /// <summary>
-        /// The stand-in drive with its serial ports, and a connection on link 3 (RS232, COM8, 115200).
-        /// </summary>
-        private static IDriveCommunication ConnectRs232(StandInDrive drive, out IDriveLink ports)
-        {
-            ports = new SerialPorts(drive.Interpreter, new SimulatorSettings(new[] { "--DRIVE_PORT=" + drive.Port }));
-            ports.Start();
-            IDriveCommunication communication = DriveCommunicationFactory.CreateCommunication(
-                DriveCommunicationFactory.CreateRS232CommunicationInfo(SerialPorts.Rs232PortName, 115200));
-            IDriveErrorObject error;
-            Assert.True(communication.Connect(out error), error == null ? "" : error.ToString());
-            return communication;
-        }
+        #region PAL (issue 11): RS232 only
 
         private string WritePalFile()
         {
@@ -449,36 +396,25 @@ namespace DriveTests
             Assert.Equal(new[] { "GCONA", "SCORE" }, pals.Keys.OrderBy(k => k).ToArray());
             Assert.Equal("Score B", pals["SCORE"].Single(p => p.Key == 2).Value);
 
-            using (StandInDrive drive = new StandInDrive())
+            FirmwareSerialTests.WithRs232Drive("Gold", (drive, communication, folder) =>
             {
-                IDriveLink ports;
-                IDriveCommunication communication = ConnectRs232(drive, out ports);
                 IDriveErrorObject error;
-                using (ports)
-                {
-                    Assert.Equal("Finish", UploadDownloadTests.Run(communication.DownloadPal(path, new PalSettings(HardwareType.SCORE, 2), out error), error).Last());
-                    Assert.Equal(Enumerable.Range(0, 150).Select(i => (byte)i).ToArray(), DriveMemory.For(drive.Interpreter).Pal);
-                    communication.Disconnect();
-                }
-            }
+                Assert.Equal("Finish", Run(communication.DownloadPal(path, new PalSettings(HardwareType.SCORE, 2), out error), error).Last());
+                Assert.Equal(Enumerable.Range(0, 150).Select(i => (byte)i).ToArray(), DriveMemory.For(drive.Interpreter).Pal);
+            });
         }
 
         [Fact]
         public void PalDownload_OnSimplIQ_IsNotSupported()
         {
             string path = WritePalFile();
-            using (StandInDrive drive = new StandInDrive("SimplIQ"))
+            FirmwareSerialTests.WithRs232Drive("SimplIQ", (drive, communication, folder) =>
             {
-                IDriveLink ports;
-                IDriveCommunication communication = ConnectRs232(drive, out ports);
                 IDriveErrorObject error;
-                using (ports)
-                {
-                    Assert.Throws<NotSupportedException>(() => communication.DownloadPal(path, new PalSettings(HardwareType.SCORE, 1), out error));
-                    communication.Disconnect();
-                }
-            }
+                Assert.Throws<NotSupportedException>(() => communication.DownloadPal(path, new PalSettings(HardwareType.SCORE, 1), out error));
+            });
         }
 
+        #endregion
     }
 }

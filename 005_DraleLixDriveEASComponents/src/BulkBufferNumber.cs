@@ -2,7 +2,7 @@ namespace DraleLix.Drive.EASComponents
 {
     /// <summary>
     /// A bulk buffer of a Titan drive. ReadBulkCommands asks WB[n+20] for its type list and
-    /// WB[n+10] for its data; the values stay small so that n+10 and n+20 are no member.
+    /// WB[n+10] for its data.
     /// </summary>
     public enum BulkBufferNumber
     {

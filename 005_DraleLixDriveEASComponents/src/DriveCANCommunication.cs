@@ -1,4 +1,3 @@
-using System;
 using DraleLix.Drive.EASComponents.DriveCAN;
 using DraleLix.Drive.EASComponents.UploadsAndDownloads;
 
@@ -30,8 +29,7 @@ namespace DraleLix.Drive.EASComponents
         public override bool InitCommunication(IDriveCommunicationInfo comInfo)
         {
             this.CommunicationInfo = comInfo;
-            if (comInfo == null || comInfo.CommType != CommunicationType.CAN || comInfo.CANNodeInfo == null) return false;
-            return true;
+            return comInfo.CANNodeInfo != null;
         }
 
         #region Upload
@@ -49,16 +47,7 @@ namespace DraleLix.Drive.EASComponents
                 return null;
             }
 
-            byte[] res;
-            try
-            {
-                res = DataConverter.ConvertFromHexBinFormatToByteArray(resStr);
-            }
-            catch (FormatException)
-            {
-                return null;
-            }
-
+            byte[] res = DataConverter.ConvertFromHexBinFormatToByteArray(resStr);
             // The drive writes each 16-bit word high byte first; a trailing odd byte stays.
             for (int i = 0; i + 1 < res.Length; i += 2)
             {

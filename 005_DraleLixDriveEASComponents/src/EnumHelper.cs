@@ -11,28 +11,12 @@ namespace DraleLix.Drive.EASComponents
         /// <summary>
         /// The text of an enum member from Properties.LibraryErrorDescriptions under the key
         /// "TypeName_MemberName" (e.g. "LibraryErrorCodes_TimeoutError"). A member without a text
-        /// gives its name, an undefined value its number. Never throws.
+        /// gives its name, an undefined value its number.
         /// </summary>
         public static string GetDescription(this Enum value)
         {
-            if (value == null)
-            {
-                return string.Empty;
-            }
-
-            string name = value.ToString();
-            try
-            {
-                string text = LibraryErrorDescriptions.ResourceManager.GetString(value.GetType().Name + "_" + name, LibraryErrorDescriptions.Culture);
-                if (!string.IsNullOrEmpty(text))
-                {
-                    return text;
-                }
-            }
-            catch
-            {
-            }
-            return name;
+            string text = LibraryErrorDescriptions.ResourceManager.GetString(value.GetType().Name + "_" + value, LibraryErrorDescriptions.Culture);
+            return string.IsNullOrEmpty(text) ? value.ToString() : text;
         }
     }
 }

@@ -21,11 +21,6 @@ namespace DraleLix.Drive.EASComponents
             Data = null;
             try
             {
-                if (!File.Exists(path))
-                {
-                    error = "File does not exist";
-                    return false;
-                }
                 Data = File.ReadAllBytes(path);
             }
             catch (Exception ex)

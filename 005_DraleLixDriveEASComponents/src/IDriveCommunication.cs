@@ -16,14 +16,14 @@ namespace DraleLix.Drive.EASComponents
         bool InitCommunication(IDriveCommunicationInfo comInfo);
 
         /// <summary>
-        /// The link settings; they may change only while disconnected.
+        /// The link settings.
         /// </summary>
-        IDriveCommunicationInfo CommunicationInfo { get; set; }
+        IDriveCommunicationInfo CommunicationInfo { get; }
 
         /// <summary>
         /// Product details of the connected drive, read from the drive on first access.
         /// </summary>
-        IDriveProductInfo ProductInfo { get; set; }
+        IDriveProductInfo ProductInfo { get; }
 
         /// <summary>
         /// Opens the link; errorObj explains a failure.

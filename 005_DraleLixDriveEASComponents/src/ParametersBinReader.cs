@@ -14,7 +14,6 @@ namespace DraleLix.Drive.EASComponents
     {
         private byte[] _parameters;
         private ushort _checksum;
-        private string _version;
 
         public ParametersBinReader(string path)
         {
@@ -25,7 +24,6 @@ namespace DraleLix.Drive.EASComponents
             {
                 throw new Exception("The parameters file has no ROOT element");
             }
-            _version = ChildText(root, "VERSION");
             if (ChildText(root, "TYPE") != "USER_PARAM_DATA")
             {
                 throw new Exception("The file is not a parameters file");
@@ -48,11 +46,6 @@ namespace DraleLix.Drive.EASComponents
             }
             return node.InnerText.Trim();
         }
-
-        /// <summary>
-        /// The firmware version the parameters were uploaded from
-        /// </summary>
-        public string Version { get { return _version; } }
 
         /// <summary>
         /// The checksum stored in the file

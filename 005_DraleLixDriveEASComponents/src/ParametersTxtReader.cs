@@ -14,10 +14,6 @@ namespace DraleLix.Drive.EASComponents
 
         public ParametersTxtReader(string path)
         {
-            if (!File.Exists(path))
-            {
-                throw new FileNotFoundException("File does not exist", path);
-            }
             foreach (string line in File.ReadAllLines(path))
             {
                 string command = line.Trim();

@@ -15,7 +15,7 @@ namespace DraleLix.Drive.EASComponents
         public static bool CalcChecksum(byte[] fileData, out int checksum, out string error)
         {
             checksum = 0;
-            if (fileData == null || fileData.Length == 0)
+            if (fileData.Length == 0)
             {
                 error = "The program image is empty";
                 return false;

@@ -9,7 +9,7 @@ namespace DraleLix.Drive.EASComponents
     /// <summary>
     /// Reads a SimplIQ firmware file. The format is decided here, in the style of the Gold
     /// firmware file:
-    /// Root/Version; Root/DSP1 and Root/DSP2 (optional): Motorola S-records, one per line;
+    /// Root/DSP1 and Root/DSP2 (optional): Motorola S-records, one per line;
     /// Root/Personality, Root/Factory and Root/Password: hex images, the last two with a decimal
     /// Address attribute. Each record is kept with a CR LF ending, as it is sent to the drive.
     /// </summary>
@@ -20,16 +20,9 @@ namespace DraleLix.Drive.EASComponents
         public SimpliqFirmwareReader(string path)
         {
             _path = path;
-            DSP1 = new ArrayList();
-            DSP2 = new ArrayList();
         }
 
         #region Properties
-
-        /// <summary>
-        /// The firmware version written in the file
-        /// </summary>
-        public string Version { get; private set; }
 
         /// <summary>
         /// The S-records of the first DSP, as strings
@@ -94,7 +87,6 @@ namespace DraleLix.Drive.EASComponents
                 {
                     return false;
                 }
-                Version = Text(root, "Version");
 
                 int length;
                 DSP1 = ReadRecords(Text(root, "DSP1"), out length);

@@ -29,11 +29,9 @@ namespace DraleLix.Drive.EASComponents
         {
             try
             {
-                _socket = new Socket(addr.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                CreateSocket(addr, localAddr, SocketType.Stream, ProtocolType.Tcp);
                 _socket.NoDelay = true;
-                IPAddress local = localAddr ?? (addr.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any);
-                _socket.Bind(new IPEndPoint(local, 0));
-                if (!_socket.ConnectAsync(new IPEndPoint(addr, port)).Wait(CONNECT_TIMEOUT) || !_socket.Connected)
+                if (!_socket.ConnectAsync(new IPEndPoint(addr, port)).Wait(CONNECT_TIMEOUT))
                 {
                     InternalDisconnect();
                     return false;
@@ -49,18 +47,14 @@ namespace DraleLix.Drive.EASComponents
 
         protected override void InternalDisconnect()
         {
-            if (_socket != null)
+            try
             {
-                try
-                {
-                    _socket.Shutdown(SocketShutdown.Both);
-                }
-                catch
-                {
-                }
-                _socket.Close();
-                _socket = null;
+                _socket?.Shutdown(SocketShutdown.Both);
             }
+            catch
+            {
+            }
+            base.InternalDisconnect();
         }
 
         /// <summary>

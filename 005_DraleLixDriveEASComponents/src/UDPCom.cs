@@ -32,9 +32,7 @@ namespace DraleLix.Drive.EASComponents
         {
             try
             {
-                _socket = new Socket(addr.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
-                IPAddress local = localAddr ?? (addr.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any);
-                _socket.Bind(new IPEndPoint(local, 0));
+                CreateSocket(addr, localAddr, SocketType.Dgram, ProtocolType.Udp);
                 _socket.Connect(new IPEndPoint(addr, port));
                 return true;
             }
@@ -43,6 +41,16 @@ namespace DraleLix.Drive.EASComponents
                 InternalDisconnect();
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Creates _socket for the drive's address family and binds it to HostAddress (or any
+        /// local address) on a free port.
+        /// </summary>
+        protected void CreateSocket(IPAddress addr, IPAddress localAddr, SocketType socketType, ProtocolType protocolType)
+        {
+            _socket = new Socket(addr.AddressFamily, socketType, protocolType);
+            _socket.Bind(new IPEndPoint(localAddr ?? (addr.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any), 0));
         }
 
         protected override void InternalDisconnect()

@@ -18,14 +18,6 @@ namespace DraleLix.Drive.EASComponents
         }
 
         /// <summary>
-        /// The file the document is bound to
-        /// </summary>
-        public string FilePath
-        {
-            get { return _path; }
-        }
-
-        /// <summary>
         /// Creates the root element of a new document
         /// </summary>
         protected abstract XmlElement CreateXmlRoot();
@@ -50,14 +42,6 @@ namespace DraleLix.Drive.EASComponents
             {
                 MakeDefault();
             }
-        }
-
-        /// <summary>
-        /// Saves the document to the bound file
-        /// </summary>
-        public void Save()
-        {
-            Save(_path);
         }
 
         /// <summary>
@@ -96,21 +80,13 @@ namespace DraleLix.Drive.EASComponents
         }
 
         /// <summary>
-        /// The value of the child element: its Value attribute when it has one, else its text.
-        /// A missing child gives an empty string.
+        /// The value of the child element, decided here as its text (not a Value attribute). A
+        /// missing child gives an empty string.
         /// </summary>
         public string GetNodeValue(XmlNode node, string childName)
         {
             XmlNode child = node.SelectSingleNode(childName);
-            if (child == null)
-            {
-                return string.Empty;
-            }
-            if (child.Attributes != null && child.Attributes["Value"] != null)
-            {
-                return child.Attributes["Value"].InnerText;
-            }
-            return child.InnerText.Trim();
+            return child == null ? string.Empty : child.InnerText.Trim();
         }
 
         /// <summary>

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -17,7 +16,7 @@ namespace DeviceUdpLocator
         /// <summary>
         /// Environment variable with the addresses to probe: a comma list of address[:port].
         /// </summary>
-        public const string TargetsVariable = "DRIVE_LOCATOR_TARGETS";
+        private const string TargetsVariable = "DRIVE_LOCATOR_TARGETS";
 
         private const string DefaultTargets = "127.0.0.1:5001";
         private const int DefaultPort = 5001;
@@ -31,8 +30,8 @@ namespace DeviceUdpLocator
         /// Sends SN[4]+CR as one datagram to each target of DRIVE_LOCATOR_TARGETS (default
         /// 127.0.0.1:5001) and collects the replies until timeoutMs has passed. Each reply
         /// "SN[4]\r&lt;id&gt;;" gives one drive: DeviceId = the value, DeviceIpAddress = the replying
-        /// address, NicIpAddress = the local address used to reach it. A drive that answers twice
-        /// is listed once. Never throws; an empty list means no drive answered.
+        /// address, NicIpAddress = the local address used to reach it. Never throws; an empty
+        /// list means no drive answered.
         /// </summary>
         public static List<IpAddressIdentity> LocateGoldDrives(int timeoutMs)
         {
@@ -74,7 +73,7 @@ namespace DeviceUdpLocator
                             int count = socket.Receive(buffer);
                             string id = ParseReply(Encoding.Latin1.GetString(buffer, 0, count));
                             var remote = (IPEndPoint)socket.RemoteEndPoint;
-                            if (id != null && !Contains(found, id, remote.Address))
+                            if (id != null)
                             {
                                 found.Add(new IpAddressIdentity
                                 {
@@ -126,18 +125,6 @@ namespace DeviceUdpLocator
             return id;
         }
 
-        private static bool Contains(List<IpAddressIdentity> found, string id, IPAddress address)
-        {
-            foreach (IpAddressIdentity item in found)
-            {
-                if (item.DeviceId == id && item.DeviceIpAddress.Equals(address))
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
-
         /// <summary>
         /// The probe addresses from DRIVE_LOCATOR_TARGETS; entries that do not parse are skipped.
         /// </summary>
@@ -152,20 +139,15 @@ namespace DeviceUdpLocator
             var targets = new List<IPEndPoint>();
             foreach (string entry in setting.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                string text = entry.Trim();
                 IPEndPoint endPoint;
-                IPAddress address;
-                if (IPEndPoint.TryParse(text, out endPoint))
+                if (IPEndPoint.TryParse(entry.Trim(), out endPoint))
                 {
+                    // an address without a port parses with port 0
                     if (endPoint.Port == 0)
                     {
                         endPoint.Port = DefaultPort;
                     }
                     targets.Add(endPoint);
-                }
-                else if (IPAddress.TryParse(text, out address))
-                {
-                    targets.Add(new IPEndPoint(address, DefaultPort));
                 }
             }
             return targets;

@@ -45,8 +45,7 @@ namespace DriveSimulator
         public BulkAndMemoryCommands(DriveInterpreter interpreter, SimulatorSettings settings)
         {
             _interpreter = interpreter;
-            string personality = settings.Get("DRIVE_PERSONALITY", Path.Combine(AppContext.BaseDirectory, "Personality.xml"));
-            _memory = DriveMemory.For(interpreter, personality);
+            _memory = DriveMemory.For(interpreter);
         }
 
         #endregion
@@ -132,17 +131,11 @@ namespace DriveSimulator
         }
 
         /// <summary>
-        /// echo, CR, checksum (two's complement of the 16-bit sum of the little-endian words,
-        /// little endian), the bytes, ';'.
+        /// echo, CR, checksum (the DL packet checksum of the bytes, little endian), the bytes, ';'.
         /// </summary>
         private static string BinaryReply(string command, byte[] data)
         {
-            ushort sum = 0;
-            for (int i = 0; i < data.Length; i += 2)
-            {
-                sum += (ushort)(data[i] | (i + 1 < data.Length ? data[i + 1] << 8 : 0));
-            }
-            ushort checksum = (ushort)(~sum + 1);
+            ushort checksum = DownloadReceiver.WordChecksum(data, 0, data.Length);
             StringBuilder reply = new StringBuilder(command.Length + 4 + data.Length);
             reply.Append(command).Append('\r').Append((char)(checksum & 0xFF)).Append((char)(checksum >> 8));
             foreach (byte b in data)
@@ -154,8 +147,6 @@ namespace DriveSimulator
 
         private string SimplIQ(string command)
         {
-            // LP[1] and LP[2] are also DownloadReceiver's registers: they are noted here and left
-            // to it (this handler is asked first: links start in name order); LP[3] is answered here.
             Match lp = LpSet.Match(command);
             if (lp.Success)
             {
@@ -169,8 +160,9 @@ namespace DriveSimulator
                     && uint.TryParse(lp.Groups["value"].Value.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out number))
                 {
                     _lp[index] = number;
+                    return DriveInterpreter.Reply(command, "");
                 }
-                return null;
+                return DriveInterpreter.ErrorReply(command, DriveInterpreter.ErrorBadValue);
             }
             if (command == "LS")
             {
@@ -203,46 +195,37 @@ namespace DriveSimulator
 
         /// <summary>
         /// "DL##" hex ESC XXXX: XXXX is the 16-bit sum of the bytes of "DL##" and of the data;
-        /// the data goes to LP[1]. The reply (and a bad frame's error) is left to DownloadReceiver.
+        /// the data goes to LP[1] (flash of a firmware download, or the user program partition).
         /// </summary>
         private string SimplIQWrite(string command)
         {
             int esc = command.IndexOf(Esc);
-            byte[] data;
             ushort checksum;
-            try
+            if (esc < 0 || command.Length != esc + 5 || (esc - 4) % 2 != 0
+                || !ushort.TryParse(command.Substring(esc + 1), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out checksum))
             {
-                string hex = command.Substring(4, (esc < 0 ? command.Length : esc) - 4);
-                data = new byte[hex.Length / 2];
-                if (esc < 0 || hex.Length % 2 != 0)
-                {
-                    return null;
-                }
-                for (int i = 0; i < data.Length; i++)
-                {
-                    data[i] = byte.Parse(hex.Substring(2 * i, 2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture);
-                }
-                checksum = ushort.Parse(command.Substring(esc + 1), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture);
+                return DriveInterpreter.ErrorReply(command, DriveInterpreter.ErrorBadValue);
             }
-            catch (FormatException)
+            byte[] data = new byte[(esc - 4) / 2];
+            ushort sum = 'D' + 'L' + '#' + '#';
+            for (int i = 0; i < data.Length; i++)
             {
-                return null;
-            }
-            ushort sum = (ushort)('D' + 'L' + '#' + '#');
-            foreach (byte b in data)
-            {
-                sum += b;
+                if (!byte.TryParse(command.Substring(4 + 2 * i, 2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out data[i]))
+                {
+                    return DriveInterpreter.ErrorReply(command, DriveInterpreter.ErrorBadValue);
+                }
+                sum += data[i];
             }
             if (sum != checksum || !_memory.Write(_lp[1], data))
             {
-                return null;
+                return DriveInterpreter.ErrorReply(command, DriveInterpreter.ErrorBadValue);
             }
             uint end = _lp[1] + (uint)data.Length;
             if (_lp[1] >= DriveMemory.ProgramAddress && end <= DriveMemory.ProgramAddress + DriveMemory.ProgramMaxLength)
             {
                 _memory.ProgramLength = Math.Max(_memory.ProgramLength, (int)(end - DriveMemory.ProgramAddress));
             }
-            return null;
+            return DriveInterpreter.Reply(command, "");
         }
 
         /// <summary>

@@ -156,7 +156,7 @@ namespace DriveSimulator
         /// <summary>
         /// Answers one datagram from the sender named sender; returns the reply datagram or null.
         /// </summary>
-        public byte[] HandleDatagram(string sender, byte[] datagram)
+        private byte[] HandleDatagram(string sender, byte[] datagram)
         {
             if (datagram == null || datagram.Length < 5)
             {

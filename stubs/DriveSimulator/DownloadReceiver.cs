@@ -22,9 +22,7 @@ namespace DriveSimulator
     ///   loader (1); a received ATMEL image (type 3) gives 2 (DSP undefined), a DSP image (type 2) 6.
     /// - SimplIQ: after DF (DSP1) or DS (DSP2), each S-record line is answered by one byte: A (ACK),
     ///   B (NACK: not a valid record), F (Load_Finish, on the S7/S8/S9 end record). Flash is written
-    ///   with LP[1]=address and DL##hex ESC XXXX (XXXX: the 16-bit sum of the bytes of "DL##" and
-    ///   the data); clrfls(n) needs TP[6] set to the key WS[6] answers.
-    /// - A received firmware image carries its version as text NN.NN.NN.NN; VR then answers it.
+    ///   by BulkAndMemoryCommands (LP[1], DL##); clrfls(n) needs TP[6] set to the key WS[6] answers.
     /// </summary>
     public class DownloadReceiver : IDriveLink
     {
@@ -52,13 +50,11 @@ namespace DriveSimulator
         #region Fields
 
         private static readonly ConditionalWeakTable<DriveInterpreter, DownloadReceiver> Receivers = new ConditionalWeakTable<DriveInterpreter, DownloadReceiver>();
-        private static readonly Regex VersionPattern = new Regex(@"\d\d\.\d\d\.\d\d\.\d\d");
         private static readonly Regex IndexedPattern = new Regex(@"^(?<name>[A-Za-z]{2})\[(?<index>\d+)\](=(?<value>.*))?$");
 
         private readonly DriveInterpreter _interpreter;
         private readonly object _lock = new object();
         private readonly Dictionary<int, byte[]> _images = new Dictionary<int, byte[]>();
-        private readonly Dictionary<uint, byte> _flash = new Dictionary<uint, byte>();
         private readonly Dictionary<string, int> _registers = new Dictionary<string, int>();
         private readonly List<int> _clearedSectors = new List<int>();
         private readonly List<byte> _image = new List<byte>();
@@ -71,7 +67,6 @@ namespace DriveSimulator
         private ushort _nextPacket;
         private int _recordsTarget;
         private byte[] _dsp1;
-        private byte[] _dsp2;
         private uint _deviceStatus = StatusFirmware;
 
         #endregion
@@ -88,29 +83,11 @@ namespace DriveSimulator
         #region Properties
 
         /// <summary>
-        /// The firmware version of the last firmware image received, or null (VR then answers the built-in one).
-        /// </summary>
-        public string FirmwareVersion { get; private set; }
-
-        /// <summary>
-        /// Gold's device status, as AA[1] answers it.
-        /// </summary>
-        public uint DeviceStatus
-        {
-            get { lock (_lock) { return _deviceStatus; } }
-        }
-
-        /// <summary>
-        /// The data bytes of the SimplIQ DSP1 / DSP2 records of the last complete record download (null: none).
+        /// The data bytes of the SimplIQ DSP1 records of the last complete record download (null: none).
         /// </summary>
         public byte[] Dsp1Image
         {
             get { lock (_lock) { return _dsp1; } }
-        }
-
-        public byte[] Dsp2Image
-        {
-            get { lock (_lock) { return _dsp2; } }
         }
 
         /// <summary>
@@ -156,23 +133,6 @@ namespace DriveSimulator
             {
                 byte[] image;
                 return _images.TryGetValue(downloadType, out image) ? (byte[])image.Clone() : null;
-            }
-        }
-
-        /// <summary>
-        /// length bytes of the SimplIQ flash from address (never written: 0xFF).
-        /// </summary>
-        public byte[] ReadFlash(uint address, int length)
-        {
-            lock (_lock)
-            {
-                var data = new byte[length];
-                for (var i = 0; i < length; i++)
-                {
-                    byte value;
-                    data[i] = _flash.TryGetValue(address + (uint)i, out value) ? value : (byte)0xFF;
-                }
-                return data;
             }
         }
 
@@ -306,12 +266,7 @@ namespace DriveSimulator
             }
             _images[_type] = image;
             // Parameters (4), PAL (5) and the user program (6) go to the drive's memory (DriveMemory).
-            var memory = DriveMemory.For(_interpreter);
-            if (memory != null)
-            {
-                memory.StoreDownload(_type, image);
-            }
-            Console.WriteLine("DriveSimulator: received download type {0}: {1} bytes, checksum {2:X4}", _type, image.Length, _fileChecksum);
+            DriveMemory.For(_interpreter).StoreDownload(_type, image);
             if (_type == TypeAtmelFirmware)
             {
                 _deviceStatus = StatusDspUndefined;
@@ -322,6 +277,18 @@ namespace DriveSimulator
                 TakeVersion(image);
             }
             return "ACK_CMPL;";
+        }
+
+        /// <summary>
+        /// A firmware image carries its version as text NN.NN.NN.NN; VR answers it afterwards.
+        /// </summary>
+        private void TakeVersion(byte[] image)
+        {
+            var match = Regex.Match(Encoding.Latin1.GetString(image), @"\d\d\.\d\d\.\d\d\.\d\d");
+            if (match.Success)
+            {
+                _interpreter.FirmwareVersion = match.Value;
+            }
         }
 
         /// <summary>
@@ -399,17 +366,11 @@ namespace DriveSimulator
                 case '7':
                 case '8':
                 case '9':
-                    var image = _records.ToArray();
                     if (_recordsTarget == 1)
                     {
-                        _dsp1 = image;
-                        TakeVersion(image);
+                        _dsp1 = _records.ToArray();
+                        TakeVersion(_dsp1);
                     }
-                    else
-                    {
-                        _dsp2 = image;
-                    }
-                    Console.WriteLine("DriveSimulator: received DSP{0} records: {1} data bytes, checksum {2:X4}", _recordsTarget, image.Length, WordChecksum(image, 0, image.Length));
                     _recordsTarget = 0;
                     reply = "F";
                     break;
@@ -446,15 +407,6 @@ namespace DriveSimulator
             return bytes[0] == bytes.Length - 1 && (byte)~sum == bytes[bytes.Length - 1] ? bytes : null;
         }
 
-        private void TakeVersion(byte[] image)
-        {
-            var match = VersionPattern.Match(Encoding.Latin1.GetString(image));
-            if (match.Success)
-            {
-                FirmwareVersion = match.Value;
-            }
-        }
-
         /// <summary>
         /// The download commands (null: not one of them).
         /// </summary>
@@ -478,16 +430,6 @@ namespace DriveSimulator
                     case "DL":
                     case "BU":
                         return DriveInterpreter.Reply(command, "");
-                    case "VR":
-                        if (FirmwareVersion == null)
-                        {
-                            return null;
-                        }
-                        return DriveInterpreter.Reply(command, _interpreter.Hardware + " " + FirmwareVersion + (_interpreter.BootMode ? " Boot" : ""));
-                }
-                if (upper.StartsWith("DL##", StringComparison.Ordinal))
-                {
-                    return WriteFlash(command, text);
                 }
                 if (upper.StartsWith("CLRFLS(", StringComparison.Ordinal) && upper.EndsWith(")", StringComparison.Ordinal))
                 {
@@ -534,7 +476,6 @@ namespace DriveSimulator
                         }
                         // WS[6]: the flash key; WS[30]: 0, an incremental-encoder drive (no DSP2).
                         return DriveInterpreter.Reply(command, (index == 6 ? FlashKey : 0).ToString(CultureInfo.InvariantCulture));
-                    case "LP":
                     case "TP":
                         if (value == null)
                         {
@@ -556,44 +497,6 @@ namespace DriveSimulator
         {
             int value;
             return _registers.TryGetValue(name + index, out value) ? value : 0;
-        }
-
-        /// <summary>
-        /// DL##hex ESC XXXX: writes the bytes at LP[1].
-        /// </summary>
-        private string WriteFlash(string command, string text)
-        {
-            var escape = text.IndexOf('\u001B');
-            if (escape < 0 || text.Length != escape + 5)
-            {
-                return DriveInterpreter.ErrorReply(command, DriveInterpreter.ErrorBadValue);
-            }
-            var hex = text.Substring(4, escape - 4);
-            ushort checksum;
-            if ((hex.Length % 2) != 0 || !ushort.TryParse(text.Substring(escape + 1), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out checksum))
-            {
-                return DriveInterpreter.ErrorReply(command, DriveInterpreter.ErrorBadValue);
-            }
-            var data = new byte[hex.Length / 2];
-            ushort sum = 'D' + 'L' + '#' + '#';
-            for (var i = 0; i < data.Length; i++)
-            {
-                if (!byte.TryParse(hex.Substring(2 * i, 2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out data[i]))
-                {
-                    return DriveInterpreter.ErrorReply(command, DriveInterpreter.ErrorBadValue);
-                }
-                sum += data[i];
-            }
-            if (sum != checksum)
-            {
-                return DriveInterpreter.ErrorReply(command, DriveInterpreter.ErrorBadValue);
-            }
-            var address = (uint)Register("LP", 1);
-            for (var i = 0; i < data.Length; i++)
-            {
-                _flash[address + (uint)i] = data[i];
-            }
-            return DriveInterpreter.Reply(command, "");
         }
 
         private static ushort ReadUInt16(byte[] data, int offset)

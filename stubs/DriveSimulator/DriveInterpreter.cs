@@ -37,16 +37,19 @@ namespace DriveSimulator
         public const int ErrorBadValue = 58;
 
         // Status register bits (SR and sr; the same register for every hardware type).
-        public const int SrFault = 1 << 0;
-        public const int SrFaultCodeShift = 1;
         public const int SrServoEnabled = 1 << 4;
         public const int SrProgramRunning = 1 << 12;
         public const int SrMotion = 1 << 18;
 
         /// <summary>
-        /// Firmware version part of VR.
+        /// Firmware version part of VR; a firmware download replaces it with the image's version.
         /// </summary>
-        public const string FirmwareVersion = "01.01.16.00";
+        public string FirmwareVersion { get; set; } = "01.01.16.00";
+
+        /// <summary>
+        /// The value of SN[4].
+        /// </summary>
+        public const long SerialNumber = 7001234;
 
         /// <summary>
         /// Sampling time in µs, the value of TS.
@@ -62,12 +65,16 @@ namespace DriveSimulator
         /// </summary>
         public string Hardware { get; private set; }
 
-        public bool BootMode { get; private set; }
+        /// <summary>
+        /// The personality file the drive was made from (its texts are the drive's memory).
+        /// </summary>
+        public string PersonalityPath { get; private set; }
 
         /// <summary>
-        /// Fault code shown in status register bits 1-3 (0 = no fault; non-zero sets bit 0 too).
+        /// The parameters of the personality's binary parameter block: each CUserParameters line
+        /// with a Code other than none and not Edit=no, in file order, with its element count (0: a scalar).
         /// </summary>
-        public int FaultCode { get; set; }
+        public List<KeyValuePair<string, int>> BlockParameters { get; } = new List<KeyValuePair<string, int>>();
 
         /// <summary>
         /// User program running (status register bit 12); XQ sets it, HP and KL clear it.
@@ -80,22 +87,6 @@ namespace DriveSimulator
         public double Now
         {
             get { return _clock.Elapsed.TotalSeconds; }
-        }
-
-        /// <summary>
-        /// The status register value as SR answers it.
-        /// </summary>
-        public int StatusRegister
-        {
-            get
-            {
-                lock (_lock)
-                {
-                    var now = Now;
-                    _recorder.Update(now);
-                    return ComputeStatus(now);
-                }
-            }
         }
 
         /// <summary>
@@ -122,7 +113,6 @@ namespace DriveSimulator
         private readonly List<Func<string, string>> _handlers = new List<Func<string, string>>();
         private readonly MotionAxis _axis = new MotionAxis();
         private readonly SignalRecorder _recorder;
-        private readonly long _serialNumber;
 
         #endregion
 
@@ -133,11 +123,10 @@ namespace DriveSimulator
         /// CUserParameters (version.h) adds the drive's parameters with their sizes and
         /// defaults; null or missing: built-in commands only.
         /// </summary>
-        public DriveInterpreter(string hardware, bool bootMode, long serialNumber, string personalityPath)
+        public DriveInterpreter(string hardware, string personalityPath)
         {
             Hardware = hardware;
-            BootMode = bootMode;
-            _serialNumber = serialNumber;
+            PersonalityPath = personalityPath;
             DefineBuiltIns();
             if (personalityPath != null && File.Exists(personalityPath))
             {
@@ -348,9 +337,9 @@ namespace DriveSimulator
                     var status = ComputeStatus(now);
                     _recorder.NoteStatusPoll();
                     return status.ToString(CultureInfo.InvariantCulture);
-                // VR: "<family> <version>[ Boot]" (the product-info loader takes the family word).
+                // VR: "<family> <version>" (the product-info loader takes the family word).
                 case "VR":
-                    return Hardware + " " + FirmwareVersion + (BootMode ? " Boot" : "");
+                    return Hardware + " " + FirmwareVersion;
                 case "VP":
                     return "1";
                 case "TS":
@@ -374,7 +363,7 @@ namespace DriveSimulator
                     // Program status: 1 running, 0 idle.
                     return ProgramRunning ? "1" : "0";
                 case "SN":
-                    return index == 4 ? _serialNumber.ToString(CultureInfo.InvariantCulture) : FormatNumber(_values[name][index]);
+                    return index == 4 ? SerialNumber.ToString(CultureInfo.InvariantCulture) : FormatNumber(_values[name][index]);
             }
             return FormatNumber(_values[name][index]);
         }
@@ -400,7 +389,7 @@ namespace DriveSimulator
                     _axis.SetPosition(now, value);
                     break;
                 case "RR":
-                    if (value == 2 || value == 3 || value == 1)
+                    if (value == 2 || value == 3)
                     {
                         // The recorder reads RR-related settings through ReadNumber; store first.
                         _values[name][index] = value;
@@ -422,8 +411,8 @@ namespace DriveSimulator
         }
 
         /// <summary>
-        /// Commands that act: BG begins the motion (PR in position mode, JV in speed mode UM=2),
-        /// ST stops, HP and KL stop the user program; SV, LD, EI are accepted.
+        /// Commands that act: BG begins the relative move PR, HP and KL stop the user program;
+        /// SV, LD, EI are accepted.
         /// </summary>
         private string RunAction(string command, string name, double now)
         {
@@ -434,18 +423,8 @@ namespace DriveSimulator
                     {
                         return ErrorReply(command, ErrorMotorOff);
                     }
-                    if (_values["UM"][0] == 2)
-                    {
-                        _axis.BeginJog(now, _values["JV"][0], _values["AC"][0]);
-                    }
-                    else
-                    {
-                        _axis.BeginMove(now, _values["PR"][0], _values["SP"][0], _values["AC"][0], _values["DC"][0]);
-                    }
+                    _axis.BeginMove(now, _values["PR"][0], _values["SP"][0], _values["AC"][0], _values["DC"][0]);
                     _recorder.NoteBegin(now);
-                    break;
-                case "ST":
-                    _axis.Stop(now, _values["SD"][0]);
                     break;
                 case "HP":
                 case "KL":
@@ -484,10 +463,6 @@ namespace DriveSimulator
         private int ComputeStatus(double now)
         {
             var status = 0;
-            if (FaultCode != 0)
-            {
-                status |= SrFault | ((FaultCode & 7) << SrFaultCodeShift);
-            }
             if (_values["MO"][0] == 1)
             {
                 status |= SrServoEnabled;
@@ -560,13 +535,10 @@ namespace DriveSimulator
             Define(new VariableDefinition("MS", 0, readOnly: true));
             Define(new VariableDefinition("AC", 0, 1e6));
             Define(new VariableDefinition("DC", 0, 1e6));
-            Define(new VariableDefinition("SD", 0, 1e8));
             Define(new VariableDefinition("SP", 0, 1e5));
             Define(new VariableDefinition("PR", 0));
             Define(new VariableDefinition("PA", 0));
-            Define(new VariableDefinition("JV", 0));
             Define(new VariableDefinition("BG", 0, isAction: true));
-            Define(new VariableDefinition("ST", 0, isAction: true));
             // Time.
             Define(new VariableDefinition("TS", 0, readOnly: true));
             Define(new VariableDefinition("TM", 0, readOnly: true));
@@ -611,7 +583,8 @@ namespace DriveSimulator
         /// <summary>
         /// Adds the parameters of the personality's CUserParameters block (version.h): each line
         /// "type decl[size]; // Code=XX, ..., Default=v" defines XX with that size (no [size]: a
-        /// scalar) and default. Code=none lines are skipped; built-in effects (MO, PX, ...) stay.
+        /// scalar) and default, and notes the editable ones in BlockParameters. Code=none lines
+        /// are skipped; built-in effects (MO, PX, ...) stay.
         /// </summary>
         private void DefineFromPersonality(string path)
         {
@@ -643,6 +616,7 @@ namespace DriveSimulator
                 return;
             }
             var line = new Regex(@"^\s*[A-Za-z_][\w ]*?\s+\w+\s*(\[(?<size>\d+)\])?\s*;.*?Code\s*=\s*(?<code>[A-Za-z]+)(.*?Default\s*=\s*(?<default>[-+0-9.eE]+))?");
+            var readOnly = new Regex(@"Edit\s*=\s*no\b", RegexOptions.IgnoreCase);
             foreach (var text in header.Substring(open + 1, close - open - 1).Split('\n'))
             {
                 var match = line.Match(text);
@@ -652,6 +626,10 @@ namespace DriveSimulator
                 }
                 var name = match.Groups["code"].Value.ToUpperInvariant();
                 var size = match.Groups["size"].Success ? int.Parse(match.Groups["size"].Value, CultureInfo.InvariantCulture) : 0;
+                if (!readOnly.IsMatch(text))
+                {
+                    BlockParameters.Add(new KeyValuePair<string, int>(name, size));
+                }
                 double defaultValue = 0;
                 if (match.Groups["default"].Success)
                 {

@@ -1,10 +1,8 @@
 // Stand-in drive (stubs/DriveSimulator): the drive's memory as the upload and download commands see it (personality, binary parameters, user program, PAL).
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
-using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 namespace DriveSimulator
@@ -80,7 +78,7 @@ namespace DriveSimulator
         private readonly byte[] _bytes = new byte[Size];
         private readonly DriveInterpreter _interpreter;
         // The parameters the binary block holds, in personality order: name and element count (0 = scalar).
-        private readonly List<KeyValuePair<string, int>> _blockParameters = new List<KeyValuePair<string, int>>();
+        private readonly List<KeyValuePair<string, int>> _blockParameters;
         // End of the last write into the parameter block not yet applied (0: none).
         private uint _pendingEnd;
 
@@ -88,15 +86,16 @@ namespace DriveSimulator
 
         #region Constructors
 
-        private DriveMemory(DriveInterpreter interpreter, string personalityPath)
+        private DriveMemory(DriveInterpreter interpreter)
         {
             _interpreter = interpreter;
+            _blockParameters = interpreter.BlockParameters;
             Hardware = interpreter.Hardware;
             for (int i = 0; i < Size; i++)
             {
                 _bytes[i] = 0xFF;
             }
-            Texts = ReadTexts(personalityPath);
+            Texts = ReadTexts(interpreter.PersonalityPath);
             switch (Hardware)
             {
                 case "Titan":
@@ -116,31 +115,19 @@ namespace DriveSimulator
         #region Functions
 
         /// <summary>
-        /// The memory of this interpreter's drive, made on first use from the personality file.
-        /// </summary>
-        public static DriveMemory For(DriveInterpreter interpreter, string personalityPath)
-        {
-            lock (Memories)
-            {
-                DriveMemory memory;
-                if (!Memories.TryGetValue(interpreter, out memory))
-                {
-                    memory = new DriveMemory(interpreter, personalityPath);
-                    Memories.Add(interpreter, memory);
-                }
-                return memory;
-            }
-        }
-
-        /// <summary>
-        /// The memory of this interpreter's drive, or null when none was made (no memory link started).
+        /// The memory of this interpreter's drive, made on first use from its personality file.
         /// </summary>
         public static DriveMemory For(DriveInterpreter interpreter)
         {
             lock (Memories)
             {
                 DriveMemory memory;
-                return Memories.TryGetValue(interpreter, out memory) ? memory : null;
+                if (!Memories.TryGetValue(interpreter, out memory))
+                {
+                    memory = new DriveMemory(interpreter);
+                    Memories.Add(interpreter, memory);
+                }
+                return memory;
             }
         }
 
@@ -362,7 +349,6 @@ namespace DriveSimulator
             }
             Array.Copy(tocBytes, 0, _bytes, GoldTocAddress, tocBytes.Length);
             Array.Copy(texts, 0, _bytes, GoldTextAddress, texts.Length);
-            ReadBlockParameters();
         }
 
         /// <summary>
@@ -432,7 +418,6 @@ namespace DriveSimulator
             PutSimplIQLong(toc, 88, ProgramAddress);
             Array.Copy(toc, 0, _bytes, 0, toc.Length);
             Array.Copy(texts, 0, _bytes, SimplIQTextAddress, length);
-            ReadBlockParameters();
         }
 
         /// <summary>16-bit value, high byte first (SimplIQ memory order).</summary>
@@ -453,34 +438,6 @@ namespace DriveSimulator
         public static uint GetSimplIQLong(byte[] bytes, int index)
         {
             return (uint)((bytes[index] << 8) | bytes[index + 1]) | ((uint)((bytes[index + 2] << 8) | bytes[index + 3]) << 16);
-        }
-
-        /// <summary>
-        /// The parameters of the block: each line of version.h's CUserParameters block with a
-        /// Code other than none and not Edit=no, in file order (arrays with all their elements).
-        /// </summary>
-        private void ReadBlockParameters()
-        {
-            string header = Texts[0];
-            int start = header.IndexOf("CUserParameters", StringComparison.Ordinal);
-            int open = start < 0 ? -1 : header.IndexOf('{', start);
-            int close = open < 0 ? -1 : header.IndexOf('}', open);
-            if (close < 0)
-            {
-                return;
-            }
-            Regex line = new Regex(@"^\s*[A-Za-z_][\w ]*?\s+\w+\s*(\[(?<size>\d+)\])?\s*;.*?Code\s*=\s*(?<code>[A-Za-z]+)");
-            Regex readOnly = new Regex(@"Edit\s*=\s*no\b", RegexOptions.IgnoreCase);
-            foreach (string text in header.Substring(open + 1, close - open - 1).Split('\n'))
-            {
-                Match match = line.Match(text);
-                if (!match.Success || match.Groups["code"].Value.Equals("none", StringComparison.OrdinalIgnoreCase) || readOnly.IsMatch(text))
-                {
-                    continue;
-                }
-                int size = match.Groups["size"].Success ? int.Parse(match.Groups["size"].Value, CultureInfo.InvariantCulture) : 0;
-                _blockParameters.Add(new KeyValuePair<string, int>(match.Groups["code"].Value.ToUpperInvariant(), size));
-            }
         }
 
         private int BlockElements()

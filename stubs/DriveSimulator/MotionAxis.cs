@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace DriveSimulator
 {
     /// <summary>
-    /// The motor as the stand-in drive sees it. Every command that changes the motion (PX=, BG, ST,
+    /// The motor as the stand-in drive sees it. Every command that changes the motion (PX=, BG,
     /// MO=0) appends a segment, so the state at a past time can still be computed; the recorder
     /// samples it that way. Times are seconds since the drive started.
     /// </summary>
@@ -119,26 +119,6 @@ namespace DriveSimulator
             double p, v, a;
             StateAt(t, out p, out v, out a);
             Add(MotionSegment.Move(t, p, distance, speed, accel, decel));
-        }
-
-        /// <summary>
-        /// BG in speed mode: ramp to the velocity and keep it.
-        /// </summary>
-        public void BeginJog(double t, double velocity, double accel)
-        {
-            double p, v, a;
-            StateAt(t, out p, out v, out a);
-            Add(MotionSegment.Ramp(t, p, v, velocity, accel));
-        }
-
-        /// <summary>
-        /// ST: decelerate to a stop.
-        /// </summary>
-        public void Stop(double t, double decel)
-        {
-            double p, v, a;
-            StateAt(t, out p, out v, out a);
-            Add(v == 0 ? MotionSegment.Hold(t, p) : MotionSegment.Ramp(t, p, v, 0, decel));
         }
 
         /// <summary>

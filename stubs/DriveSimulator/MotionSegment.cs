@@ -5,8 +5,7 @@ namespace DriveSimulator
 {
     /// <summary>
     /// One piece of motion starting at StartTime (seconds since the drive started). A move is a
-    /// trapezoidal (or triangular) profile over Distance from rest to rest; a ramp changes the
-    /// velocity from StartVelocity to TargetVelocity and then keeps it; a hold keeps the position.
+    /// trapezoidal (or triangular) profile over Distance from rest to rest; a hold keeps the position.
     /// </summary>
     public class MotionSegment
     {
@@ -21,7 +20,7 @@ namespace DriveSimulator
         public double ActiveFrom { get; private set; }
 
         /// <summary>
-        /// Time at which the motion of this segment ends (PositiveInfinity for a ramp to a non-zero velocity).
+        /// Time at which the motion of this segment ends.
         /// </summary>
         public double EndTime { get; private set; }
 
@@ -38,8 +37,6 @@ namespace DriveSimulator
         private readonly double _tAccel;
         private readonly double _tCruise;
         private readonly double _tDecel;
-        private readonly double _v0;
-        private readonly double _v1;
 
         #endregion
 
@@ -83,16 +80,6 @@ namespace DriveSimulator
             EndTime = startTime + _tAccel + _tCruise + _tDecel;
         }
 
-        private MotionSegment(double startTime, double startPosition, double startVelocity, double targetVelocity, double accel)
-            : this(startTime, startPosition)
-        {
-            _v0 = startVelocity;
-            _v1 = targetVelocity;
-            _accel = accel > 0 ? accel : 1e12;
-            _tAccel = Math.Abs(_v1 - _v0) / _accel;
-            EndTime = _v1 == 0 ? startTime + _tAccel : double.PositiveInfinity;
-        }
-
         #endregion
 
         #region Functions
@@ -111,14 +98,6 @@ namespace DriveSimulator
         public static MotionSegment Move(double startTime, double startPosition, double distance, double speed, double accel, double decel)
         {
             return new MotionSegment(startTime, startPosition, distance, speed, accel, decel);
-        }
-
-        /// <summary>
-        /// A change of velocity at a constant acceleration, then constant velocity (jog, or stop when target is 0).
-        /// </summary>
-        public static MotionSegment Ramp(double startTime, double startPosition, double startVelocity, double targetVelocity, double accel)
-        {
-            return new MotionSegment(startTime, startPosition, startVelocity, targetVelocity, accel);
         }
 
         /// <summary>
@@ -169,23 +148,6 @@ namespace DriveSimulator
                 position = StartPosition + _sign * p;
                 velocity = _sign * v;
                 acceleration = _sign * a;
-                return;
-            }
-            if (_v0 != 0 || _v1 != 0)
-            {
-                var dir = Math.Sign(_v1 - _v0);
-                if (tau < _tAccel)
-                {
-                    position = StartPosition + _v0 * tau + 0.5 * dir * _accel * tau * tau;
-                    velocity = _v0 + dir * _accel * tau;
-                    acceleration = dir * _accel;
-                }
-                else
-                {
-                    position = StartPosition + _v0 * _tAccel + 0.5 * dir * _accel * _tAccel * _tAccel + _v1 * (tau - _tAccel);
-                    velocity = _v1;
-                    acceleration = 0;
-                }
                 return;
             }
             position = StartPosition;

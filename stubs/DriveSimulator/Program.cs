@@ -10,10 +10,8 @@ using System.Threading;
 namespace DriveSimulator
 {
     /// <summary>
-    /// Entry point. Settings: see SimulatorSettings (DRIVE_ADDRESS, DRIVE_PORT, DRIVE_HARDWARE,
-    /// DRIVE_BOOT, DRIVE_SERIAL_NUMBER), DRIVE_PERSONALITY (personality file, default
-    /// Personality.xml beside the program) and DRIVE_TRACE (file that logs every command). Prints "DriveSimulator ready" once
-    /// every link is open.
+    /// Entry point. Settings: see SimulatorSettings (DRIVE_ADDRESS, DRIVE_PORT, DRIVE_HARDWARE).
+    /// Prints "DriveSimulator ready" once every link is open.
     /// </summary>
     public static class Program
     {
@@ -31,22 +29,7 @@ namespace DriveSimulator
                 Console.Error.WriteLine("DriveSimulator: " + ex.Message);
                 return 2;
             }
-            var personality = settings.Get("DRIVE_PERSONALITY", Path.Combine(AppContext.BaseDirectory, "Personality.xml"));
-            var interpreter = new DriveInterpreter(settings.Hardware, settings.BootMode, settings.SerialNumber, personality);
-            // DRIVE_TRACE=<file>: every command and its reply is appended to that file.
-            var trace = settings.Get("DRIVE_TRACE", "");
-            if (trace.Length > 0)
-            {
-                var traceLock = new object();
-                interpreter.Trace = (command, reply) =>
-                {
-                    lock (traceLock)
-                    {
-                        var shown = reply.Length > 200 ? reply.Substring(0, 200) + "...(" + reply.Length + " chars)" : reply;
-                        File.AppendAllText(trace, DateTime.Now.ToString("HH:mm:ss.fff") + " " + Escape(command) + " -> " + Escape(shown) + "\n");
-                    }
-                };
-            }
+            var interpreter = new DriveInterpreter(settings.Hardware, Path.Combine(AppContext.BaseDirectory, "Personality.xml"));
 
             var stop = new ManualResetEventSlim();
             var registrations = new List<PosixSignalRegistration>();
@@ -69,7 +52,7 @@ namespace DriveSimulator
                     links.Add(link);
                     Console.WriteLine("DriveSimulator: " + link.Start());
                 }
-                Console.WriteLine("DriveSimulator ready (VR " + settings.Hardware + " " + DriveInterpreter.FirmwareVersion + (settings.BootMode ? " Boot" : "") + ")");
+                Console.WriteLine("DriveSimulator ready (VR " + settings.Hardware + " " + interpreter.FirmwareVersion + ")");
                 stop.Wait();
             }
             catch (Exception ex)
@@ -93,23 +76,6 @@ namespace DriveSimulator
                 Console.WriteLine("DriveSimulator stopped");
             }
             return exitCode;
-        }
-
-        private static string Escape(string text)
-        {
-            var escaped = new System.Text.StringBuilder();
-            foreach (var c in text)
-            {
-                if (c < 32 || c > 126)
-                {
-                    escaped.Append("\\x").Append(((int)c).ToString("X2"));
-                }
-                else
-                {
-                    escaped.Append(c);
-                }
-            }
-            return escaped.ToString();
         }
 
         /// <summary>

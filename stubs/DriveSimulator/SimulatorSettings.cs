@@ -8,7 +8,7 @@ namespace DriveSimulator
     /// Settings of the stand-in drive. Each one is an environment variable, or the same name given
     /// as an argument "--NAME=value" (the argument wins): DRIVE_ADDRESS (default 127.0.0.1) and
     /// DRIVE_PORT (default 5001) for UDP and TCP, DRIVE_HARDWARE = Gold|SimplIQ|Titan (default
-    /// Gold), DRIVE_BOOT = 1 to answer as a drive in boot mode, DRIVE_SERIAL_NUMBER for SN[4].
+    /// Gold).
     /// </summary>
     public class SimulatorSettings
     {
@@ -28,16 +28,6 @@ namespace DriveSimulator
         /// Hardware family as the drive names it in VR: "Gold", "SimplIQ" or "Titan".
         /// </summary>
         public string Hardware { get; private set; }
-
-        /// <summary>
-        /// True when the drive answers as being in boot mode (VR ends with " Boot").
-        /// </summary>
-        public bool BootMode { get; private set; }
-
-        /// <summary>
-        /// Value of SN[4].
-        /// </summary>
-        public long SerialNumber { get; private set; }
 
         /// <summary>
         /// Folder the program runs in: COM7, COM8 and PnPDevices.txt appear here.
@@ -60,9 +50,6 @@ namespace DriveSimulator
             Address = Get("DRIVE_ADDRESS", "127.0.0.1");
             Port = int.Parse(Get("DRIVE_PORT", "5001"));
             Hardware = NormaliseHardware(Get("DRIVE_HARDWARE", "Gold"));
-            var boot = Get("DRIVE_BOOT", "0");
-            BootMode = boot == "1" || boot.Equals("true", StringComparison.OrdinalIgnoreCase);
-            SerialNumber = long.Parse(Get("DRIVE_SERIAL_NUMBER", "7001234"));
             WorkingFolder = Directory.GetCurrentDirectory();
         }
 
@@ -74,7 +61,7 @@ namespace DriveSimulator
         /// The value of a setting: the argument "--NAME=value" if given, else the environment
         /// variable NAME, else the default.
         /// </summary>
-        public string Get(string name, string defaultValue)
+        private string Get(string name, string defaultValue)
         {
             var prefix = "--" + name + "=";
             foreach (var arg in _args)

@@ -29,8 +29,6 @@ namespace GallerexMotionControl.GMAS.EASComponents.MMCLibDotNET
         /// </summary>
         public static int ConnectRPC(IPAddress target, IPAddress host, int port, out int handle)
         {
-            handle = 0;
-            if (target == null) return -1;
             lock (_online)
             {
                 handle = _nextHandle++;

@@ -27,8 +27,6 @@ namespace GallerexMotionControl.GMAS.EASComponents.MMCLibDotNET
         /// </summary>
         public MMCSingleAxis(string axisName, int handle)
         {
-            AxisName = axisName;
-            Handle = handle;
             DriveID = NodeIdFromName(axisName);
             _socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             int port = 5001;
@@ -37,16 +35,6 @@ namespace GallerexMotionControl.GMAS.EASComponents.MMCLibDotNET
             if (!string.IsNullOrEmpty(text) && int.TryParse(text, out parsed)) port = parsed;
             _target = new IPEndPoint(IPAddress.Loopback, port + 1);
         }
-
-        /// <summary>
-        /// The axis name.
-        /// </summary>
-        public string AxisName { get; private set; }
-
-        /// <summary>
-        /// The connection handle.
-        /// </summary>
-        public int Handle { get; private set; }
 
         /// <summary>
         /// The CAN node ID of the axis's drive. The stand-in controller's axis table: the number

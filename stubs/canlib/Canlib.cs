@@ -39,9 +39,7 @@ namespace canlibCLSNET
         public const int canBITRATE_83K = -8;
         public const int canBITRATE_10K = -9;
 
-        public const int canMSG_RTR = 0x0001;
         public const int canMSG_STD = 0x0002;
-        public const int canMSG_EXT = 0x0004;
         public const int canMSG_ERROR_FRAME = 0x0020;
 
         public const int canOPEN_ACCEPT_VIRTUAL = 0x0020;
@@ -52,7 +50,6 @@ namespace canlibCLSNET
         {
             public UdpClient Socket;
             public IPEndPoint Target;
-            public bool BusOn;
         }
 
         private static readonly Dictionary<int, Channel> _channels = new Dictionary<int, Channel>();
@@ -114,10 +111,7 @@ namespace canlibCLSNET
         /// </summary>
         public static canStatus canBusOn(int handle)
         {
-            Channel ch = Get(handle);
-            if (ch == null) return canStatus.canERR_INVHANDLE;
-            ch.BusOn = true;
-            return canStatus.canOK;
+            return Get(handle) == null ? canStatus.canERR_INVHANDLE : canStatus.canOK;
         }
 
         /// <summary>
@@ -125,10 +119,7 @@ namespace canlibCLSNET
         /// </summary>
         public static canStatus canBusOff(int handle)
         {
-            Channel ch = Get(handle);
-            if (ch == null) return canStatus.canERR_INVHANDLE;
-            ch.BusOn = false;
-            return canStatus.canOK;
+            return Get(handle) == null ? canStatus.canERR_INVHANDLE : canStatus.canOK;
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
 
 namespace DraleLix.Drive.EASComponents.DriveCAN
 {
@@ -25,12 +24,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
             ConnectedDevices = new List<CANDriveBase>();
         }
 
-        #region Events and properties
-
-        /// <summary>
-        /// Raised after a received frame has been stored in its node's buffer.
-        /// </summary>
-        public event Action<CANFrame> FrameReceived;
+        #region Properties
 
         /// <summary>
         /// The drives registered on this bus; the bus is closed when the last one leaves.
@@ -123,14 +117,9 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
         /// </summary>
         public virtual bool VirtualReceive(ref CANFrame cObj, int timeout)
         {
-            if (cObj == null) return false;
-
             CANNodeData nodeData = this[cObj.NodeID];
-            AutoResetEvent ev = nodeData.GetEvent(cObj.FunctionCode);
             CANFrame stored = nodeData.GetFrame(cObj.FunctionCode);
-            if (ev == null || stored == null) return false;
-
-            if (!ev.WaitOne(timeout)) return false;
+            if (!nodeData.GetEvent(cObj.FunctionCode).WaitOne(timeout)) return false;
 
             lock (stored)
             {
@@ -140,13 +129,11 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
         }
 
         /// <summary>
-        /// Tells listeners that a frame was stored.
+        /// Called after a received frame has been stored in its node's buffer; the waiting
+        /// request already takes it from there, so nothing else is done.
         /// </summary>
         protected void FireReceiveFrame(CANFrame cObj)
         {
-            Action<CANFrame> handler = FrameReceived;
-            if (handler != null)
-                handler(cObj);
         }
 
         #endregion

@@ -32,14 +32,6 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
         /// </summary>
         public bool Connected { get; private set; }
 
-        /// <summary>
-        /// The connected drive, or null.
-        /// </summary>
-        internal CANDriveBase Drive
-        {
-            get { return _drive; }
-        }
-
         #endregion
 
         #region IComType Members
@@ -78,6 +70,8 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
             bool sendStartNode = !(bus is CANBusGMAS);
             if (!_drive.Connect(CONNECT_TIMEOUT_MS, sendStartNode))
             {
+                // Closes the bus again when no other drive uses it.
+                _drive.Disconnect();
                 _drive = null;
                 errorObj = DriveErrorObject.CreateDriveLibraryErrorObject((int)LibraryErrorCodes.ConnectionError, "CAN bus could not be opened");
                 return false;

@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using System.Threading;
 
 namespace DraleLix.Drive.EASComponents.DriveCAN
 {
@@ -25,17 +24,17 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
         /// sub 3. The drive reports a failed command in the reply text itself, as the character
         /// with the error code's value followed by '?'.
         /// </summary>
-        public const UInt16 OS_COMMAND_INDEX = 0x1023;
+        private const UInt16 OS_COMMAND_INDEX = 0x1023;
 
         /// <summary>
         /// Sub-index of the OS interpreter's command.
         /// </summary>
-        public const byte OS_COMMAND_SUB = 1;
+        private const byte OS_COMMAND_SUB = 1;
 
         /// <summary>
         /// Sub-index of the OS interpreter's reply.
         /// </summary>
-        public const byte OS_REPLY_SUB = 3;
+        private const byte OS_REPLY_SUB = 3;
 
         // Server command specifiers (bits 5..7 of byte 0 of an SDO reply)
         private const byte SCS_UPLOAD_SEGMENT = 0;
@@ -78,11 +77,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
         /// </summary>
         private CANFrame TransmitReceive(CANFrame request, CANFunctionCode replyCode, UInt16 timeout)
         {
-            if (CANbus == null || request == null) return null;
-
-            CANNodeData nodeData = CANbus[request.NodeID];
-            AutoResetEvent ev = nodeData.GetEvent(replyCode);
-            if (ev != null) ev.Reset();
+            CANbus[request.NodeID].GetEvent(replyCode).Reset();
 
             if (!CANbus.VirtualTransmit(request)) return null;
 
@@ -100,7 +95,6 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
         /// </summary>
         public bool SendNMT(byte nodeID, NMTCommandSpecifier cs)
         {
-            if (CANbus == null) return false;
             CANFrame frame = new CANFrame(CANFunctionCode.NMT, nodeID, new byte[] { (byte)cs, nodeID });
             return CANbus.VirtualTransmit(frame);
         }
@@ -408,8 +402,6 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
         /// </summary>
         public bool SyncWriteAndReadPDO2(int pdoNumber, byte[] data, UInt16 length, ref byte[] received, UInt16 timeout)
         {
-            if (pdoNumber < 1 || pdoNumber > 4) return false;
-
             CANFunctionCode rxCode = (CANFunctionCode)((int)CANFunctionCode.PDO1_rx + (pdoNumber - 1) * 0x100);
             CANFunctionCode txCode = (CANFunctionCode)((int)CANFunctionCode.PDO1_tx + (pdoNumber - 1) * 0x100);
 

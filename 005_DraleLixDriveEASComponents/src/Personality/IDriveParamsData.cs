@@ -14,11 +14,6 @@ namespace DraleLix.Drive.EASComponents.Personality
         string Name { get; }
 
         /// <summary>
-        /// The description of the parameter
-        /// </summary>
-        string Help { get; }
-
-        /// <summary>
         /// The .NET type of one value
         /// </summary>
         Type ValueType { get; }

@@ -27,13 +27,13 @@ namespace DraleLix.Drive.EASComponents.ProductInfo
 
             string response;
             IDriveErrorObject errorObj;
-            if (communication == null || !communication.SendCommandAnalizeError(VERSION_COMMAND, out response, out errorObj, VERSION_TIMEOUT))
+            if (!communication.SendCommandAnalizeError(VERSION_COMMAND, out response, out errorObj, VERSION_TIMEOUT))
             {
                 errors |= ProductInfoLoadErrors.VersionNotRead;
                 return new DriveProductInfo(DriveHardwareType.Gold, false);
             }
 
-            string[] words = (response ?? string.Empty).Split(new char[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] words = response.Split(new char[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
             DriveHardwareType hardwareType = DriveHardwareType.Gold;
             if (words.Length > 0 && string.Equals(words[0], "Titan", StringComparison.OrdinalIgnoreCase))

@@ -65,25 +65,15 @@ namespace DraleLix.Drive.EASComponents.StatusRegister
         #region IStatusRegister Members
 
         /// <summary>
-        /// Reads the register as a decimal integer (hex with a "0x" prefix is also taken) and
-        /// decodes its bits. Returns false and keeps the previous values when it is not a number.
+        /// Reads the register as a decimal integer and decodes its bits. Returns false and keeps
+        /// the previous values when it is not a number.
         /// </summary>
         public bool AnalyzeRegister(string response)
         {
-            if (string.IsNullOrWhiteSpace(response))
+            long number;
+            if (!long.TryParse(response, NumberStyles.Integer, CultureInfo.InvariantCulture, out number))
             {
                 return false;
-            }
-
-            string text = response.Trim();
-            long number;
-            if (!long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out number))
-            {
-                if (!text.StartsWith("0x", System.StringComparison.OrdinalIgnoreCase)
-                    || !long.TryParse(text.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out number))
-                {
-                    return false;
-                }
             }
 
             int value = unchecked((int)number);

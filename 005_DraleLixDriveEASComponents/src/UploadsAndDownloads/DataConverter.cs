@@ -1,6 +1,6 @@
 using System;
 using System.Globalization;
-using System.Text;
+using System.Linq;
 
 namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
 {
@@ -19,28 +19,7 @@ namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
         /// </summary>
         public static byte[] ConvertFromHexBinFormatToByteArray(string hexText)
         {
-            if (hexText == null)
-            {
-                throw new ArgumentNullException("hexText");
-            }
-            StringBuilder digits = new StringBuilder(hexText.Length);
-            foreach (char c in hexText)
-            {
-                if (!char.IsWhiteSpace(c))
-                {
-                    digits.Append(c);
-                }
-            }
-            if (digits.Length % 2 != 0)
-            {
-                throw new FormatException("Hex text has an odd number of digits");
-            }
-            byte[] data = new byte[digits.Length / 2];
-            for (int i = 0; i < data.Length; i++)
-            {
-                data[i] = (byte)((HexDigit(digits[2 * i]) << 4) | HexDigit(digits[2 * i + 1]));
-            }
-            return data;
+            return Convert.FromHexString(string.Concat(hexText.Where(c => !char.IsWhiteSpace(c))));
         }
 
         /// <summary>
@@ -48,20 +27,7 @@ namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
         /// </summary>
         public static string ConvertFromBinHexFormat(byte[] data)
         {
-            StringBuilder text = new StringBuilder(data.Length * 2);
-            foreach (byte b in data)
-            {
-                text.Append(b.ToString("X2", CultureInfo.InvariantCulture));
-            }
-            return text.ToString();
-        }
-
-        private static int HexDigit(char c)
-        {
-            if (c >= '0' && c <= '9') return c - '0';
-            if (c >= 'A' && c <= 'F') return c - 'A' + 10;
-            if (c >= 'a' && c <= 'f') return c - 'a' + 10;
-            throw new FormatException("Not a hex digit: " + c);
+            return Convert.ToHexString(data);
         }
 
         #endregion
@@ -70,31 +36,24 @@ namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
 
         /// <summary>
         /// The 16-bit checksum of a memory image. This is the one place that decides it:
-        /// for Gold and Titan (isSimplIQ false) it is the two's complement of the 16-bit sum of
-        /// the little-endian words, like the DL packets (an odd last byte counts as a low byte);
-        /// for SimplIQ it is the 16-bit sum of the bytes.
+        /// for Gold and Titan (isSimplIQ false) it is the DL packets' checksum of the image's
+        /// little-endian words (an odd last byte counts as a low byte); for SimplIQ it is the
+        /// 16-bit sum of the bytes.
         /// </summary>
         public static ushort CalcCheckSum(byte[] data, bool isSimplIQ)
         {
-            ushort sum = 0;
             if (isSimplIQ)
             {
+                ushort sum = 0;
                 for (int i = 0; i < data.Length; i++)
                 {
                     sum += data[i];
                 }
                 return sum;
             }
-            for (int i = 0; i < data.Length; i += 2)
-            {
-                int word = data[i];
-                if (i + 1 < data.Length)
-                {
-                    word |= data[i + 1] << 8;
-                }
-                sum += (ushort)word;
-            }
-            return (ushort)(~sum + 1);
+            ushort[] words = new ushort[(data.Length + 1) / 2];
+            Buffer.BlockCopy(data, 0, words, 0, data.Length);
+            return CmdBuilder.CalculateChecksum(words, (uint)words.Length);
         }
 
         #endregion

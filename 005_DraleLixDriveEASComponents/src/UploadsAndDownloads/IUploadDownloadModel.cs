@@ -39,16 +39,6 @@ namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
         bool Start(out IDriveErrorObject errorObject);
 
         /// <summary>
-        /// Asks a running operation to stop
-        /// </summary>
-        void Cancel();
-
-        /// <summary>
-        /// Whether Cancel is allowed for this operation
-        /// </summary>
-        bool CancelAllowed { get; }
-
-        /// <summary>
         /// The current status of the operation
         /// </summary>
         OPERATION_STATUS OperationStatus { get; }

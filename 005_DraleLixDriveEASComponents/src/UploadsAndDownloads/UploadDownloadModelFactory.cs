@@ -5,9 +5,9 @@ using DraleLix.Drive.EASComponents.Properties;
 namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
 {
     /// <summary>
-    /// Creates the operation model for an upload or download request after checking the path,
-    /// the communication and the settings. Returns null with an error object when a check fails,
-    /// so no worker is attached to a model that would fail on its thread.
+    /// Creates the operation model for an upload or download request after checking the path and
+    /// the settings. Returns null with an error object when a check fails, so no worker is
+    /// attached to a model that would fail on its thread.
     /// </summary>
     internal static class UploadDownloadModelFactory
     {
@@ -27,10 +27,6 @@ namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
         /// </summary>
         internal static IUploadDownloadModel CreateUploadDownloadModel(string path, OPERATION_TYPE type, IDriveCommunication communication, object settings, out IDriveErrorObject errorObject)
         {
-            if (!ValidateCommunication(communication, out errorObject))
-            {
-                return null;
-            }
             if (!ValidatePath(path, IsUpload(type), out errorObject))
             {
                 return null;
@@ -52,10 +48,6 @@ namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
         /// </summary>
         internal static IUploadDownloadModel CreateUploadDownloadModel(OPERATION_TYPE type, IDriveCommunication communication, UploadTxtSettings settings, out IDriveErrorObject errorObject)
         {
-            if (!ValidateCommunication(communication, out errorObject))
-            {
-                return null;
-            }
             object settingsObject = settings;
             if (!ValidateSettings(type, communication, ref settingsObject, out errorObject))
             {
@@ -96,17 +88,6 @@ namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
                 default:
                     return false;
             }
-        }
-
-        private static bool ValidateCommunication(IDriveCommunication communication, out IDriveErrorObject errorObject)
-        {
-            if (communication == null)
-            {
-                errorObject = DriveErrorObject.CreateDriveLibraryErrorObject(ErrorCodes.OPERATION_NOT_RUN, LibraryErrorDescriptions.IllegalObject);
-                return false;
-            }
-            errorObject = null;
-            return true;
         }
 
         /// <summary>
@@ -161,42 +142,34 @@ namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
         }
 
         /// <summary>
-        /// Each operation gets the settings class its worker reads. Settings with only optional
-        /// flags default to a new instance; PAL settings have no default, and a settings object of
-        /// another class is refused. The text upload and a bin upload with FoE XML need a
-        /// personality model.
+        /// The callers pass the settings class each worker reads. Settings with only optional
+        /// flags default to a new instance when null; PAL settings have no default. The text
+        /// upload and a bin upload with FoE XML need a personality model.
         /// </summary>
         private static bool ValidateSettings(OPERATION_TYPE type, IDriveCommunication communication, ref object settings, out IDriveErrorObject errorObject)
         {
             errorObject = null;
-            Type expected = null;
             switch (type)
             {
                 case OPERATION_TYPE.UPLOAD_BIN_PARAMS:
-                    expected = typeof(UploadBinSettings);
-                    if (settings == null) settings = new UploadBinSettings();
+                    settings = settings ?? new UploadBinSettings();
                     break;
                 case OPERATION_TYPE.UPLOAD_TXT_PARAMS:
-                    expected = typeof(UploadTxtSettings);
-                    if (settings == null) settings = new UploadTxtSettings();
+                    settings = settings ?? new UploadTxtSettings();
                     break;
                 case OPERATION_TYPE.DOWNLOAD_BIN_PARAMS:
-                    expected = typeof(DownloadBinSettings);
-                    if (settings == null) settings = new DownloadBinSettings();
+                    settings = settings ?? new DownloadBinSettings();
                     break;
                 case OPERATION_TYPE.DOWNLOAD_TXT_PARAMS:
-                    expected = typeof(DownloadTxtSettings);
-                    if (settings == null) settings = new DownloadTxtSettings();
+                    settings = settings ?? new DownloadTxtSettings();
                     break;
                 case OPERATION_TYPE.DOWNLOAD_PAL:
-                    expected = typeof(PalSettings);
+                    if (settings == null)
+                    {
+                        errorObject = DriveErrorObject.CreateDriveLibraryErrorObject(ErrorCodes.OPERATION_NOT_RUN, LibraryErrorDescriptions.IllegalObject);
+                        return false;
+                    }
                     break;
-            }
-
-            if (expected != null && (settings == null || !expected.IsInstanceOfType(settings)))
-            {
-                errorObject = DriveErrorObject.CreateDriveLibraryErrorObject(ErrorCodes.OPERATION_NOT_RUN, LibraryErrorDescriptions.IllegalObject);
-                return false;
             }
 
             bool needsPersonality = type == OPERATION_TYPE.UPLOAD_TXT_PARAMS ||

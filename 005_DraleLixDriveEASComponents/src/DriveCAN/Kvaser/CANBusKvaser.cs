@@ -171,8 +171,8 @@ namespace DraleLix.Drive.EASComponents.DriveCAN.Kvaser
         }
 
         /// <summary>
-        /// Stores a received frame in its node's buffer for its function code, sets the buffer's
-        /// event, then notifies listeners. Frames without a buffer (NMT, heartbeat, requests of
+        /// Stores a received frame in its node's buffer for its function code and sets the
+        /// buffer's event. Frames without a buffer (NMT, heartbeat, requests of
         /// other masters) are dropped.
         /// </summary>
         private void ReceiveProcessing(int cobID, byte[] data, int dataLength)
@@ -200,7 +200,6 @@ namespace DraleLix.Drive.EASComponents.DriveCAN.Kvaser
             }
             AutoResetEvent ev = canData.GetEvent(func);
             if (ev != null) ev.Set();
-            FireReceiveFrame(stored);
         }
 
         #endregion

@@ -5,17 +5,11 @@ namespace ZIP.Zip
     /// </summary>
     public class ZipEntry
     {
-        internal ZipEntry(string name, long size, bool isFile)
+        internal ZipEntry(long size, bool isFile)
         {
-            Name = name;
             Size = size;
             IsFile = isFile;
         }
-
-        /// <summary>
-        /// The entry's name inside the archive
-        /// </summary>
-        public string Name { get; private set; }
 
         /// <summary>
         /// The uncompressed size in bytes

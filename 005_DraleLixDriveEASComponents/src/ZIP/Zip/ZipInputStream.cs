@@ -36,7 +36,7 @@ namespace ZIP.Zip
             {
                 _entryStream = entry.Open();
             }
-            return new ZipEntry(entry.FullName, entry.Length, isFile);
+            return new ZipEntry(entry.Length, isFile);
         }
 
         /// <summary>
