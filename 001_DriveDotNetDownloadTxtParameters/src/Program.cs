@@ -79,8 +79,9 @@ namespace DriveDotNetDownloadTxtParameters
             
             StartDownloadParameters(filePath);
 
-            // Blocks the main thread until an event handler reports FINISHED or CANCELED; the
-            // download runs and raises its events while this thread waits.
+            // Blocks the main thread until an event handler reports FINISHED or CANCELED, or the
+            // download could not be set up; the download runs and raises its events while this
+            // thread waits.
             mre.WaitOne();
             Console.ReadLine();
         }
@@ -121,11 +122,13 @@ namespace DriveDotNetDownloadTxtParameters
                 downloadTxtSettings.FilterParametersByPersonality = false;
 
    
-            // A null model means the download could not be set up, and the reason is in error.
+            // A null model means the download could not be set up, and the reason is in error; no
+            // event will follow, so the wait in Main is released here.
             IUploadDownloadModel downloadModel = communication.DownloadTxtParameters( filePath, downloadTxtSettings, out error);
             if (downloadModel == null)
             {
                 Console.WriteLine(error);
+                mre.Set();
             }
             else
             {
