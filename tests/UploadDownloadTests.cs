@@ -247,6 +247,29 @@ namespace DriveTests
             }
         }
 
+        [Fact]
+        public void TxtDownload_WithTheMotorOn_IsRefusedByStartWithTheReasonAndNoEvent()
+        {
+            using (StandInDrive drive = new StandInDrive())
+            {
+                IDriveCommunication communication = drive.Connect();
+                Send(communication, "MO=1");
+                string path = PathOf("download.gprm");
+                File.WriteAllLines(path, new[] { "PL=1500" });
+                IDriveErrorObject error;
+                IUploadDownloadModel model = communication.DownloadTxtParameters(path, new DownloadTxtSettings(), out error);
+                int events = 0;
+                model.OnStart += (s, e) => events++;
+                model.OnFailed += (s, e) => events++;
+
+                Assert.False(model.Start(out error));
+                Assert.Equal("Library Error: Motor is enabled, disable motor first", error.ToString());
+                Thread.Sleep(500);
+                Assert.Equal(0, events);
+                Assert.NotEqual("1500", Send(communication, "PL"));
+            }
+        }
+
         #endregion
 
         #region Binary parameters, program, PAL, bulk buffers (issue 11)

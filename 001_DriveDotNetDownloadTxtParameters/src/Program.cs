@@ -122,8 +122,8 @@ namespace DriveDotNetDownloadTxtParameters
                 downloadTxtSettings.FilterParametersByPersonality = false;
 
    
-            // A null model means the download could not be set up, and the reason is in error; no
-            // event will follow, so the wait in Main is released here.
+            // A null model or a refused Start means the download could not be set up, and the reason
+            // is in error; no event will follow, so the wait in Main is released here.
             IUploadDownloadModel downloadModel = communication.DownloadTxtParameters( filePath, downloadTxtSettings, out error);
             if (downloadModel == null)
             {
@@ -140,7 +140,10 @@ namespace DriveDotNetDownloadTxtParameters
                 downloadModel.OnFailed += EventHandle;
                 downloadModel.OnCancel += EventHandle;
                 if (!downloadModel.Start(out error))
+                {
                     Console.WriteLine(error);
+                    mre.Set();
+                }
             }
         }
 

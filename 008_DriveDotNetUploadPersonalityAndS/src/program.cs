@@ -118,12 +118,13 @@ namespace DriveDotNetUploadPersonalityAndSendCommands
                                 model.OnCancel += new EventHandler<EventArgs>(model_OnCancel);
 
                                 // The handlers are attached before Start so that none of the
-                                // upload's events is missed. The returned result is not checked.
-                                // Only the finish, failed or cancel events release the wait below.
-                                model.Start(out errorObject);
-
-                                //wait until and we'll have a Personality Model
-                                waitEvent.WaitOne();
+                                // upload's events is missed. A refused Start sends no event; otherwise
+                                // only the finish, failed or cancel events release the wait below.
+                                if (!model.Start(out errorObject))
+                                    Console.WriteLine("Cannot upload Personality. " + errorObject.ToString());
+                                else
+                                    //wait until and we'll have a Personality Model
+                                    waitEvent.WaitOne();
                             }
                         }
                         break;
