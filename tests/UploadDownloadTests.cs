@@ -277,6 +277,7 @@ namespace DriveTests
         [Theory]
         [InlineData("Gold")]
         [InlineData("SimplIQ")]
+        [InlineData("Titan")]
         public void BinParameters_UploadedThenDownloadedBack_RestoreTheDrivesValues(string hardware)
         {
             using (StandInDrive drive = new StandInDrive(hardware))
@@ -322,6 +323,7 @@ namespace DriveTests
         [Theory]
         [InlineData("Gold")]
         [InlineData("SimplIQ")]
+        [InlineData("Titan")]
         public void Program_CompiledDownloadedThenUploaded_GivesBackTheProgramText(string hardware)
         {
             using (StandInDrive drive = new StandInDrive(hardware))

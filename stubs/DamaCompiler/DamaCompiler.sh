@@ -9,9 +9,10 @@
 # after each newline (ProgramWriter drops the two characters after each newline), padded to an
 # even length. Release mode stores no text backup (length 0: "Release mode or not exist").
 # Byte order (chosen here): SimplIQ, 16-bit words high byte first and 32-bit values low word
-# first; Gold, the same image with the two bytes of every 16-bit word swapped (32-bit values
-# little endian, text in swapped pairs). The family is the one the personality's Flags.h names
-# ("Gold"); the bundled default headers, used when no personality is applied, are SimplIQ's.
+# first; Gold and Titan, the same image with the two bytes of every 16-bit word swapped (32-bit
+# values little endian, text in swapped pairs). The family is the one the personality's Flags.h
+# names ("SimplIQ" or another); the bundled default headers, used when no personality is
+# applied, are SimplIQ's.
 # CompileStat.txt: "Pass 0x<checksum>" (16-bit sum of the image's little-endian 16-bit words),
 # or, for a program it cannot read (missing or empty), "Error <line> <code> <message>" and "Fail".
 
@@ -24,8 +25,8 @@ if [ ! -r "$prog" ] || [ ! -s "$prog" ]; then
 fi
 
 case "$(cat Flags.h 2>/dev/null)" in
-    *[Gg][Oo][Ll][Dd]*) swap=gold ;;
-    *) swap=simpliq ;;
+    *[Ss][Ii][Mm][Pp][Ll][Ii][Qq]*) swap=simpliq ;;
+    *) swap=gold ;;
 esac
 
 # A 32-bit value in SimplIQ order: low word first, each word high byte first.

@@ -9,7 +9,7 @@ namespace DriveSimulator
 {
     /// <summary>
     /// Answers the memory commands of the hardware type the drive is set to, on DriveMemory:
-    /// Gold "LS#n" (n = count &lt;&lt; 20 | address; reply: hex of 2 header bytes, the bytes and a
+    /// Gold and Titan "LS#n" (n = count &lt;&lt; 20 | address; reply: hex of 2 header bytes, the bytes and a
     /// pad byte for an odd count, each byte pair written second byte first); Titan
     /// "LB#1,address,count,1" (binary reply: echo, CR, 16-bit checksum little endian, the
     /// bytes, ';'); SimplIQ "LP[1]=address", "LP[2]=count", "LS" (reply: hex of the bytes in
@@ -82,6 +82,10 @@ namespace DriveSimulator
                     if (command.StartsWith("LB#", StringComparison.Ordinal))
                     {
                         return TitanReadCommand(command);
+                    }
+                    if (command.StartsWith("LS#", StringComparison.Ordinal))
+                    {
+                        return GoldRead(command);
                     }
                     return BulkRead.IsMatch(command) ? Bulk(command) : null;
                 case "SimplIQ":

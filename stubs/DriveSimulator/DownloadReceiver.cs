@@ -16,7 +16,7 @@ namespace DriveSimulator
     ///   num size data checksum 0x1234 numbered 1, 2, ..., the last one numbered 0xFFFF. A packet
     ///   checksum makes the 16-bit sum of the little-endian words before it zero (an odd last byte
     ///   is a low byte); the file checksum is the same rule over the whole image. Titan answers
-    ///   ACK_CMPL to every packet, the others ACK_DATA, and every drive ACK_CMPL to the last packet
+    ///   ACK_CMPL to every packet of a firmware image, ACK_DATA otherwise, and every drive ACK_CMPL to the last packet
     ///   of a complete image. A bad packet gets NAC_CHCK, an incomplete image NAC_DATA.
     /// - Gold's device status AA[1] (hex text): 6 running firmware; AA[3]=... restarts it in its boot
     ///   loader (1); a received ATMEL image (type 3) gives 2 (DSP undefined), a DSP image (type 2) 6.
@@ -323,7 +323,7 @@ namespace DriveSimulator
 
         private string Acknowledge()
         {
-            return _interpreter.Hardware == "Titan" ? "ACK_CMPL;" : "ACK_DATA;";
+            return _interpreter.Hardware == "Titan" && _type == TypeDriveFirmware ? "ACK_CMPL;" : "ACK_DATA;";
         }
 
         private int ReceiveRecord(byte[] buffer, int count, out string reply)

@@ -54,7 +54,7 @@ namespace DriveSimulator
         /// <summary>"Gold", "SimplIQ" or "Titan".</summary>
         public string Hardware { get; private set; }
 
-        /// <summary>Address of the binary parameter block (Gold 0x90000, SimplIQ its partition; Titan has none).</summary>
+        /// <summary>Address of the binary parameter block (Gold and Titan 0x90000, SimplIQ its partition).</summary>
         public uint ParametersAddress
         {
             get { return Hardware == "SimplIQ" ? SimplIQParametersAddress : GoldParametersAddress; }
@@ -99,6 +99,8 @@ namespace DriveSimulator
             switch (Hardware)
             {
                 case "Titan":
+                    // Titan's binary parameters and user program are read through the Gold table.
+                    LayOutGold();
                     LayOutTitan();
                     break;
                 case "SimplIQ":
@@ -144,7 +146,7 @@ namespace DriveSimulator
                     return null;
                 }
                 ApplyPending();
-                if (Hardware != "Titan" && address < ParametersAddress + 6 + 4 * BlockElements() && address + count > ParametersAddress)
+                if (address < ParametersAddress + 6 + 4 * BlockElements() && address + count > ParametersAddress)
                 {
                     WriteParameterBlock();
                 }
@@ -167,7 +169,7 @@ namespace DriveSimulator
                     return false;
                 }
                 Array.Copy(data, 0, _bytes, address, data.Length);
-                if (Hardware != "Titan" && address + data.Length > ParametersAddress && address < ParametersAddress + 6 + 0x10000)
+                if (address + data.Length > ParametersAddress && address < ParametersAddress + 6 + 0x10000)
                 {
                     _pendingEnd = address + (uint)data.Length;
                 }
