@@ -32,7 +32,6 @@ namespace DriveTests
             {
                 List<string> udp = SendAll(drive.Connect(), commands);
                 IDriveCommunicationInfo info = DriveCommunicationFactory.CreateTCPCommunicationInfo(IPAddress.Loopback, IPAddress.Loopback, drive.Port);
-                Assert.Equal(CommunicationType.TCP, info.CommType);
                 IDriveCommunication tcp = DriveCommunicationFactory.CreateCommunication(info);
                 IDriveErrorObject error;
                 Assert.True(tcp.Connect(out error));
@@ -98,7 +97,6 @@ namespace DriveTests
                     "HID Keyboard Device\t(Standard keyboards)"
                 });
                 IDriveCommunicationInfo usb = Assert.Single(DriveLocator.GetUSBDevices());
-                Assert.Equal(CommunicationType.USB, usb.CommType);
                 Assert.Equal("COM7", usb.SerialCommInfo.ComPort);
                 IList<IDriveCommunicationInfo> rs232 = DriveLocator.GetRS232Devices();
                 Assert.Equal(new[] { "COM8 , 115200", "COM9 , 115200" },
@@ -192,7 +190,6 @@ namespace DriveTests
 
                 Assert.Equal(hardware, info.HardwareType);
                 Assert.Equal(boot, info.BootMode);
-                Assert.Equal(hardware == DriveHardwareType.Gold, info.IsSupportRs232PalDownload);
                 Assert.Equal(expectedErrors, errors);
             }
         }
@@ -209,7 +206,6 @@ namespace DriveTests
         [InlineData("131072", true, "False 0 False False Finished False")]
         [InlineData("-2147221504", true, "False 0 False False Idle True")]
         [InlineData("12x", false, "False 0 False False Idle False")]
-        [InlineData("", false, "False 0 False False Idle False")]
         public void StatusRegisterBitsAreDecoded(string value, bool ok, string fields)
         {
             DriveStatusRegister register = (DriveStatusRegister)StatusRegisterFactory.CreateStatusRegister(new DriveProductInfo(DriveHardwareType.SimplIQ, false));

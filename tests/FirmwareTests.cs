@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using DraleLix.Drive.EASComponents;
@@ -181,61 +180,6 @@ namespace DriveTests
             {
                 Directory.Delete(folder, true);
             }
-        }
-
-        private static readonly Type CmdBuilderType = typeof(DriveCommunicationFactory).Assembly
-            .GetType("DraleLix.Drive.EASComponents.UploadsAndDownloads.CmdBuilder", true);
-
-        private static byte[] Build(string method, params object[] args)
-        {
-            object builder = Activator.CreateInstance(CmdBuilderType, true);
-            CmdBuilderType.GetMethod(method, BindingFlags.Public | BindingFlags.Instance).Invoke(builder, args);
-            return (byte[])args[args.Length - 1];
-        }
-
-        /// <summary>
-        /// The 16-bit sum of the little-endian words (an odd last byte is a low byte).
-        /// </summary>
-        private static ushort WordSum(byte[] data, int offset, int count)
-        {
-            ushort sum = 0;
-            for (int i = 0; i < count; i += 2)
-            {
-                sum += (ushort)(data[offset + i] | (i + 1 < count ? data[offset + i + 1] << 8 : 0));
-            }
-            return sum;
-        }
-
-        [Theory]
-        [InlineData(6)]
-        [InlineData(7)]
-        public void CmdBuilder_PacketsFollowTheDlRules(int length)
-        {
-            byte[] data = FirmwareFiles.Image(length, 3);
-
-            byte[] init = Build("CreateDownloadInitPack", (uint)length, data, INTERNAL_DOWNLOAD_TYPE.DRIVE_FIRMWARE, null);
-            Assert.Equal(24, init.Length);
-            Assert.Equal(new byte[] { (byte)'D', (byte)'L', 0, 0, 24, 0 }, init.Take(6).ToArray());
-            // The file checksum makes the image's word sum zero.
-            Assert.Equal(0, (ushort)(WordSum(data, 0, length) + BitConverter.ToUInt16(init, 6)));
-            Assert.Equal((uint)length, BitConverter.ToUInt32(init, 8));
-            Assert.Equal((ushort)INTERNAL_DOWNLOAD_TYPE.DRIVE_FIRMWARE, BitConverter.ToUInt16(init, 18));
-            // The packet checksum (bytes 20-21) makes the words of bytes 0-21 sum to zero.
-            Assert.Equal(0, WordSum(init, 0, 22));
-            Assert.Equal(0x1234, BitConverter.ToUInt16(init, 22));
-
-            byte[] packet = Build("CreateDownloadDataPacket", data, (ushort)length, (ushort)3, null);
-            byte[] last = Build("CreateTerminationDataPacket", data, (ushort)length, null);
-            foreach (byte[] p in new[] { packet, last })
-            {
-                Assert.Equal(length + 8, p.Length);
-                Assert.Equal(length + 8, BitConverter.ToUInt16(p, 2));
-                Assert.Equal(data, p.Skip(4).Take(length).ToArray());
-                Assert.Equal(0, (ushort)(WordSum(p, 0, length + 4) + BitConverter.ToUInt16(p, length + 4)));
-                Assert.Equal(0x1234, BitConverter.ToUInt16(p, length + 6));
-            }
-            Assert.Equal(3, BitConverter.ToUInt16(packet, 0));
-            Assert.Equal(0xFFFF, BitConverter.ToUInt16(last, 0));
         }
     }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using DraleLix.Drive.EASComponents;
@@ -31,9 +30,9 @@ namespace DriveTests
             }
             SimulatorSettings settings = new SimulatorSettings(new[] { "--DRIVE_PORT=" + Port, "--DRIVE_HARDWARE=" + hardware });
             Interpreter = new DriveInterpreter(settings.Hardware, Path.Combine(AppContext.BaseDirectory, "Personality.xml"));
-            foreach (Type type in Program.LinkTypes().Where(t => t != typeof(SerialPorts) && t != typeof(CanNode)))
+            foreach (IDriveLink link in new IDriveLink[] { new BulkAndMemoryCommands(Interpreter), new DownloadReceiver(Interpreter),
+                new TcpLink(Interpreter, settings), new UdpLink(Interpreter, settings) })
             {
-                IDriveLink link = (IDriveLink)Activator.CreateInstance(type, Interpreter, settings);
                 _links.Add(link);
                 link.Start();
             }

@@ -107,7 +107,7 @@ namespace DriveTests
 
         #endregion
 
-        #region Personality (issue 4)
+        #region Personality (job 7)
 
         [Theory]
         [InlineData("Gold")]
@@ -176,7 +176,7 @@ namespace DriveTests
 
         #endregion
 
-        #region Text parameters (issue 5)
+        #region Text parameters (jobs 1 and 8)
 
         [Fact]
         public void TxtUpload_AsIn009_WritesTheDrivesValuesWithTheArrayFilters()
@@ -272,7 +272,7 @@ namespace DriveTests
 
         #endregion
 
-        #region Binary parameters, program, PAL, bulk buffers (issue 11)
+        #region Binary parameters, program, PAL, bulk buffers (jobs 12-15)
 
         [Theory]
         [InlineData("Gold")]
@@ -397,7 +397,7 @@ namespace DriveTests
 
         #endregion
 
-        #region PAL (issue 11): RS232 only
+        #region PAL (job 14): RS232 only
 
         private string WritePalFile()
         {

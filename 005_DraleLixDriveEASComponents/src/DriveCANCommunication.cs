@@ -47,14 +47,9 @@ namespace DraleLix.Drive.EASComponents
                 return null;
             }
 
-            byte[] res = DataConverter.ConvertFromHexBinFormatToByteArray(resStr);
-            // The drive writes each 16-bit word high byte first; a trailing odd byte stays.
-            for (int i = 0; i + 1 < res.Length; i += 2)
-            {
-                byte tmp = res[i];
-                res[i] = res[i + 1];
-                res[i + 1] = tmp;
-            }
+            // Decoded as GoldUploadWorker decodes the reply on the other links.
+            byte[] res = UploadDownloadHelper.ConvertFromHexBinFormatToByteArray(resStr);
+            GoldUploadWorker.SwapBytesEndians(ref res);
             return res;
         }
 

@@ -163,8 +163,8 @@ namespace DraleLix.Drive.EASComponents
                 // up its description; a code with no enum member has no named description.
                 if (string.IsNullOrWhiteSpace(LibraryErrorDescription))
                 {
-                    // For example, code 0 with no descriptions reports the description of whatever
-                    // enum member has value 0.
+                    // For example, code 0 with no descriptions reports "0", as no member has that
+                    // value.
                     return "Library Error: " + EnumHelper.GetDescription((LibraryErrorCodes)LibraryErrorCode);
                 }
                 else

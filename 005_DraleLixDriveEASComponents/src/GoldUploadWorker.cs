@@ -318,7 +318,7 @@ namespace DraleLix.Drive.EASComponents
         /// <summary>
         /// Swaps each byte pair in place; a trailing odd byte stays where it is.
         /// </summary>
-        protected void SwapBytesEndians(ref byte[] bytes)
+        internal static void SwapBytesEndians(ref byte[] bytes)
         {
             byte tmp;
             int num = bytes.Length;

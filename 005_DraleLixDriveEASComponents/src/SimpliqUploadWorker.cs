@@ -281,7 +281,7 @@ namespace DraleLix.Drive.EASComponents
             {
                 return false;
             }
-            SwapBytesInWords(data);
+            GoldUploadWorker.SwapBytesEndians(ref data);
             GCHandle handle = GCHandle.Alloc(data, GCHandleType.Pinned);
             toc = (SIQ_TOC)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(SIQ_TOC));
             handle.Free();
@@ -391,19 +391,6 @@ namespace DraleLix.Drive.EASComponents
         private bool SendCommand(string command, out string response, out IDriveErrorObject errorObject)
         {
             return updownModel.Communication.SendCommandAnalizeError(command, out response, out errorObject, Timeout);
-        }
-
-        /// <summary>
-        /// Swaps the bytes of every 16-bit word in place; a trailing odd byte stays
-        /// </summary>
-        private static void SwapBytesInWords(byte[] bytes)
-        {
-            for (int i = 0; i + 1 < bytes.Length; i += 2)
-            {
-                byte tmp = bytes[i];
-                bytes[i] = bytes[i + 1];
-                bytes[i + 1] = tmp;
-            }
         }
 
         /// <summary>

@@ -21,9 +21,6 @@ namespace DriveSimulator
     {
         #region Constants
 
-        /// <summary>Largest count one Gold LS# read may ask for (8 bits).</summary>
-        public const int GoldMaxCount = 255;
-
         private const char Esc = '\u001B';
 
         #endregion
@@ -42,7 +39,7 @@ namespace DriveSimulator
 
         #region Constructors
 
-        public BulkAndMemoryCommands(DriveInterpreter interpreter, SimulatorSettings settings)
+        public BulkAndMemoryCommands(DriveInterpreter interpreter)
         {
             _interpreter = interpreter;
             _memory = DriveMemory.For(interpreter);

@@ -73,7 +73,7 @@ namespace DriveSimulator
 
         #region Constructors
 
-        public DownloadReceiver(DriveInterpreter interpreter, SimulatorSettings settings)
+        public DownloadReceiver(DriveInterpreter interpreter)
         {
             _interpreter = interpreter;
         }

@@ -77,7 +77,7 @@ namespace DriveSimulator
         public List<KeyValuePair<string, int>> BlockParameters { get; } = new List<KeyValuePair<string, int>>();
 
         /// <summary>
-        /// User program running (status register bit 12); XQ sets it, HP and KL clear it.
+        /// User program running (status register bit 12); XQ sets it, HP clears it.
         /// </summary>
         public bool ProgramRunning { get; set; }
 
@@ -344,24 +344,14 @@ namespace DriveSimulator
                     return "1";
                 case "TS":
                     return SampleTimeMicroseconds.ToString(CultureInfo.InvariantCulture);
-                case "TM":
-                    // Running time counter in µs (wraps like a 32-bit register).
-                    return ((int)(long)(now * 1e6)).ToString(CultureInfo.InvariantCulture);
                 case "SO":
                     return FormatNumber(_values["MO"][0]);
                 case "PX":
-                case "PU":
                     return FormatNumber(Math.Round(_axis.PositionAt(now)));
                 case "VX":
                     return FormatNumber(Math.Round(_axis.VelocityAt(now)));
                 case "IQ":
                     return FormatNumber(Math.Round(_axis.CurrentAt(now), 3));
-                case "MS":
-                    // Motion status: 0 stopped, 2 moving.
-                    return _axis.IsMoving(now) ? "2" : "0";
-                case "PS":
-                    // Program status: 1 running, 0 idle.
-                    return ProgramRunning ? "1" : "0";
                 case "SN":
                     return index == 4 ? SerialNumber.ToString(CultureInfo.InvariantCulture) : FormatNumber(_values[name][index]);
             }
@@ -411,7 +401,7 @@ namespace DriveSimulator
         }
 
         /// <summary>
-        /// Commands that act: BG begins the relative move PR, HP and KL stop the user program;
+        /// Commands that act: BG begins the relative move PR, HP stops the user program;
         /// SV, LD, EI are accepted.
         /// </summary>
         private string RunAction(string command, string name, double now)
@@ -427,7 +417,6 @@ namespace DriveSimulator
                     _recorder.NoteBegin(now);
                     break;
                 case "HP":
-                case "KL":
                     ProgramRunning = false;
                     break;
             }
@@ -528,11 +517,8 @@ namespace DriveSimulator
             Define(new VariableDefinition("SO", 0, readOnly: true));
             Define(new VariableDefinition("UM", 0, 5));
             Define(new VariableDefinition("PX", 0));
-            Define(new VariableDefinition("PU", 0, readOnly: true));
             Define(new VariableDefinition("VX", 0, readOnly: true));
             Define(new VariableDefinition("IQ", 0, readOnly: true));
-            Define(new VariableDefinition("ID", 0, readOnly: true));
-            Define(new VariableDefinition("MS", 0, readOnly: true));
             Define(new VariableDefinition("AC", 0, 1e6));
             Define(new VariableDefinition("DC", 0, 1e6));
             Define(new VariableDefinition("SP", 0, 1e5));
@@ -541,14 +527,12 @@ namespace DriveSimulator
             Define(new VariableDefinition("BG", 0, isAction: true));
             // Time.
             Define(new VariableDefinition("TS", 0, readOnly: true));
-            Define(new VariableDefinition("TM", 0, readOnly: true));
             // Status, identity, faults.
             Define(new VariableDefinition("SR", 0, readOnly: true));
             Define(new VariableDefinition("VR", 0, readOnly: true));
             Define(new VariableDefinition("VP", 0, readOnly: true));
             Define(new VariableDefinition("SN", 5, readOnly: true));
             Define(new VariableDefinition("EC", 0, readOnly: true));
-            Define(new VariableDefinition("MF", 0, readOnly: true));
             Define(new VariableDefinition("AA", 64));
             Define(new VariableDefinition("OV", 64));
             // Recorder.
@@ -561,19 +545,15 @@ namespace DriveSimulator
             Define(new VariableDefinition("FT", 4));
             Define(new VariableDefinition("BH", 4));
             // User program, flash.
-            Define(new VariableDefinition("PS", 0, readOnly: true));
             Define(new VariableDefinition("HP", 0, isAction: true));
-            Define(new VariableDefinition("KL", 0, isAction: true));
             Define(new VariableDefinition("SV", 0, isAction: true));
             Define(new VariableDefinition("LD", 0, isAction: true));
             Define(new VariableDefinition("EI", 0, isAction: true));
             // Parameters a parameter file may hold (a personality may redefine them).
             Define(new VariableDefinition("PL", 0));
             Define(new VariableDefinition("KP", 10));
-            Define(new VariableDefinition("KI", 10));
             Define(new VariableDefinition("KG", 200));
             Define(new VariableDefinition("ET", 10));
-            Define(new VariableDefinition("CL", 5));
             Define(new VariableDefinition("CA", 64));
             Define(new VariableDefinition("EA", 10));
             Define(new VariableDefinition("PC", 10));

@@ -2,8 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 
@@ -46,9 +44,9 @@ namespace DriveSimulator
             var exitCode = 0;
             try
             {
-                foreach (var type in LinkTypes())
+                foreach (var link in new IDriveLink[] { new BulkAndMemoryCommands(interpreter), new CanNode(interpreter, settings),
+                    new DownloadReceiver(interpreter), new SerialPorts(interpreter, settings), new TcpLink(interpreter, settings), new UdpLink(interpreter, settings) })
                 {
-                    var link = (IDriveLink)Activator.CreateInstance(type, interpreter, settings);
                     links.Add(link);
                     Console.WriteLine("DriveSimulator: " + link.Start());
                 }
@@ -76,18 +74,6 @@ namespace DriveSimulator
                 Console.WriteLine("DriveSimulator stopped");
             }
             return exitCode;
-        }
-
-        /// <summary>
-        /// Every IDriveLink of this assembly with a (DriveInterpreter, SimulatorSettings)
-        /// constructor, in name order (so a link added in its own file starts with the others).
-        /// </summary>
-        public static IEnumerable<Type> LinkTypes()
-        {
-            return Assembly.GetExecutingAssembly().GetTypes()
-                .Where(t => typeof(IDriveLink).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface
-                    && t.GetConstructor(new[] { typeof(DriveInterpreter), typeof(SimulatorSettings) }) != null)
-                .OrderBy(t => t.Name, StringComparer.Ordinal);
         }
 
         #endregion

@@ -25,7 +25,6 @@ namespace DriveSimulator
         public const int TriggerNegative = 2;
         public const int TriggerWindow = 3;
         public const int TriggerBegin = 4;
-        public const int TriggerDigital = 5;
         public const int TriggerCombination = 6;
 
         /// <summary>

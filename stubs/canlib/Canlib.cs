@@ -24,8 +24,6 @@ namespace canlibCLSNET
             canERR_PARAM = -1,
             canERR_NOMSG = -2,
             canERR_NOTFOUND = -3,
-            canERR_NOCHANNELS = -5,
-            canERR_TIMEOUT = -7,
             canERR_INVHANDLE = -10
         }
 

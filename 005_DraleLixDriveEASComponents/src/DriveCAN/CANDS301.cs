@@ -36,12 +36,12 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
         /// </summary>
         private const byte OS_REPLY_SUB = 3;
 
-        // Server command specifiers (bits 5..7 of byte 0 of an SDO reply)
+        // Server command specifiers (bits 5..7 of byte 0 of an SDO reply), which
+        // ClientCommandSpecifier does not name; an abort has the client's code in both directions.
         private const byte SCS_UPLOAD_SEGMENT = 0;
         private const byte SCS_DOWNLOAD_SEGMENT = 1;
         private const byte SCS_INITIATE_UPLOAD = 2;
         private const byte SCS_INITIATE_DOWNLOAD = 3;
-        private const byte CS_ABORT = 4;
 
         #endregion
 
@@ -121,7 +121,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
         /// </summary>
         public bool SDOAbort(CANFrame f)
         {
-            return f != null && GetCommandSpecifier(f) == CS_ABORT;
+            return f != null && GetCommandSpecifier(f) == (byte)ClientCommandSpecifier.AbortDomainTransfer;
         }
 
         /// <summary>

@@ -29,10 +29,6 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
         /// <summary>
         /// SDO request to the drive (0x600 + node).
         /// </summary>
-        SDO_rx = 0x600,
-        /// <summary>
-        /// Heartbeat and boot-up (0x700 + node).
-        /// </summary>
-        NMT_ERROR_CONTROL = 0x700
+        SDO_rx = 0x600
     }
 }

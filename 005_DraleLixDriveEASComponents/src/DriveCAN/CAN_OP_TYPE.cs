@@ -5,7 +5,5 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
     /// </summary>
     public enum CAN_OP_TYPE
     {
-        SEND_FRAME,
-        RECEIVE_FRAME
     }
 }

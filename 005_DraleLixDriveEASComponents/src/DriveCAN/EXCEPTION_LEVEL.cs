@@ -5,8 +5,5 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
     /// </summary>
     public enum EXCEPTION_LEVEL
     {
-        WARNING,
-        ERROR,
-        FATAL
     }
 }
