@@ -58,25 +58,7 @@ namespace DraleLix.Drive.EASComponents
         /// </summary>
         public override IUploadDownloadModel UploadPersonality(string path, out IDriveErrorObject errorObject)
         {
-            IUploadDownloadModel model = UploadDownloadModelFactory.CreateUploadDownloadModel(path, OPERATION_TYPE.UPLOAD_PERSONALITY, this, out errorObject);
-            if (model != null)
-            {
-                Worker worker;
-                if (this.ProductInfo.HardwareType == DriveHardwareType.SimplIQ)
-                {
-                    worker = new SimpliqUploadWorker();
-                }
-                else if (this.ProductInfo.HardwareType == DriveHardwareType.Titan)
-                {
-                    worker = new TitanUploadWorker();
-                }
-                else
-                {
-                    worker = new CANGoldUploadWorker();
-                }
-                worker.AttachModel(model as UploadDownloadModel);
-            }
-            return model;
+            return AttachUploadWorker(UploadDownloadModelFactory.CreateUploadDownloadModel(path, OPERATION_TYPE.UPLOAD_PERSONALITY, this, out errorObject), true);
         }
 
         /// <summary>
@@ -84,21 +66,7 @@ namespace DraleLix.Drive.EASComponents
         /// </summary>
         public override IUploadDownloadModel UploadBinParameters(string path, UploadBinSettings settings, out IDriveErrorObject errorObject)
         {
-            IUploadDownloadModel model = UploadDownloadModelFactory.CreateUploadDownloadModel(path, OPERATION_TYPE.UPLOAD_BIN_PARAMS, this, settings, out errorObject);
-            if (model != null)
-            {
-                Worker worker;
-                if (this.ProductInfo.HardwareType == DriveHardwareType.SimplIQ)
-                {
-                    worker = new SimpliqUploadWorker();
-                }
-                else
-                {
-                    worker = new CANGoldUploadWorker();
-                }
-                worker.AttachModel(model as UploadDownloadModel);
-            }
-            return model;
+            return AttachUploadWorker(UploadDownloadModelFactory.CreateUploadDownloadModel(path, OPERATION_TYPE.UPLOAD_BIN_PARAMS, this, settings, out errorObject), false);
         }
 
         /// <summary>
@@ -106,13 +74,25 @@ namespace DraleLix.Drive.EASComponents
         /// </summary>
         public override IUploadDownloadModel UploadProgram(string path, out IDriveErrorObject errorObject)
         {
-            IUploadDownloadModel model = UploadDownloadModelFactory.CreateUploadDownloadModel(path, OPERATION_TYPE.UPLOAD_PROGRAM, this, out errorObject);
+            return AttachUploadWorker(UploadDownloadModelFactory.CreateUploadDownloadModel(path, OPERATION_TYPE.UPLOAD_PROGRAM, this, out errorObject), false);
+        }
+
+        /// <summary>
+        /// Attaches the upload worker the base class would choose, with CANGoldUploadWorker in
+        /// place of GoldUploadWorker; titanWorker: Titan has its own worker for this operation.
+        /// </summary>
+        private IUploadDownloadModel AttachUploadWorker(IUploadDownloadModel model, bool titanWorker)
+        {
             if (model != null)
             {
                 Worker worker;
                 if (this.ProductInfo.HardwareType == DriveHardwareType.SimplIQ)
                 {
                     worker = new SimpliqUploadWorker();
+                }
+                else if (titanWorker && this.ProductInfo.HardwareType == DriveHardwareType.Titan)
+                {
+                    worker = new TitanUploadWorker();
                 }
                 else
                 {
