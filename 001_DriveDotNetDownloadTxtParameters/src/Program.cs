@@ -62,6 +62,8 @@ namespace DriveDotNetDownloadTxtParameters
 
                     Console.WriteLine("Established RS232 communication for COM port " + COMport + " and baud rate " + baudRate);
                     break;
+                default:
+                    Console.WriteLine("Unknown communication type " + communicationType); return;
             }
            
 
@@ -79,8 +81,8 @@ namespace DriveDotNetDownloadTxtParameters
             
             StartDownloadParameters(filePath);
 
-            // Blocks the main thread until an event handler reports FINISHED or CANCELED, or the
-            // download could not be set up; the download runs and raises its events while this
+            // Blocks the main thread until an event handler reports FINISHED, CANCELED or FAILED, or
+            // the download could not be set up; the download runs and raises its events while this
             // thread waits.
             mre.WaitOne();
             Console.ReadLine();
@@ -157,12 +159,13 @@ namespace DriveDotNetDownloadTxtParameters
                 case OPERATION_STATUS.STARTED:
                     Console.WriteLine("Started"); break;
                 case OPERATION_STATUS.FINISHED:
-                    // Releases the wait in Main so the program can go on to its final ReadLine.
+                    // Releases the wait in Main so the program can go on to its final ReadLine; so do
+                    // CANCELED and FAILED.
                     Console.WriteLine("FINISHED"); mre.Set(); break;
                 case OPERATION_STATUS.CANCELED:
                     Console.WriteLine("CANCELED"); mre.Set(); break;
                 case OPERATION_STATUS.FAILED:
-                    Console.WriteLine("FAILED"); Console.WriteLine(downloadModel.Description); break;
+                    Console.WriteLine("FAILED"); Console.WriteLine(downloadModel.Description); mre.Set(); break;
                 case OPERATION_STATUS.IN_PROGRESS:
                     // Write rather than WriteLine, so progress builds a single row of dots.
                     Console.Write("."); break;

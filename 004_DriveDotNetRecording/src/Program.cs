@@ -34,8 +34,8 @@ namespace DriveDotNetRecording
         {        
             Console.WriteLine("Which communication type do you need? 1. UDP, 2. USB, 3. RS232, 4. CAN (Kvaser)");
                        
-            // int.Parse throws on non-numeric input. Any number other than 1–4 leaves commInfo
-            // null, and that null is passed straight to CreateCommunication.
+            // int.Parse throws on non-numeric input. Any number other than 1–4 is reported and
+            // ends the program.
             int commType = int.Parse(Console.ReadLine());            
             IDriveCommunicationInfo commInfo = null;
 
@@ -92,6 +92,10 @@ namespace DriveDotNetRecording
 
                     commInfo = DriveCommunicationFactory.CreateCANKvaserCommunicationInfo(boudRateKvaser, busID, nodeID, nodeType);
                     break;                    
+
+                default:
+                    ExitProgram("Unknown communication type " + commType);
+                    return;
             }
 
             communication = DriveCommunicationFactory.CreateCommunication(commInfo);
@@ -253,14 +257,15 @@ namespace DriveDotNetRecording
         {            
             recordingOperator = new RecordingOperator(communication);
 
-            // If setup or motion fails, this returns without waiting; the recording worker may
-            // already be running.
+            // The handler is attached and the event reset before the worker starts, so a worker
+            // that ends at once still releases the wait. If setup or motion fails, this returns
+            // without waiting; the recording worker may already be running.
+            recordingOperator.RecordingCompleteEvent += RecordingComplete;
+            waitEvent.Reset();
             if (!recordingOperator.StartRecording())
                 return;
             
             // Wait for completion
-            recordingOperator.RecordingCompleteEvent += RecordingComplete;
-            waitEvent.Reset();
             waitEvent.WaitOne();
         }
 

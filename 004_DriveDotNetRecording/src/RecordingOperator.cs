@@ -85,9 +85,7 @@ namespace DriveDotNetRecording
 
                 case 3:
                     trigger.SetupType = TriggerSetupType.Signal;
-                    // Index 1 is also used for Actual Position below, even though this line's
-                    // comment says it is velocity.
-                    trigger.TriggerSignal = _communication.PersonalityModel.SignalsMetaData[1]; // Velocity
+                    trigger.TriggerSignal = _communication.PersonalityModel.SignalsMetaData[2]; // Velocity
                     trigger.Delay = 15;                    
                     trigger.SlopeType = TriggerSlope.Rising;
                     // The rising edge fires when the signal crosses 500, with 15% of the recording

@@ -48,8 +48,7 @@ namespace DriveDotNetRecording
             // Allow up to 10 seconds for motor to enable
             for (int i = 0; i < 20; ++i)
             {
-                // 20 polls of 500 ms give the 10 second limit. Running out of polls still returns
-                // true, so a caller cannot tell a timeout from success.
+                // 20 polls of 500 ms give the 10 second limit. Running out of polls returns false.
                 success = SendCommand(communication, "SO", out response);
                 if (!success)
                     return false;
@@ -62,7 +61,7 @@ namespace DriveDotNetRecording
                 Thread.Sleep(500);
             }
 
-            return true;
+            return motorEnableStatus == value;
         }
 
         /// <summary>

@@ -17,8 +17,8 @@ namespace DriveDotNetGetAndParseDeviceStatusRegister
             IDriveCommunication driveCommunication;
             IDriveCommunicationInfo driveCommunicationInfo = null;
 
-            // Any other number leaves driveCommunicationInfo null and still goes on to
-            // CreateCommunication; a non-numeric entry makes int.Parse throw before this point.
+            // Any other number is reported and ends the program; a non-numeric entry makes
+            // int.Parse throw before this point.
             switch (communicationType)
             {
                 case 1:
@@ -58,7 +58,8 @@ namespace DriveDotNetGetAndParseDeviceStatusRegister
                     break;
 
                 default:
-                    break;
+                    Console.WriteLine("Unknown communication type " + communicationType);
+                    return;
             }
 
             try

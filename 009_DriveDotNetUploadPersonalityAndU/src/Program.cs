@@ -26,8 +26,7 @@ namespace DriveDotNetUploadPersonalityAndUploadTxtParameters
             IDriveErrorObject er;
             string personalityPath;
 
-            // Any choice other than 1, 2 or 3 leaves communicationInfo null, and that null is
-            // passed on to CreateCommunication.
+            // Any choice other than 1, 2 or 3 is reported and ends the program.
             switch (choice)
             {
                 case 1: //UDP
@@ -53,6 +52,9 @@ namespace DriveDotNetUploadPersonalityAndUploadTxtParameters
                     communicationInfo = DriveCommunicationFactory.CreateRS232CommunicationInfo(portName, baudRate, Parity.None);
                     Console.WriteLine("Established RS232 communication for COM port " + portName + " and baud rate " + baudRate);
                     break;
+                default:
+                    Console.WriteLine("Unknown communication type " + choice);
+                    return;
             }
             communication = DriveCommunicationFactory.CreateCommunication(communicationInfo);
             
