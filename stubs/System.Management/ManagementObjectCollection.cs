@@ -8,7 +8,7 @@ namespace System.Management
     /// <summary>
     /// The rows a query returned.
     /// </summary>
-    public class ManagementObjectCollection : IEnumerable<ManagementObject>
+    public class ManagementObjectCollection : IEnumerable<ManagementObject>, IDisposable
     {
         /// <summary>
         /// The device table: one device a line, "Caption&lt;TAB&gt;Manufacturer", in the working folder.
@@ -63,6 +63,13 @@ namespace System.Management
         IEnumerator IEnumerable.GetEnumerator()
         {
             return GetEnumerator();
+        }
+
+        /// <summary>
+        /// Nothing to release: the rows are held in memory.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }

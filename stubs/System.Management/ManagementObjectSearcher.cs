@@ -5,7 +5,7 @@ namespace System.Management
     /// Runs a WMI query. The library asks only for Win32_PnPEntity: its rows are the devices
     /// listed in PnPDevices.txt in the working folder (written by the stand-in drive).
     /// </summary>
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         /// <summary>
         /// Creates a searcher for the given WQL query.
@@ -20,6 +20,13 @@ namespace System.Management
         public ManagementObjectCollection Get()
         {
             return ManagementObjectCollection.ReadDeviceTable();
+        }
+
+        /// <summary>
+        /// Nothing to release: the table is read whole by Get.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }

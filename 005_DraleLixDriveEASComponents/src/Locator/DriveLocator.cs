@@ -92,8 +92,9 @@ namespace DraleLix.Drive.EASComponents.Locator
             var ports = new List<string>();
 
 
-            var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity");
-            foreach (var queryObj in searcher.Get())
+            using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity"))
+            using (var results = searcher.Get())
+            foreach (var queryObj in results)
             {
                 try
                 {
@@ -133,8 +134,9 @@ namespace DraleLix.Drive.EASComponents.Locator
         {
             var ports = new List<string>();
 
-            var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity");
-            foreach (var queryObj in searcher.Get())
+            using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity"))
+            using (var results = searcher.Get())
+            foreach (var queryObj in results)
             {
                 try
                 {
