@@ -44,6 +44,17 @@ namespace DriveTests
         }
 
         /// <summary>
+        /// Two link settings with the same addresses, held in separate instances, compare equal.
+        /// </summary>
+        [Fact]
+        public void IPInfosWithEqualAddressesCompareEqual()
+        {
+            IComparable first = (IComparable)DriveCommunicationFactory.CreateTCPCommunicationInfo(IPAddress.Parse("127.0.0.1"), IPAddress.Parse("127.0.0.1"), 5001).IPCommInfo;
+
+            Assert.Equal(0, first.CompareTo(DriveCommunicationFactory.CreateTCPCommunicationInfo(IPAddress.Parse("127.0.0.1"), IPAddress.Parse("127.0.0.1"), 5001).IPCommInfo));
+        }
+
+        /// <summary>
         /// Job 5 as 006 joins it: sr, the decoder chosen from ProductInfo, AnalyzeRegister; the
         /// servo field follows MO.
         /// </summary>
@@ -241,15 +252,15 @@ namespace DriveTests
         /// A UDP peer on loopback that answers each command (text before CR) with the datagrams
         /// set for it, each char as one byte, after an optional delay; no entry, no answer.
         /// </summary>
-        private sealed class RawUdpDrive : IDisposable
+        internal sealed class RawUdpDrive : IDisposable
         {
             private readonly Socket _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             private readonly Thread _thread;
             private volatile bool _stop;
 
-            public RawUdpDrive()
+            public RawUdpDrive(int port = 0)
             {
-                _socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                _socket.Bind(new IPEndPoint(IPAddress.Loopback, port));
                 _socket.ReceiveTimeout = 50;
                 _thread = new Thread(Serve) { IsBackground = true };
                 _thread.Start();

@@ -189,20 +189,22 @@ namespace DriveTests
     public class FirmwareSerialTests
     {
         /// <summary>
-        /// Runs body with a connected RS232 communication (COM8, 115200) to a stand-in drive.
+        /// Runs body with a connected RS232 communication (COM8, 115200) to a stand-in drive, or
+        /// with usb its USB communication (COM7).
         /// </summary>
-        internal static void WithRs232Drive(string hardware, Action<StandInDrive, IDriveCommunication, string> body)
+        internal static void WithRs232Drive(string hardware, Action<StandInDrive, IDriveCommunication, string> body, bool usb = false)
         {
             string folder = FirmwareFiles.NewFolder();
             string oldFolder = Directory.GetCurrentDirectory();
             try
             {
                 using (StandInDrive drive = new StandInDrive(hardware))
-                using (PtyPort port = new PtyPort(drive.Interpreter, Path.Combine(folder, SerialPorts.Rs232PortName)))
+                using (PtyPort port = new PtyPort(drive.Interpreter, Path.Combine(folder, usb ? SerialPorts.UsbPortName : SerialPorts.Rs232PortName)))
                 {
                     port.Open();
-                    IDriveCommunication communication = DriveCommunicationFactory.CreateCommunication(
-                        DriveCommunicationFactory.CreateRS232CommunicationInfo(SerialPorts.Rs232PortName, 115200));
+                    IDriveCommunication communication = DriveCommunicationFactory.CreateCommunication(usb
+                        ? DriveCommunicationFactory.CreateUSBCommunicationInfo(SerialPorts.UsbPortName)
+                        : DriveCommunicationFactory.CreateRS232CommunicationInfo(SerialPorts.Rs232PortName, 115200));
                     IDriveErrorObject error;
                     Directory.SetCurrentDirectory(folder);
                     try
@@ -264,6 +266,23 @@ namespace DriveTests
                 Assert.Equal(password, memory.Read(131072, password.Length));
                 Assert.Equal(new[] { (int)SimplIQFlash_Sectors.PERSONALITY, (int)SimplIQFlash_Sectors.FACTORY_PROG }, receiver.ClearedSectors);
             });
+        }
+
+        /// <summary>
+        /// Gold over USB takes its path from the device status AA[1]; a status that matches no
+        /// path fails the download instead of leaving it at STARTED. (The stand-in answers AA[1]
+        /// from its plain array, 0, when it is not Gold itself and only its VR says Gold.)
+        /// </summary>
+        [Fact]
+        public void Gold_DownloadOverUsb_WithAnUnknownDeviceStatus_Fails()
+        {
+            WithRs232Drive("Titan", (drive, communication, folder) =>
+            {
+                drive.Interpreter.AddCommandHandler(c => c == "VR" ? DriveInterpreter.Reply(c, "Gold 01.01.16.00") : null);
+                var result = FirmwareFiles.Download(communication, FirmwareFiles.Gold(folder, FirmwareFiles.Image(100, 1)));
+                Assert.Equal(OPERATION_STATUS.FAILED, result.Item1);
+                Assert.Equal("Unappropriated device status", result.Item2);
+            }, true);
         }
 
         [Theory]

@@ -239,7 +239,8 @@ namespace DriveTests
         /// <summary>
         /// 004's trigger choices reach the drive as the RP[3] codes its recorder acts on:
         /// immediate records at once (RR=2), the velocity trigger (Signal, Rising, level 500,
-        /// 15%) waits with its signal in RV[16] and level in RP[4].
+        /// 15%) waits with its signal in RV[16] and level in RP[4], sent with a decimal point
+        /// under a culture whose separator is a comma.
         /// </summary>
         [Theory]
         [InlineData(TriggerSetupType.Immediate, SignalRecorder.TriggerImmediate, RecordingStatus.InRecording)]
@@ -247,13 +248,14 @@ namespace DriveTests
         [InlineData(TriggerSetupType.Signal, SignalRecorder.TriggerPositive, RecordingStatus.WaitingForTrigger)]
         public void TriggerChoicesReachTheDriveAsItsCodes(TriggerSetupType type, int code, RecordingStatus afterStart)
         {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             using (StandInDrive drive = new StandInDrive("Gold"))
             {
                 IDriveCommunication communication = drive.Connect();
                 IDriveErrorObject error;
                 Assert.True(communication.CreatePersonalityModel(Path.Combine(AppContext.BaseDirectory, "Personality.xml"), out error));
                 RecordingSetup setup = new RecordingSetup { SamplingTime = 50, TimeResolution = 4, RecordingLength = 2000 };
-                setup.TriggerSetup = new TriggerSetup { SetupType = type, Delay = 15, SlopeType = TriggerSlope.Rising, High = 500,
+                setup.TriggerSetup = new TriggerSetup { SetupType = type, Delay = 15, SlopeType = TriggerSlope.Rising, High = 500.5,
                     TriggerSignal = communication.PersonalityModel.SignalsMetaData[2] };
                 setup.SignalData.Add(communication.PersonalityModel.SignalsMetaData[2]);
                 IDriveRecording recording = communication.GetRecordingObject();
@@ -266,7 +268,7 @@ namespace DriveTests
                 if (type == TriggerSetupType.Signal)
                 {
                     Assert.Equal(2.0, Number(drive, "RV", 16));
-                    Assert.Equal(500.0, Number(drive, "RP", 4));
+                    Assert.Equal(500.5, Number(drive, "RP", 4));
                     Assert.Equal(15.0, Number(drive, "RP", 2));
                 }
             }

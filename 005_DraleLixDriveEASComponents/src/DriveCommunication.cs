@@ -375,6 +375,7 @@ namespace DraleLix.Drive.EASComponents
                 if (!ReadBinary(cmd, (uint)totalBuffSz + (uint)cmd.Length + 3, timeout, out bulkBuffer))
                 {
                     results = null;
+                    errorObj = DriveErrorObject.CreateDriveLibraryErrorObject(LibraryErrorCodes.TimeoutError);
                     return false;
                 }
 

@@ -355,7 +355,8 @@ namespace DraleLix.Drive.EASComponents
             bool success = false;
 
             // Over RS232 or CAN, only the DSP firmware part is written and the later burn
-            // validation is skipped. Other links choose a path from the drive's status bits.
+            // validation is skipped. Other links choose a path from the drive's status bits, and
+            // fail when the status cannot be read or matches neither.
             bool isDevicesReady = model.Communication is DriveRS232Communication || model.Communication is DriveCANCommunication;
 
             if (isDevicesReady)
@@ -395,6 +396,12 @@ namespace DraleLix.Drive.EASComponents
                     model.OperationStatus = UploadsAndDownloads.OPERATION_STATUS.FAILED;
                     return;
                 }
+            }
+            else
+            {
+                model.ChangeDescriptionWithoutEvent("Unappropriated device status");
+                model.OperationStatus = UploadsAndDownloads.OPERATION_STATUS.FAILED;
+                return;
             }
 
             

@@ -81,14 +81,13 @@ namespace DraleLix.Drive.EASComponents
                 return -2;
             }
 
-            // IPAddress does not overload !=, so these tests compare references: two equal
-            // addresses held in separate instances still return 1. The result only says which
-            // field differs first, never which side is larger.
-            if (Address != ip.Address)
+            // Addresses are compared by value (IPAddress does not overload !=). The result only
+            // says which field differs first, never which side is larger.
+            if (!Equals(Address, ip.Address))
             {
                 return 1;
             }
-            else if (HostAddress != ip.HostAddress)
+            else if (!Equals(HostAddress, ip.HostAddress))
             {
                 return 2;
             }

@@ -42,22 +42,24 @@ namespace DraleLix.Drive.EASComponents
                 // Keeps two restart runs from overlapping on this instance.
                 lock (_devconLockObj)
                 {
-                    var devconProccess = new Process();
-                    devconProccess.StartInfo = new ProcessStartInfo(devconPath, args);
-                    devconProccess.StartInfo.UseShellExecute = false;
-                    devconProccess.StartInfo.CreateNoWindow = true;
-                    if (devconProccess.Start())
+                    using (var devconProccess = new Process())
                     {
-                        int sucess = 0;
-                        while (!devconProccess.HasExited)
+                        devconProccess.StartInfo = new ProcessStartInfo(devconPath, args);
+                        devconProccess.StartInfo.UseShellExecute = false;
+                        devconProccess.StartInfo.CreateNoWindow = true;
+                        if (devconProccess.Start())
                         {
-                            if (sucess > 400)
+                            int sucess = 0;
+                            while (!devconProccess.HasExited)
                             {
-                                devconProccess.Kill();
-                                break;
+                                if (sucess > 400)
+                                {
+                                    devconProccess.Kill();
+                                    break;
+                                }
+                                sucess++;
+                                Thread.Sleep(50);
                             }
-                            sucess++;
-                            Thread.Sleep(50);
                         }
                     }
                 }
@@ -456,8 +458,8 @@ namespace DraleLix.Drive.EASComponents
         }
 
         /// <summary>
-        /// On InvalidOperationException the devices are restarted and the send is tried once more.
-        /// Exceptions from that second try reach the caller.
+        /// On InvalidOperationException the devices are restarted, the port is opened again and the
+        /// send is tried once more. Exceptions from that second try reach the caller.
         /// </summary>
         public void SendCommand(string command, out string response, int timeout)
         {
@@ -472,6 +474,7 @@ namespace DraleLix.Drive.EASComponents
                 // The device may be in stuck mode - try to restart it
                 CallDevcon(DevconResourcesHelper.GetRelevatDevconPath(), "restart *VID_03EB*Pid_6119* >");
                 CallDevcon(DevconResourcesHelper.GetRelevatDevconPath(), "restart *VID_2238* >");
+                ReOpenSerialCommDevEx();
                 response = null;
                 _retry = true;
             }

@@ -194,7 +194,7 @@ namespace DraleLix.Drive.EASComponents.Recording
                 dataValues.Initialize();
                 // && binds before ||. The CAN path runs when no CommunicationInfo is set and this
                 // instance was built for CAN, or when the link type is CAN.
-                if (Communication.CommunicationInfo == null && _isFromCAN || Communication.CommunicationInfo.CommType == CommunicationType.CAN)
+                if (Communication.CommunicationInfo == null && _isFromCAN || Communication.CommunicationInfo != null && Communication.CommunicationInfo.CommType == CommunicationType.CAN)
                 {
                     UploadRecordingDataOnCAN(i, ref dataValues, recordingLength, signalNumber);
                 }
@@ -630,7 +630,7 @@ namespace DraleLix.Drive.EASComponents.Recording
                 return;
             }
             string output;
-            var command = "RP[" + num + "]=" + fLevel;
+            var command = "RP[" + num + "]=" + fLevel.ToString(CultureInfo.InvariantCulture);
             Communication.SendCommand(command, out output, 500);
         }
 

@@ -92,12 +92,12 @@ namespace DraleLix.Drive.EASComponents.Recording
             {
                 return _recordingDuration;
             }
-            // Only the length is updated here; _recordingDuration keeps its old value until
-            // SamplingTime or RecordingLength is set again. The cast truncates, so for example
-            // 99.9/(0.5×2)+1 gives 100.
+            // The length is derived from the duration, and the duration from that length as the
+            // other setters do. The cast truncates, so for example 99.9/(0.5×2)+1 gives 100.
             set
             {
                 _recordingLength = (int) (value/(SamplingTime*TimeResolution))+1;
+                _recordingDuration = SamplingTime * TimeResolution * (_recordingLength - 1);
             }
         }
 
