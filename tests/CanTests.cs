@@ -307,6 +307,24 @@ namespace DriveTests
             Assert.False(drive.SDODownloadString(0x1023, 1, "AC=1e7", 200));
         }
 
+        [Theory]
+        [InlineData("VR", true)]
+        [InlineData("BH=1", true)]
+        [InlineData("DF", true)]
+        [InlineData("AC=1e7", true)]
+        [InlineData("VR", false)]
+        [InlineData("AC=1e7", false)]
+        public void SdoCommand_AbortOrTimeoutFailsTheCommand(string command, bool abort)
+        {
+            ScriptedBus bus = new ScriptedBus();
+            bus.Script = request => abort ? Sdo(0x80, request.FrameData[1], request.FrameData[2], request.FrameData[3], 0x00, 0x00, 0x02, 0x06) : null;
+            CANDriveBase drive = new CANDriveBase(1, bus, "");
+
+            string response;
+            Assert.False(drive.SendCommand(command, out response, 100));
+            Assert.Equal(command + "\r?;", response);
+        }
+
         [Fact]
         public void NoReply_TimesOutWithNullFrame()
         {

@@ -220,16 +220,16 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
 
                 switch (dObj.Access) {
                     case DATA_OBJECT_ACCESS.SDO_UPLOAD:
-                        // For the SDO cases the result of the transfer is ignored, so this method
-                        // still returns true when the upload or download itself failed; only the
-                        // response text reflects it.
-                        if (dObj.Type == DATA_OBJECT_TYPE.VisibleString)
-                            SDOUploadStringSeg(dObj.Index, dObj.SubIndex, ref response, timeout);
-                        else
-                            UploadRecordBySDOseg(dObj.Index, dObj.SubIndex, ref response, timeout);
+                        // A failed transfer (timeout or abort) fails the command.
+                        if (dObj.Type == DATA_OBJECT_TYPE.VisibleString) {
+                            if (!SDOUploadStringSeg(dObj.Index, dObj.SubIndex, ref response, timeout))
+                                return false;
+                        } else if (!UploadRecordBySDOseg(dObj.Index, dObj.SubIndex, ref response, timeout))
+                            return false;
                         break;
                     case DATA_OBJECT_ACCESS.SDO_DOWNLOAD:
-                        SDODownloadString(dObj.Index, dObj.SubIndex, cmd, timeout);
+                        if (!SDODownloadString(dObj.Index, dObj.SubIndex, cmd, timeout))
+                            return false;
                         break;
 
                     case DATA_OBJECT_ACCESS.PDO_COMMAND:
@@ -248,7 +248,8 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
                             response = response.Substring(cmd.Length + 1, response.Length - cmd.Length - 1);
                         break;
                     case DATA_OBJECT_ACCESS.OS_COMMAND:
-                        OSCommand(cmd, ref response, timeout);
+                        if (!OSCommand(cmd, ref response, timeout))
+                            return false;
                         break;
                 }
             }
