@@ -48,13 +48,14 @@ namespace DriveDotNetCompileUserProgram
                 }
                 else
                 {
-                    Console.WriteLine(res.ToString());
+                    Console.WriteLine(res);
                     Thread.Sleep(200);
                 }
 
                 while (!Done) Thread.Sleep(200);
 
                 lo--;
+                if (!Console.IsInputRedirected && Console.KeyAvailable) key = Console.ReadKey(true);
             }
         }
 
