@@ -112,6 +112,19 @@ namespace DriveTests
         }
 
         [Fact]
+        public void Gmas_AxisAddedBeforeConnectSendsAfterConnect()
+        {
+            IDriveCommunicationInfo info = DriveCommunicationFactory.CreateCANGMASCommunicationInfo(IPAddress.Loopback, IPAddress.Loopback, "a01", CANNodeType.DS402);
+            CANBusGMAS bus = new CANBusGMAS(info.CANNodeInfo);
+            CANDriveBase drive = new CANDriveBase(1, bus, "a01");
+            bus.AddDevice(drive);
+            Assert.True(bus.Connect(1000));
+
+            string response;
+            Assert.True(drive.SendCommand("MO", out response, 2000));
+        }
+
+        [Fact]
         public void Kvaser_CommandsAnswerThroughCanlib()
         {
             IDriveCommunicationInfo info = DriveCommunicationFactory.CreateCANKvaserCommunicationInfo("500K", 0, 1, CANNodeType.DS402);

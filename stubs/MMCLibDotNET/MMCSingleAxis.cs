@@ -21,6 +21,7 @@ namespace GallerexMotionControl.GMAS.EASComponents.MMCLibDotNET
         private readonly object _lock = new object();
         private readonly UdpClient _socket;
         private readonly IPEndPoint _target;
+        private readonly int _handle;
 
         /// <summary>
         /// The axis named axisName on the connection handle.
@@ -28,6 +29,7 @@ namespace GallerexMotionControl.GMAS.EASComponents.MMCLibDotNET
         public MMCSingleAxis(string axisName, int handle)
         {
             DriveID = NodeIdFromName(axisName);
+            _handle = handle;
             _socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             int port = 5001;
             int parsed;
@@ -55,10 +57,12 @@ namespace GallerexMotionControl.GMAS.EASComponents.MMCLibDotNET
 
         /// <summary>
         /// Sends a raw frame and waits for the node's reply. NMT frames (COB-ID 0) get no reply.
-        /// Throws TimeoutException when no reply comes.
+        /// Throws TimeoutException when no reply comes, InvalidOperationException when the axis's
+        /// connection handle is not online.
         /// </summary>
         public void SendAndReceiveCANRawData(int cobID, byte length, byte[] data, out SendReceiveCANRawData result)
         {
+            if (!MMCConnection.IsOnline(_handle)) throw new InvalidOperationException("Connection handle is not online");
             byte[] datagram = new byte[13];
             BitConverter.GetBytes(cobID).CopyTo(datagram, 0);
             datagram[4] = length;

@@ -48,8 +48,8 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
                 Nodes.Remove(canNode.AxisName);
             }
 
-            // The axis is bound to the handle current at this moment, so nodes added before
-            // Connect succeeds keep the old handle.
+            // The axis is bound to the handle current at this moment; Connect binds the axes
+            // again when it obtains a new handle.
             Nodes.Add(canNode.AxisName, new MMCSingleAxis(canNode.AxisName, handel));
         }
 
@@ -92,6 +92,10 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
             if (status == 0)
             {
                 handel = h;
+                foreach (String axisName in new List<String>(Nodes.Keys))
+                {
+                    Nodes[axisName] = new MMCSingleAxis(axisName, handel);
+                }
                 return true;
             }
             else
