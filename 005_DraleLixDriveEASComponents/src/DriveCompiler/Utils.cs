@@ -11,12 +11,12 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
     {
         /// <summary>
         /// Deletes the files and subfolders of path but keeps path itself; returns false if any
-        /// file could not be deleted.
+        /// file or subfolder could not be deleted.
         /// </summary>
         public static bool CleanFolder(string path)
         {
             bool allDelete = true;
-            // Throws if path does not exist; only the per-file deletes are guarded.
+            // Throws if path does not exist; only the deletes below are guarded.
             string[] files = Directory.GetFiles(path);
             string[] dirs = Directory.GetDirectories(path);
 
@@ -35,10 +35,15 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
 
             foreach (string dir in dirs)
             {
-                var di = new DirectoryInfo(dir);
-                // Subfolder deletion is not guarded, so a locked or read-only file inside a
-                // subfolder throws out of this method instead of turning the result false.
-                di.Delete(true);
+                try
+                {
+                    var di = new DirectoryInfo(dir);
+                    di.Delete(true);
+                }
+                catch (Exception)
+                {
+                    allDelete = false;
+                }
             }
             return allDelete;
         }
