@@ -84,6 +84,19 @@ namespace DriveTests
             Assert.False(File.Exists(settings.ProgramImagePath));
         }
 
+        [Fact]
+        public void CompileStat_UnknownLine_IsSkipped()
+        {
+            var settings = NewSettings("x");
+            InstallCompiler(settings, "DamaCompiler 2.1\nPass 0x2041\n");
+
+            List<CompileResponse> responses = Compile(settings, out CompileResponse result);
+
+            Assert.DoesNotContain(responses, r => r.Response == ResponseType.Error);
+            Assert.Single(responses, r => r.Response == ResponseType.Success);
+            Assert.True(File.Exists(settings.ProgramImagePath));
+        }
+
         private CompileSettings NewSettings(string program)
         {
             return new CompileSettings()

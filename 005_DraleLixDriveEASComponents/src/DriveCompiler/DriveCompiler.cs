@@ -726,6 +726,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                         str = sreader.ReadLine();
                         if (str == null) break;
                         CompileResponse response = ParseOutputLine(str);
+                        if (response == null) continue;
                         // The image is copied as soon as a success line is parsed, before that
                         // line is reported to the callback.
                         if (response.Response == ResponseType.Success)
