@@ -97,6 +97,19 @@ namespace DriveTests
             Assert.True(File.Exists(settings.ProgramImagePath));
         }
 
+        [Fact]
+        public void Build_CompilerFilesNotWritten_ReturnsErrorAndReleasesLock()
+        {
+            var settings = NewSettings("x");
+            Directory.CreateDirectory(Path.Combine(settings.CompilerFolder, "ConvSyn.exe"));
+
+            CompileResponse result = DriveCompiler.Build(settings, r => { });
+
+            Assert.Equal(ResponseType.Error, result.Response);
+            Assert.StartsWith("Error Creating Compiler Common files", result.Message);
+            Assert.False(File.Exists(Path.Combine(settings.CompilerFolder, "_use")));
+        }
+
         private CompileSettings NewSettings(string program)
         {
             return new CompileSettings()

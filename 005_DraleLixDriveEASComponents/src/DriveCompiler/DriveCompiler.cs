@@ -133,6 +133,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 ret = CreateCompilerFolder();
                 if (ret != null)
                 {
+                    ReleaseInUse();
                     return ret;
                 }
                 //3. RUN Dama
@@ -454,7 +455,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 }
             }
 
-            return null;
+            return ret;
         }
 
         /// <summary>
