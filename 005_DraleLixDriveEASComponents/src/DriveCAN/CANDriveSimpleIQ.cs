@@ -110,9 +110,8 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
             updownModel.Percent = 0;
             updownModel.Description = "Starting Downloading of sRecords ";
             updownModel.OperationStatus = OPERATION_STATUS.STARTED;
-            // One percent step is taken every data.Length/100 bytes. For 5000 bytes that is every
-            // 50 bytes; under 100 bytes the threshold is 0, so every segment adds a step and the
-            // percent can go past 100.
+            // The percent is updated every data.Length/100 bytes (for 5000 bytes every 50 bytes;
+            // under 100 bytes every segment) to the share of bytes sent so far.
             int thresh = (int)(data.Length / 100.0);
             int curThresh = 0;
             var sizeBytes = BitConverter.GetBytes(data.Length);
@@ -177,7 +176,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
                 trSize += sendLength;
                 curThresh += sendLength;
                 if (curThresh >= thresh) {
-                    updownModel.Percent = updownModel.Percent + 1;
+                    updownModel.Percent = (int)((long)trSize * 100 / data.Length);
                     updownModel.OperationStatus = OPERATION_STATUS.PROGRESSED;
                     curThresh = 0;
                 }

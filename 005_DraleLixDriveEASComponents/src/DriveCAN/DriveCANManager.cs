@@ -137,8 +137,8 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
         /// <summary>
         /// Returns the shared dictionary instance on a hit, so the SubIndex written for a "BH="
         /// command stays on that entry for later callers. Returns null when the resolved name is
-        /// shorter than two characters. Unknown names get a fresh empty object whose Access comes
-        /// from CommandParsing.
+        /// shorter than two characters, or for "BH=0". Unknown names get a fresh empty object
+        /// whose Access comes from CommandParsing.
         /// </summary>
         public DATA_OBJECT GetObjectByCommand(String cmd)
         {
@@ -167,12 +167,15 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
                 val = StringHelper.ParseByte(cmdName);
 
                 byte bitSet = 0;
-                // Because val is a byte, a value of 0 never breaks the loop, so bitSet ends at 32
-                // and the subindex becomes 33.
                 for (bitSet = 0; bitSet < 32; bitSet++)
                 {
                     if ((val & (1 << bitSet)) != 0)
                         break;
+                }
+                // A mask with no bit set names no signal.
+                if (bitSet == 32)
+                {
+                    return null;
                 }
 
                 cmdName = "BH";
