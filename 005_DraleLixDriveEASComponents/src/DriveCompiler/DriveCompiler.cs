@@ -535,6 +535,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
 
                     BackgroundWorker bw = new BackgroundWorker();
                     bw.DoWork += new System.ComponentModel.DoWorkEventHandler(bw_DoWork);
+                    bool processstarted = false;
 
                     try
                     {
@@ -550,7 +551,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                         // start compiling ...
                         NotifayCallback(ResponseType.Info, "Start compiling ...");
                         {
-                            bool processstarted = _compileProc.Start();
+                            processstarted = _compileProc.Start();
 
                             // wait for the process on the background 
                             if (processstarted)
@@ -584,13 +585,13 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                         _callback(ret);
                     }
 
-                    // _compileProc is never null here, so this branch reports InProcess even after
-                    // a failed start or a caught exception.
-                    if (_compileProc == null)
+                    // After a failed start or a caught exception nothing runs, so no completion
+                    // handler will release the lock.
+                    if (!processstarted)
                     {
                         ret = new CompileResponse(_settings.Num) { Response = ResponseType.Error, Path = _settings.ProgramPath, Line = -1, Message = "Unable to start Compilation Process" };
                         _callback(ret);
-
+                        ReleaseInUse();
                     }
                     else
                     {
