@@ -26,16 +26,17 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
 
         #region Personality Tem
         /// <summary>
-        /// These definition texts are static, so every instance shares them. CheckSettings fills
-        /// them from the definitions file, and CreateCompilerFolder writes them into the compiler
-        /// folder. A call without a definitions path leaves the values from the earlier call in
-        /// place.
+        /// These definition texts are kept per thread, so builds running at the same time on other
+        /// threads do not overwrite them. CheckSettings fills them from the definitions file, and
+        /// CreateCompilerFolder, on the same thread within Build, writes them into the compiler
+        /// folder. A call without a definitions path leaves the values from the earlier call on
+        /// that thread in place.
         /// </summary>
-        private static string _Flags = string.Empty;
-        private static string _MenemTab = string.Empty;
-        private static string _OpCode = string.Empty;
-        private static string _Sys_Funcs = string.Empty;
-        private static string _CompilerSetup = string.Empty;
+        [ThreadStatic] private static string _Flags;
+        [ThreadStatic] private static string _MenemTab;
+        [ThreadStatic] private static string _OpCode;
+        [ThreadStatic] private static string _Sys_Funcs;
+        [ThreadStatic] private static string _CompilerSetup;
         #endregion Personality Tem
 
         #endregion
