@@ -371,8 +371,8 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
 
         /// <summary>
         /// Prepares the folder the compiler runs in. It rewrites the bundled files only when the
-        /// executable is missing or recreation is forced, then overlays the definition headers when
-        /// that is requested.
+        /// executable is missing or recreation is forced, then overlays the definition headers and
+        /// setup file when that is requested.
         /// </summary>
         private CompileResponse CreateCompilerFolder()
         {
@@ -435,9 +435,9 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
             // 3. Apply Personality 
             if (ret == null)
             {
-                // The headers are overlaid only when the definitions file supplied a non-empty
-                // Flags text. These writes replace the bundled headers until the next forced
-                // recreation.
+                // The headers and setup file are overlaid only when the definitions file supplied
+                // a non-empty Flags text. These writes replace the bundled files until the next
+                // forced recreation.
                 if (_settings.ApplyPersonalityInfo && !string.IsNullOrEmpty(_Flags))
                 {
                     NotifayCallback(ResponseType.Info, string.Format("Apply Personality on compiler files ... ", _settings.CompilerFolder));
@@ -453,6 +453,9 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
 
                     file = Path.Combine(_settings.CompilerFolder, "Sys_Funcs.h");
                     File.WriteAllText(file, _Sys_Funcs);
+
+                    file = Path.Combine(_settings.CompilerFolder, "CompilerSetup.ini");
+                    File.WriteAllText(file, _CompilerSetup);
                 }
             }
 
