@@ -441,5 +441,21 @@ namespace DriveTests
         }
 
         #endregion
+
+        #region Text and packet rules
+
+        [Fact]
+        public void FoeParametersFile_TakesEachParameterFromItsOwnBytes()
+        {
+            byte[] data = Enumerable.Range(100, 80).SelectMany(i => BitConverter.GetBytes(i)).ToArray();
+            new ParametersBinWriter(PathOf("params.xml"), data, "1.0", DriveHardwareType.Gold).WriteFoEParamrtersFile(
+                new DrivePersonalityModel(Path.Combine(AppContext.BaseDirectory, "Personality.xml")), "0");
+            System.Xml.Linq.XElement commands = System.Xml.Linq.XDocument.Load(PathOf("FoePrmparams.xml")).Root.Element("Command");
+
+            Assert.Equal("100", commands.Element("PL_1").Element("Value").Value);
+            Assert.Equal("103", commands.Element("KP_1").Element("Value").Value);
+        }
+
+        #endregion
     }
 }

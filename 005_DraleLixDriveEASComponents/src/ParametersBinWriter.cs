@@ -96,7 +96,6 @@ namespace DraleLix.Drive.EASComponents
                 if (parameter is Personality.DriveParameterModel)
                 {
                     int sizeOfParam = Marshal.SizeOf(parameter.ValueType);
-                    payloadOffset += sizeOfParam;
                     byte[] value = data.Skip(payloadOffset).Take(sizeOfParam).ToArray();
                     payloadOffset = payloadOffset + sizeOfParam;
                     if ((parameter as Personality.DriveParameterModel).Edit)
