@@ -63,18 +63,19 @@ namespace DraleLix.Drive.EASComponents
             //Remove the "Nul" and " " (0x0d)
             int position = -1;
             String ProgramText = String.Empty;
-            // After each newline the next two characters are discarded, so "a\n\0\0b" becomes
-            // "a\nb". The 3 assumes the Gold layout, per the inline note.
+            // After each newline the next two characters (Gold) or the next one (Simpliq) are
+            // discarded, so on Gold "a\n\0\0b" becomes "a\nb".
             while ((position = programContent.IndexOf('\n')) != -1)
             {
                 ProgramText = ProgramText + programContent.Substring(0, position + 1);
                 if (programContent.Length < 3)
                 {
+                    programContent = String.Empty;
                     break;
                 }
                 try
                 {
-                    programContent = programContent.Remove(0, position + 3);   //2 - for Simpliq 3-for Gold
+                    programContent = programContent.Remove(0, position + (isSimpliq ? 2 : 3));   //2 - for Simpliq 3-for Gold
                 }
                 catch (Exception)
                 {
@@ -85,7 +86,7 @@ namespace DraleLix.Drive.EASComponents
                 }
             }
             ProgramText = ProgramText + programContent;
-            ProgramText.TrimEnd();
+            ProgramText = ProgramText.TrimEnd();
 
             TextWriter Programtext = null;
             Programtext = new StreamWriter(this.Path);

@@ -6,8 +6,8 @@
 # a 48-byte table of twelve 32-bit words (compilation done = 1, code segment address/length,
 # text backup address/length at bytes 12/16, three symbol tables address/length, last address),
 # then the text backup segment: 82 zero bytes, then the program text with two bytes (NUL, CR)
-# after each newline (ProgramWriter drops the two characters after each newline), padded to an
-# even length. Release mode stores no text backup (length 0: "Release mode or not exist").
+# after each newline on Gold and Titan, one (NUL) on SimplIQ (ProgramWriter drops them), padded
+# to an even length. Release mode stores no text backup (length 0: "Release mode or not exist").
 # Byte order (chosen here): SimplIQ, 16-bit words high byte first and 32-bit values low word
 # first; Gold and Titan, the same image with the two bytes of every 16-bit word swapped (32-bit
 # values little endian, text in swapped pairs). The family is the one the personality's Flags.h
@@ -28,6 +28,7 @@ case "$(cat Flags.h 2>/dev/null)" in
     *[Ss][Ii][Mm][Pp][Ll][Ii][Qq]*) swap=simpliq ;;
     *) swap=gold ;;
 esac
+if [ "$swap" = simpliq ]; then pad='\000'; padlen=1; else pad='\000\r'; padlen=2; fi
 
 # A 32-bit value in SimplIQ order: low word first, each word high byte first.
 word32()
@@ -35,20 +36,20 @@ word32()
     printf "$(printf '\\%03o\\%03o\\%03o\\%03o' $(($1 >> 8 & 255)) $(($1 & 255)) $(($1 >> 24 & 255)) $(($1 >> 16 & 255)))"
 }
 
-# The program text with NUL and CR after each newline.
+# The program text with NUL and CR (SimplIQ: NUL) after each newline.
 text()
 {
     od -An -v -to1 "$prog" | tr -s ' ' '\n' | while read -r o; do
         [ -n "$o" ] || continue
         printf '%b' "\\0$o"
-        if [ "$o" = 012 ]; then printf '\000\r'; fi
+        if [ "$o" = 012 ]; then printf "$pad"; fi
     done
 }
 
 size=0
 if [ "$3" != "Release" ]; then
     lines=$(tr -cd '\n' < "$prog" | wc -c | tr -d ' ')
-    size=$((82 + $(wc -c < "$prog" | tr -d ' ') + 2 * lines))
+    size=$((82 + $(wc -c < "$prog" | tr -d ' ') + padlen * lines))
 fi
 last=$((48 + size + size % 2))
 {
