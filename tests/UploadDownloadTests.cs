@@ -445,6 +445,24 @@ namespace DriveTests
         #region Text and packet rules
 
         [Fact]
+        public void TxtUpload_StopOnErrorAtADriveError_EndsAsFailed()
+        {
+            using (StandInDrive drive = new StandInDrive())
+            {
+                IDriveCommunication communication = drive.Connect();
+                IDriveErrorObject error;
+                Assert.True(communication.CreatePersonalityModel(Path.Combine(AppContext.BaseDirectory, "Personality.xml"), out error));
+                drive.Interpreter.AddCommandHandler(c => c == "KP[2]" ? DriveInterpreter.ErrorReply(c, DriveInterpreter.ErrorBadIndex) : null);
+                UploadTxtSettings settings = new UploadTxtSettings();
+                settings.StopOnError = true;
+                IUploadDownloadModel model = communication.UploadTxtParameters(PathOf("parametersTxt.gprm"), settings, out error);
+
+                Assert.Equal("Failed", Run(model, error).Last());
+                Assert.Contains("KP[2]", model.Description);
+            }
+        }
+
+        [Fact]
         public void FoeParametersFile_TakesEachParameterFromItsOwnBytes()
         {
             byte[] data = Enumerable.Range(100, 80).SelectMany(i => BitConverter.GetBytes(i)).ToArray();

@@ -126,6 +126,7 @@ namespace DraleLix.Drive.EASComponents
                             failed = true;
                             if ((model.Settings as UploadTxtSettings).StopOnError)
                             {
+                                model.OperationStatus = OPERATION_STATUS.FAILED;
                                 return;
                             }
                             // A drive-side error on one parameter is recorded and skipped, so the
@@ -160,6 +161,7 @@ namespace DraleLix.Drive.EASComponents
                                     failed = true;
                                     if ((model.Settings as UploadTxtSettings).StopOnError)
                                     {
+                                        model.OperationStatus = OPERATION_STATUS.FAILED;
                                         return;
                                     }
                                     continue;
@@ -200,6 +202,7 @@ namespace DraleLix.Drive.EASComponents
                                    failed = true;
                                    if ((model.Settings as UploadTxtSettings).StopOnError)
                                    {
+                                       model.OperationStatus = OPERATION_STATUS.FAILED;
                                        return;
                                    }
                                    continue;
@@ -231,6 +234,7 @@ namespace DraleLix.Drive.EASComponents
                         failed = true;
                         if ((model.Settings as UploadTxtSettings).StopOnError)
                         {
+                            model.OperationStatus = OPERATION_STATUS.FAILED;
                             return;
                         }
                         continue;
@@ -379,12 +383,12 @@ namespace DraleLix.Drive.EASComponents
                                     case ArrayFilterType.UploadIndexesAbove:
                                         int fromIndex = filter.FromIndex;
                                         // ToIndex is inclusive, so a filter from 2 to 5 counts 4
-                                        // items; when past the end, the range is clipped to Size -
-                                        // 1.
+                                        // items; when past the end, the range is clipped at the
+                                        // last index, Size - 1.
                                         int toIndex = filter.ToIndex + 1;
                                         if (toIndex > driveSimpleArray.Size)
                                         {
-                                            toIndex = driveSimpleArray.Size - 1;
+                                            toIndex = driveSimpleArray.Size;
                                         }
                                         if (fromIndex >= toIndex)
                                         {
