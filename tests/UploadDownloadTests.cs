@@ -474,6 +474,12 @@ namespace DriveTests
             Assert.Equal("103", commands.Element("KP_1").Element("Value").Value);
         }
 
+        [Fact]
+        public void HexToDecimal_TakesALowercaseHSuffix()
+        {
+            Assert.Equal(37u, StringConverter.HexToDecimal("25h"));
+        }
+
         #endregion
     }
 }

@@ -92,7 +92,7 @@ namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
                         UInt32.Parse(val.Substring(2), NumberStyles.HexNumber);
                 }
                 else
-                    if (val.IndexOfAny("0123456789ABCDEF".ToCharArray()) != -1 && val.LastIndexOf('H') == val.Length - 1)
+                    if (val.IndexOfAny("0123456789ABCDEF".ToCharArray()) != -1 && val.ToUpper().LastIndexOf('H') == val.Length - 1)
                     {
                         // A string holding one of these letters and also a space skips the hex
                         // path and is parsed as decimal.
