@@ -475,6 +475,19 @@ namespace DriveTests
         }
 
         [Fact]
+        public void ChangePercentAndDescription_WithTheSameText_StillReportsTheNewPercent()
+        {
+            UploadDownloadModel model = new UploadDownloadModel(OPERATION_TYPE.UPLOAD_TXT_PARAMS, null);
+            int events = 0;
+            model.OnProgress += (s, e) => events++;
+            model.ChangePercentAndDescription(10, "Writing");
+            model.ChangePercentAndDescription(50, "Writing");
+
+            Assert.Equal(2, events);
+            Assert.Equal(50, model.Percent);
+        }
+
+        [Fact]
         public void HexToDecimal_TakesALowercaseHSuffix()
         {
             Assert.Equal(37u, StringConverter.HexToDecimal("25h"));

@@ -398,11 +398,13 @@ namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
         /// <param name="description"></param>
         public void ChangePercentAndDescription(int percent, string description)
         {
-            // The field is written directly so the description is not replaced with "Progressing".
-            // The single event comes from Description, so if the text is unchanged, e.g. (50,
-            // "Writing") while already "Writing", percent moves to 50 with no event.
+            // The fields are written directly so the description is not replaced with
+            // "Progressing"; one event fires when either of them changes.
+            bool changed = this.percent != percent || this.description != description;
             this.percent = percent;
-            Description = description;
+            this.description = description;
+            if (changed)
+                FireProgressEvent();
         }
 
         /// <summary>
