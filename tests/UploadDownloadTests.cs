@@ -8,6 +8,7 @@ using DraleLix.Drive.EASComponents;
 using DraleLix.Drive.EASComponents.DriveCompiler;
 using DraleLix.Drive.EASComponents.Personality;
 using DraleLix.Drive.EASComponents.UploadsAndDownloads;
+using DraleLix.Drive.EASComponents.Utils;
 using DriveSimulator;
 using Xunit;
 
@@ -485,6 +486,24 @@ namespace DriveTests
 
             Assert.Equal(2, events);
             Assert.Equal(50, model.Percent);
+        }
+
+        [Theory]
+        [InlineData("a,,b", "a||b")]
+        [InlineData("a,\"x,y\",b", "a|\"x,y\"|b")]
+        public void SplitWithComments_SplitsAtEveryDelimiterOutsideComments(string text, string pieces)
+        {
+            Assert.Equal(pieces.Split('|'), text.SplitWithComments(',', '"'));
+        }
+
+        [Fact]
+        public void StringHelpers_KeepTheLastCharacter()
+        {
+            Assert.Equal("abc", "x(abc)y".Middle('(', ')'));
+            Assert.Equal("a", "(a)".Middle('(', ')'));
+            Assert.Equal("abc", "[abc][d]".GetSerialElement('[', ']'));
+            Assert.Equal("", "[]".GetSerialElement('[', ']'));
+            Assert.Equal(2, "a,b,".CharacterCount(','));
         }
 
         [Fact]

@@ -779,7 +779,7 @@ namespace DraleLix.Drive.EASComponents.Utils
                 return resultString;
             }
 
-            int length = endPosition - beginPosition - 2;
+            int length = endPosition - beginPosition - 1;
 
             if (length > 0)
             {
@@ -815,7 +815,7 @@ namespace DraleLix.Drive.EASComponents.Utils
                 return resultString;
             }
 
-            int length = endPosition - beginPosition - 2;
+            int length = endPosition - beginPosition - 1;
 
             resultString = inputString.Substring(beginPosition + 1, length);
 
@@ -830,8 +830,13 @@ namespace DraleLix.Drive.EASComponents.Utils
         /// <returns>content after sub-string in the string</returns>
         public static string Pass(this string inputString, string passedString)
         {
-            // The search is ordinal, so culture-specific matching does not apply.
+            // The search is ordinal, so culture-specific matching does not apply. A sub-string
+            // that does not occur gives an empty string.
             int beginPosition = inputString.IndexOf(passedString, StringComparison.Ordinal);
+            if (beginPosition == -1)
+            {
+                return string.Empty;
+            }
             string resultString = inputString.Substring(beginPosition + passedString.Length);
 
             return resultString;
@@ -864,8 +869,7 @@ namespace DraleLix.Drive.EASComponents.Utils
                 {
                     string s = inputString.Substring(beginOfString, i - beginOfString);
                     splitString.Add(s);
-                    i++;
-                    beginOfString = i;
+                    beginOfString = i + 1;
                 }
             }
 
@@ -885,7 +889,7 @@ namespace DraleLix.Drive.EASComponents.Utils
         /// <returns>how much times the character is applied in the string</returns>
         public static int CharacterCount(this string treatedString, char character)
         {
-            return CharacterCount(treatedString, character, treatedString.Length - 1);
+            return CharacterCount(treatedString, character, treatedString.Length);
         }
 
         /// <summary>
