@@ -446,6 +446,20 @@ namespace DriveTests
         #region Text and packet rules
 
         [Fact]
+        public void PersonalityModel_WithAPreprocessorLineFirst_ReadsItsParametersAndLongLongTypes()
+        {
+            string path = PathOf("Personality.xml");
+            File.WriteAllText(path, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Personality.xml")).Replace(
+                "\"version.h\">typedef struct CUserParameters\n{\n",
+                "\"version.h\">#include \"types.h\"\n// Drive parameters\ntypedef struct CUserParameters\n{\nlong long PO; // Code=PO, Help=Position, Group=Motion, View=yes, Edit=yes\n"));
+            DrivePersonalityModel model = new DrivePersonalityModel(path);
+
+            Assert.Equal(typeof(long), model.Parameters["PO"].ValueType);
+            Assert.Equal(typeof(int), model.Parameters["PL"].ValueType);
+            Assert.Equal(4, Assert.IsType<DriveSimpleArray>(model.Parameters["KP"]).Size);
+        }
+
+        [Fact]
         public void TxtUpload_StopOnErrorAtADriveError_EndsAsFailed()
         {
             using (StandInDrive drive = new StandInDrive())

@@ -49,8 +49,6 @@ namespace DraleLix.Drive.EASComponents.Personality
         public DrivePersonalityModel(string path)
         {
             XmlDocument driveConfig = new XmlDocument();
-            // The reader is only closed when loading succeeds; on a parse failure it stays open
-            // until it is collected.
             XmlTextReader tr = new XmlTextReader(path);
             // A null resolver keeps the parser from fetching any external DTD or entity that the
             // file refers to.
@@ -59,13 +57,16 @@ namespace DraleLix.Drive.EASComponents.Personality
             try
             {
                 driveConfig.Load(tr);
-                tr.Close();
             }
             catch(Exception ex)
             {
                 // Any load failure comes back as a plain Exception holding only the inner message,
                 // so the original exception type and stack trace are lost.
                 throw new Exception("Cannot parse personality file. Exception = " + ex.Message);
+            }
+            finally
+            {
+                tr.Close();
             }
 
             // Parse version.h block
@@ -241,6 +242,11 @@ namespace DraleLix.Drive.EASComponents.Personality
             foreach (string part in parts)
             {
                 string partStart = part.TrimStart(new char[] { ' ', '\r', '\n', '\t', ';' });
+                // Preprocessor and comment lines before a block's header are passed over.
+                while ((partStart.StartsWith("#") || partStart.StartsWith("/") || partStart.StartsWith("*")) && partStart.Contains("\n"))
+                {
+                    partStart = partStart.Substring(partStart.IndexOf('\n')).TrimStart(new char[] { ' ', '\r', '\n', '\t', ';' });
+                }
 
                 if (partStart.StartsWith("enum") || partStart.StartsWith("struct") || partStart.StartsWith("typedef"))
                 {
@@ -393,7 +399,9 @@ namespace DraleLix.Drive.EASComponents.Personality
                     {
                         argSize = parts[0].Substring(i, j - i);
                     }
-                    argType = parts[0].Split(new char[] { ' ' })[0].Replace("\\", " ").Replace("\"", " ").Trim();
+                    // The type is every word before the name, e.g. "long long" in "long long Pos;".
+                    string declaration = parts[0].Split(new char[] { '[', ';' })[0].Trim();
+                    argType = declaration.Substring(0, declaration.LastIndexOf(' ') + 1).Replace("\\", " ").Replace("\"", " ").Trim();
                     parts[0] = string.Empty;
                 }
                 else
