@@ -105,9 +105,10 @@ namespace DraleLix.Drive.EASComponents
             settings.Encoding = Encoding.ASCII;
             // "p.txt" becomes "FoePrmp.xml" in the same folder.
             string file = Path.Combine(Path.GetDirectoryName(path), string.Format("FoePrm{0}", Path.GetFileName(path)));
-            XmlWriter writer = XmlWriter.Create(Path.ChangeExtension(file, "xml"), settings);
-            foePrmDocument.Save(writer);
-            writer.Close();
+            using (XmlWriter writer = XmlWriter.Create(Path.ChangeExtension(file, "xml"), settings))
+            {
+                foePrmDocument.Save(writer);
+            }
         }
 
         #endregion

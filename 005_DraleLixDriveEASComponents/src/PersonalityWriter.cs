@@ -38,7 +38,7 @@ namespace DraleLix.Drive.EASComponents
             _ngToc = toc;
             BitArray bits = new BitArray(_bin5Data);
 
-            XmlTextWriter writer = new XmlTextWriter(_path, Encoding.Default);
+            using XmlTextWriter writer = new XmlTextWriter(_path, Encoding.Default);
 
             writer.Formatting = Formatting.Indented;
             writer.WriteStartDocument();
@@ -381,7 +381,7 @@ namespace DraleLix.Drive.EASComponents
             }
 
             BitArray bits = new BitArray(_bin5Data);
-            XmlTextWriter writer = new XmlTextWriter(_path, Encoding.Default);
+            using XmlTextWriter writer = new XmlTextWriter(_path, Encoding.Default);
 
             writer.Formatting = Formatting.Indented;
             writer.WriteStartDocument();
@@ -489,8 +489,7 @@ namespace DraleLix.Drive.EASComponents
                 }
 
                 byte[] buffer = new byte[item.Size];
-                // A single Read call is trusted to fill the whole buffer.
-                zIn.Read(buffer, 0, (int)item.Size);
+                zIn.ReadExactly(buffer, 0, (int)item.Size);
                 char[] chars = Array.ConvertAll(buffer, value => unchecked((char)value));
 
                 return new string(chars);

@@ -372,7 +372,7 @@ namespace DraleLix.Drive.EASComponents
             updownModel.Percent = 10;
 
             // download the program
-            if (!DownloadDataArray(portionMaxSize, FileData, address, 99))
+            if (!DownloadDataArray(portionMaxSize, FileData, address, 89))
             {
                 return;
             }

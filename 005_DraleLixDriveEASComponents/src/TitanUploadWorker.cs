@@ -51,7 +51,7 @@ namespace DraleLix.Drive.EASComponents
 
             // For operation types other than personality, start and size stay 0, so no chunks are
             // read and an empty array comes back.
-            data = UploadDataFromAdress(start, size, 90); // This is the rest if 90%, out of total 100%
+            data = UploadDataFromAdress(start, size, 86); // This is 86%, the last 4% are bin 5
             if (data == null)
                 return;
 
@@ -59,8 +59,7 @@ namespace DraleLix.Drive.EASComponents
             {
                 case OPERATION_TYPE.UPLOAD_PERSONALITY:
                     byte[] bin5Data = null;
-                    // The share of 4 is added on top of the 100 already reported, so Percent can
-                    // exceed 100 here.
+                    // The last share of 4 brings Percent to 100.
                     bin5Data = UploadDataFromAdress((uint)(TOC1_start + toc.startBinar5), toc.lenBinar5, 4);
                     if (bin5Data == null)
                         return;
