@@ -339,6 +339,12 @@ namespace DriveTests
         }
 
         [Fact]
+        public void RecordUpload_MaskAboveEightBitsNamesItsSubIndex()
+        {
+            Assert.Equal(9, new GallerexCANObjectDictionary().GetObjectByCommand("BH=256").SubIndex);
+        }
+
+        [Fact]
         public void NoReply_TimesOutWithNullFrame()
         {
             ScriptedBus bus = new ScriptedBus();

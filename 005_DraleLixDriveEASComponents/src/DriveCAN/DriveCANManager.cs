@@ -164,12 +164,12 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
                 cmdName = cmd.Substring(idx + 1);
                 // The value is treated as a bit mask and turned into the 1-based position of its
                 // lowest set bit. For example, 4 (bit 2) gives subindex 3.
-                val = StringHelper.ParseByte(cmdName);
+                UInt32 mask = StringHelper.ParseUint32(cmdName);
 
                 byte bitSet = 0;
                 for (bitSet = 0; bitSet < 32; bitSet++)
                 {
-                    if ((val & (1 << bitSet)) != 0)
+                    if ((mask & (1u << bitSet)) != 0)
                         break;
                 }
                 // A mask with no bit set names no signal.
