@@ -359,6 +359,10 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
 						       , ex.ToString()
 						       )};
 				        }
+				        finally
+				        {
+					        xmlFile.Close();
+				        }
                     }
                 }
             }
