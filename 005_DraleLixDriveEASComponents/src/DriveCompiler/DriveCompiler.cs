@@ -709,6 +709,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 // notify work in progress
                 NotifayCallback(ResponseType.Progress, "working...");
             }
+            _compileProc.Dispose();
 
             compileProc_Exited();
         }
