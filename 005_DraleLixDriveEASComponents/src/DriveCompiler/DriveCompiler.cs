@@ -730,29 +730,29 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
 
                 if (File.Exists(fileOutput))
                 {
-                    StreamReader sreader = new StreamReader(fileOutput);
-                    while (true)
+                    using (StreamReader sreader = new StreamReader(fileOutput))
                     {
-                        String str;
-                        str = sreader.ReadLine();
-                        if (str == null) break;
-                        CompileResponse response = ParseOutputLine(str);
-                        if (response == null) continue;
-                        // The image is copied as soon as a success line is parsed, before that
-                        // line is reported to the callback.
-                        if (response.Response == ResponseType.Success)
+                        while (true)
                         {
-                            if (MoveImage())
+                            String str;
+                            str = sreader.ReadLine();
+                            if (str == null) break;
+                            CompileResponse response = ParseOutputLine(str);
+                            if (response == null) continue;
+                            // The image is copied as soon as a success line is parsed, before that
+                            // line is reported to the callback.
+                            if (response.Response == ResponseType.Success)
                             {
-                                StoreDebugInformation();
+                                if (MoveImage())
+                                {
+                                    StoreDebugInformation();
+                                }
                             }
+
+                            NotifayCallback(response);
+
                         }
-
-                        NotifayCallback(response);
-
                     }
-                    sreader.Close();
-                    sreader = null;
                 }
                 else
                 {
