@@ -872,20 +872,21 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 TOC toc = new TOC();
                 // Each intelDSP_ setter swaps bytes as it stores. The write below uses the
                 // intelDSP_ getters, so the .pdb holds the swapped words.
-                BinaryReader br = new BinaryReader(File.Open(_imagePath, FileMode.Open));
-                toc.intelDSP_CompilationDone = br.ReadUInt32();
-                toc.intelDSP_VirtMachCodeSegAddr = br.ReadUInt32();
-                toc.intelDSP_VirtMachCodeSegLeng = br.ReadUInt32();
-                toc.intelDSP_TextBackupSegAddr = br.ReadUInt32();
-                toc.intelDSP_TextBackupSegLeng = br.ReadUInt32();
-                toc.intelDSP_FuncSymTabAddr = br.ReadUInt32();
-                toc.intelDSP_FuncSymTabLeng = br.ReadUInt32();
-                toc.intelDSP_VarSymTabAddr = br.ReadUInt32();
-                toc.intelDSP_VarSymTabLeng = br.ReadUInt32();
-                toc.intelDSP_AutoFuncSymTabAddr = br.ReadUInt32();
-                toc.intelDSP_AutoFuncSymTabLeng = br.ReadUInt32();
-                toc.intelDSP_LastAddr = br.ReadUInt32();
-                br.Close();
+                using (BinaryReader br = new BinaryReader(File.Open(_imagePath, FileMode.Open)))
+                {
+                    toc.intelDSP_CompilationDone = br.ReadUInt32();
+                    toc.intelDSP_VirtMachCodeSegAddr = br.ReadUInt32();
+                    toc.intelDSP_VirtMachCodeSegLeng = br.ReadUInt32();
+                    toc.intelDSP_TextBackupSegAddr = br.ReadUInt32();
+                    toc.intelDSP_TextBackupSegLeng = br.ReadUInt32();
+                    toc.intelDSP_FuncSymTabAddr = br.ReadUInt32();
+                    toc.intelDSP_FuncSymTabLeng = br.ReadUInt32();
+                    toc.intelDSP_VarSymTabAddr = br.ReadUInt32();
+                    toc.intelDSP_VarSymTabLeng = br.ReadUInt32();
+                    toc.intelDSP_AutoFuncSymTabAddr = br.ReadUInt32();
+                    toc.intelDSP_AutoFuncSymTabLeng = br.ReadUInt32();
+                    toc.intelDSP_LastAddr = br.ReadUInt32();
+                }
 
                 // The extension is replaced. For example, out\prog.img gives out\prog.pdb.
                 string pdbFile = Path.ChangeExtension(_imagePath, ".pdb");
