@@ -12,7 +12,7 @@ namespace DriveDotNetCompileUserProgram
         /// only while it is false.
         /// </summary>
         private static bool Done = true;
-        private static Random _r = new Random();
+        private static Random random = new Random();
 
         /// <summary>
         /// Six options: cases 0 to 4 each have their own settings, and 5 falls to the default case.
@@ -22,22 +22,22 @@ namespace DriveDotNetCompileUserProgram
         static void Main(string[] args)
         {
             // Upper bound on runs, so the loop stops after 50000 passes even without a key press.
-            int lo = 50000;
+            int runsLeft = 50000;
             ConsoleKeyInfo key = default(ConsoleKeyInfo);
-            while (key.KeyChar != 'x' && lo > 0)
+            while (key.KeyChar != 'x' && runsLeft > 0)
             {
                 while (!Done) Thread.Sleep(200);
 
                 // Next() is never negative, so the remainder is always 0 to 5. For example,
                 // 1234567 % 6 gives 1.
-                int _o = _r.Next() % MAX_OPTIONS;
+                int option = random.Next() % MAX_OPTIONS;
 
-                CompileSettings settings = CreateSettings(_o);
+                CompileSettings settings = CreateSettings(option);
                 MapPaths(settings);
-                // Every compiler response is also passed to OnCompilerRespopnce as it is produced.
+                // Every compiler response is also passed to OnCompilerResponse as it is produced.
                 // Only an InProcess result is followed by a Finished response that sets Done again.
                 Done = false;
-                var res = DriveCompiler.Build(settings, OnCompilerRespopnce);
+                var res = DriveCompiler.Build(settings, OnCompilerResponse);
                 if (res == null || res.Response != ResponseType.InProcess) Done = true;
                 // On a Warning result, wait for the Finished response before printing the exit
                 // line, so it follows the callback output.
@@ -54,20 +54,20 @@ namespace DriveDotNetCompileUserProgram
 
                 while (!Done) Thread.Sleep(200);
 
-                lo--;
+                runsLeft--;
                 if (!Console.IsInputRedirected && Console.KeyAvailable) key = Console.ReadKey(true);
             }
         }
 
-        static CompileSettings CreateSettings(int num)
+        static CompileSettings CreateSettings(int option)
         {
-            switch (num)
+            switch (option)
             {
                 // Cases 0 and 1 use the SimplIQ personality without applying it and reuse the
                 // existing compiler files.
                 case 0:
                     {
-                        Console.WriteLine("# {0} - SimplIQ Compile", num);
+                        Console.WriteLine("# {0} - SimplIQ Compile", option);
 
                         var settings = new CompileSettings()
                         {
@@ -82,7 +82,7 @@ namespace DriveDotNetCompileUserProgram
                     }
                 case 1:
                     {
-                        Console.WriteLine("# {0} - SimplIQ Compile", num);
+                        Console.WriteLine("# {0} - SimplIQ Compile", option);
 
                         var settings = new CompileSettings()
                         {
@@ -99,7 +99,7 @@ namespace DriveDotNetCompileUserProgram
                 // recreated in their shared folder.
                 case 2:
                     {
-                        Console.WriteLine("# {0} - Gold_01.01.04.83 17June2012B02G", num);
+                        Console.WriteLine("# {0} - Gold_01.01.04.83 17June2012B02G", option);
                         var settings = new CompileSettings()
                         {
                             ProgramPath = @"..\..\Data\000000.ehl",
@@ -113,7 +113,7 @@ namespace DriveDotNetCompileUserProgram
                     }
                 case 3:
                     {
-                        Console.WriteLine("# {0} - Gold_01.01.04.83 17June2012B02G", num);
+                        Console.WriteLine("# {0} - Gold_01.01.04.83 17June2012B02G", option);
                         var settings = new CompileSettings()
                         {
                             ProgramPath = @"..\..\Data\MoveProject.ehl",
@@ -128,7 +128,7 @@ namespace DriveDotNetCompileUserProgram
                 // Same as case 3, except that DebugMode is set explicitly to false.
                 case 4:
                     {
-                        Console.WriteLine("# {0} - Gold_01.01.04.83 17June2012B02G", num);
+                        Console.WriteLine("# {0} - Gold_01.01.04.83 17June2012B02G", option);
                         var settings = new CompileSettings()
                         {
                             ProgramPath = @"..\..\Data\MoveProject.ehl",
@@ -146,7 +146,7 @@ namespace DriveDotNetCompileUserProgram
                 default:
                     {
                         // defaults
-                        Console.WriteLine("# {0} - Gold_01.01.04.83 17June2012B02G", num);
+                        Console.WriteLine("# {0} - Gold_01.01.04.83 17June2012B02G", option);
                         var settings = new CompileSettings()
                         {
                             ProgramPath = @"..\..\Data\MoveProject.ehl",
@@ -188,7 +188,7 @@ namespace DriveDotNetCompileUserProgram
             return Path.GetFullPath(path, AppContext.BaseDirectory);
         }
 
-        static void OnCompilerRespopnce(CompileResponse response)
+        static void OnCompilerResponse(CompileResponse response)
         {
             // Keep the current color so the finally block restores it even if formatting or
             // writing throws.
