@@ -64,10 +64,10 @@ namespace DriveDotNetRecording
                     string comPortRs232 = Console.ReadLine();
 
                     Console.WriteLine("Please enter baud rate");
-                    uint boudRate = uint.Parse(Console.ReadLine());
+                    uint baudRate = uint.Parse(Console.ReadLine());
 
-                    commInfo = DriveCommunicationFactory.CreateRS232CommunicationInfo(comPortRs232, boudRate, Parity.None);
-                    Console.WriteLine("Established RS232 communication for COM port " + comPortRs232 + " and baud rate " + boudRate);
+                    commInfo = DriveCommunicationFactory.CreateRS232CommunicationInfo(comPortRs232, baudRate, Parity.None);
+                    Console.WriteLine("Established RS232 communication for COM port " + comPortRs232 + " and baud rate " + baudRate);
                     break;
 
                 case 4:
@@ -88,9 +88,9 @@ namespace DriveDotNetRecording
                     Console.WriteLine("Please enter baud rate");
                     // The Kvaser factory takes the baud rate as text, so it is passed through
                     // unparsed, unlike the RS232 path.
-                    string boudRateKvaser = (Console.ReadLine());
+                    string baudRateKvaser = Console.ReadLine();
 
-                    commInfo = DriveCommunicationFactory.CreateCANKvaserCommunicationInfo(boudRateKvaser, busID, nodeID, nodeType);
+                    commInfo = DriveCommunicationFactory.CreateCANKvaserCommunicationInfo(baudRateKvaser, busID, nodeID, nodeType);
                     break;                    
 
                 default:

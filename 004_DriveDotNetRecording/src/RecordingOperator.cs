@@ -169,7 +169,7 @@ namespace DriveDotNetRecording
             if (_recWaiting == null)
             {
                 _recWaiting = new BackgroundWorker();
-                _recWaiting.DoWork += new DoWorkEventHandler(WaitForRecodingFinish);
+                _recWaiting.DoWork += new DoWorkEventHandler(WaitForRecordingFinish);
                 _recWaiting.WorkerSupportsCancellation = true;
                 _recWaiting.RunWorkerCompleted += new RunWorkerCompletedEventHandler(RecordingComplete);
                 _recWaiting.WorkerReportsProgress = true;
@@ -224,7 +224,7 @@ namespace DriveDotNetRecording
             return true;
         }
 
-        private void WaitForRecodingFinish(object sender, DoWorkEventArgs e)
+        private void WaitForRecordingFinish(object sender, DoWorkEventArgs e)
         {
             try
             {

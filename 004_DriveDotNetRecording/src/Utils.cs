@@ -67,7 +67,7 @@ namespace DriveDotNetRecording
         /// <summary>
         /// Sends a command via communication interface
         /// </summary>
-        /// <param name="communication">An instance of IDriveCommuncation</param>
+        /// <param name="communication">An instance of IDriveCommunication</param>
         /// <param name="command">The command to send</param>
         /// <param name="response">The response from the drive</param>
         /// <returns>TRUE on success</returns>
