@@ -68,8 +68,8 @@ namespace DriveDotNetUploadPersonalityAndSendCommands
             IDriveErrorObject errorObject;
             // If the connection fails, only the error is printed and Main returns without offering
             // any commands.
-            bool isSentSuccessfully = communication.Connect(out errorObject);
-            if (!isSentSuccessfully)
+            bool success = communication.Connect(out errorObject);
+            if (!success)
             {
                 Console.WriteLine(errorObject);
             }
@@ -85,10 +85,10 @@ namespace DriveDotNetUploadPersonalityAndSendCommands
                             string personalityFilePath = null;
                             Console.WriteLine("Type Personality file path:");
                             personalityFilePath = Console.ReadLine();
-                            isSentSuccessfully = communication.CreatePersonalityModel(personalityFilePath, out errorObject);
+                            success = communication.CreatePersonalityModel(personalityFilePath, out errorObject);
 
                             //print results
-                            if (isSentSuccessfully)
+                            if (success)
                                 Console.WriteLine("Personality Model was created!");
                             else
                                 if (errorObject == null)
@@ -208,8 +208,8 @@ namespace DriveDotNetUploadPersonalityAndSendCommands
             // The model is built from StorePath, the file the upload has just written. This runs
             // before waitEvent is set, so Main does not reach SendCommand until the model attempt
             // has finished.
-            bool isSentSuccessfully = (sender as IUploadDownloadModel).Communication.CreatePersonalityModel((sender as IUploadDownloadModel).StorePath, out errorObject);
-            if (isSentSuccessfully)
+            bool success = (sender as IUploadDownloadModel).Communication.CreatePersonalityModel((sender as IUploadDownloadModel).StorePath, out errorObject);
+            if (success)
                 Console.WriteLine("Personality Model was created!");
             else
                 if (errorObject == null)
