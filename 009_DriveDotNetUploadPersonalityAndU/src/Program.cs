@@ -21,7 +21,7 @@ namespace DriveDotNetUploadPersonalityAndUploadTxtParameters
             int choice = int.Parse(Console.ReadLine());
             IDriveCommunicationInfo communicationInfo = null;
 
-            string ipAddress, hostIpAdddress, portName;
+            string ipAddress, hostIpAddress, portName;
             uint baudRate;
             IDriveErrorObject er;
             string personalityPath;
@@ -33,9 +33,9 @@ namespace DriveDotNetUploadPersonalityAndUploadTxtParameters
                     Console.WriteLine("Please enter the drive IP address");
                     ipAddress = Console.ReadLine();
                     Console.WriteLine("Please enter the host IP address");
-                    hostIpAdddress = Console.ReadLine();
-                    communicationInfo = DriveCommunicationFactory.CreateUDPCommunicationInfo(IPAddress.Parse(ipAddress), IPAddress.Parse(hostIpAdddress));
-                    Console.WriteLine("Established UDP communication for IP address " + ipAddress + ", host IP address: " + hostIpAdddress);
+                    hostIpAddress = Console.ReadLine();
+                    communicationInfo = DriveCommunicationFactory.CreateUDPCommunicationInfo(IPAddress.Parse(ipAddress), IPAddress.Parse(hostIpAddress));
+                    Console.WriteLine("Established UDP communication for IP address " + ipAddress + ", host IP address: " + hostIpAddress);
                     break;
                 case 2: //USB
                     Console.WriteLine("Please enter COM port name");
