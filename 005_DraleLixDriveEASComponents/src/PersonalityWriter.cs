@@ -4,7 +4,7 @@ using System.Text;
 using System.Xml;
 using System.IO;
 using System.Threading;
-using ZIP.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 using DraleLix.Drive.EASComponents.UploadsAndDownloads;
 
 namespace DraleLix.Drive.EASComponents
