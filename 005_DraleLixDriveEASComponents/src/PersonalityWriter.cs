@@ -54,11 +54,11 @@ namespace DraleLix.Drive.EASComponents
                 // Text 1 is at offset 0 by definition, hence its start minus itself.
                 if (bits.Get(0))
                 {
-                    str = UploadMemoryPartToString((uint)_ngToc.startOFtext1 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext1);
+                    str = UploadMemoryPartToString(_ngToc.startOFtext1 - _ngToc.startOFtext1, _ngToc.lenOFtext1);
                 }
                 else
                 {
-                    fileContent = UploadMemoryPart((uint)_ngToc.startOFtext1 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext1);
+                    fileContent = UploadMemoryPart(_ngToc.startOFtext1 - _ngToc.startOFtext1, _ngToc.lenOFtext1);
                     str = ExtractToString(fileContent);
                 }
             }
@@ -75,11 +75,11 @@ namespace DraleLix.Drive.EASComponents
             {
                 if (bits.Get(1))
                 {
-                    str = UploadMemoryPartToString((uint)_ngToc.startOFtext2 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext2);
+                    str = UploadMemoryPartToString(_ngToc.startOFtext2 - _ngToc.startOFtext1, _ngToc.lenOFtext2);
                 }
                 else
                 {
-                    fileContent = UploadMemoryPart((uint)_ngToc.startOFtext2 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext2);
+                    fileContent = UploadMemoryPart(_ngToc.startOFtext2 - _ngToc.startOFtext1, _ngToc.lenOFtext2);
                     str = ExtractToString(fileContent);
                 }
             }
@@ -95,11 +95,11 @@ namespace DraleLix.Drive.EASComponents
             {
                 if (bits.Get(2))
                 {
-                    str = UploadMemoryPartToString((uint)_ngToc.startOFtext3 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext3);
+                    str = UploadMemoryPartToString(_ngToc.startOFtext3 - _ngToc.startOFtext1, _ngToc.lenOFtext3);
                 }
                 else
                 {
-                    fileContent = UploadMemoryPart((uint)_ngToc.startOFtext3 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext3);
+                    fileContent = UploadMemoryPart(_ngToc.startOFtext3 - _ngToc.startOFtext1, _ngToc.lenOFtext3);
                     str = ExtractToString(fileContent);
                 }
             }
@@ -115,11 +115,11 @@ namespace DraleLix.Drive.EASComponents
             {
                 if (bits.Get(3))
                 {
-                    str = UploadMemoryPartToString((uint)_ngToc.startOFtext4 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext4);
+                    str = UploadMemoryPartToString(_ngToc.startOFtext4 - _ngToc.startOFtext1, _ngToc.lenOFtext4);
                 }
                 else
                 {
-                    fileContent = UploadMemoryPart((uint)_ngToc.startOFtext4 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext4);
+                    fileContent = UploadMemoryPart(_ngToc.startOFtext4 - _ngToc.startOFtext1, _ngToc.lenOFtext4);
                     str = ExtractToString(fileContent);
                 }
             }
@@ -134,11 +134,11 @@ namespace DraleLix.Drive.EASComponents
             {
                 if (bits.Get(4))
                 {
-                    str = UploadMemoryPartToString((uint)_ngToc.startOFtext5 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext5);
+                    str = UploadMemoryPartToString(_ngToc.startOFtext5 - _ngToc.startOFtext1, _ngToc.lenOFtext5);
                 }
                 else
                 {
-                    fileContent = UploadMemoryPart((uint)_ngToc.startOFtext5 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext5);
+                    fileContent = UploadMemoryPart(_ngToc.startOFtext5 - _ngToc.startOFtext1, _ngToc.lenOFtext5);
                     str = ExtractToString(fileContent);
                 }
             }
@@ -153,11 +153,11 @@ namespace DraleLix.Drive.EASComponents
             {
                 if (bits.Get(5))
                 {
-                    str = UploadMemoryPartToString((uint)_ngToc.startOFtext6 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext6);
+                    str = UploadMemoryPartToString(_ngToc.startOFtext6 - _ngToc.startOFtext1, _ngToc.lenOFtext6);
                 }
                 else
                 {
-                    fileContent = UploadMemoryPart((uint)_ngToc.startOFtext6 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext6);
+                    fileContent = UploadMemoryPart(_ngToc.startOFtext6 - _ngToc.startOFtext1, _ngToc.lenOFtext6);
                     str = ExtractToString(fileContent);
                 }
             }
@@ -172,11 +172,11 @@ namespace DraleLix.Drive.EASComponents
             {
                 if (bits.Get(6))
                 {
-                    str = UploadMemoryPartToString((uint)_ngToc.startOFtext7 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext7);
+                    str = UploadMemoryPartToString(_ngToc.startOFtext7 - _ngToc.startOFtext1, _ngToc.lenOFtext7);
                 }
                 else
                 {
-                    fileContent = UploadMemoryPart((uint)_ngToc.startOFtext7 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext7);
+                    fileContent = UploadMemoryPart(_ngToc.startOFtext7 - _ngToc.startOFtext1, _ngToc.lenOFtext7);
                     str = ExtractToString(fileContent);
                 }
             }
@@ -191,11 +191,11 @@ namespace DraleLix.Drive.EASComponents
             {
                 if (bits.Get(7))
                 {
-                    str = UploadMemoryPartToString((uint)_ngToc.startOFtext8 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext8);
+                    str = UploadMemoryPartToString(_ngToc.startOFtext8 - _ngToc.startOFtext1, _ngToc.lenOFtext8);
                 }
                 else
                 {
-                    fileContent = UploadMemoryPart((uint)_ngToc.startOFtext8 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext8);
+                    fileContent = UploadMemoryPart(_ngToc.startOFtext8 - _ngToc.startOFtext1, _ngToc.lenOFtext8);
                     str = ExtractToString(fileContent);
                 }
             }
@@ -211,11 +211,11 @@ namespace DraleLix.Drive.EASComponents
             {
                 if (bits.Get(8))
                 {
-                    str = UploadMemoryPartToString((uint)_ngToc.startOFtext9 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext9);
+                    str = UploadMemoryPartToString(_ngToc.startOFtext9 - _ngToc.startOFtext1, _ngToc.lenOFtext9);
                 }
                 else
                 {
-                    fileContent = UploadMemoryPart((uint)_ngToc.startOFtext9 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext9);
+                    fileContent = UploadMemoryPart(_ngToc.startOFtext9 - _ngToc.startOFtext1, _ngToc.lenOFtext9);
                     str = ExtractToString(fileContent);
                 }
             }
@@ -230,11 +230,11 @@ namespace DraleLix.Drive.EASComponents
             {
                 if (bits.Get(9))
                 {
-                    str = UploadMemoryPartToString((uint)_ngToc.startOFtext10 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext10);
+                    str = UploadMemoryPartToString(_ngToc.startOFtext10 - _ngToc.startOFtext1, _ngToc.lenOFtext10);
                 }
                 else
                 {
-                    fileContent = UploadMemoryPart((uint)_ngToc.startOFtext10 - (uint)_ngToc.startOFtext1, (uint)_ngToc.lenOFtext10);
+                    fileContent = UploadMemoryPart(_ngToc.startOFtext10 - _ngToc.startOFtext1, _ngToc.lenOFtext10);
                     str = ExtractToString(fileContent);
                 }
             }
@@ -249,12 +249,11 @@ namespace DraleLix.Drive.EASComponents
             {
                 if (bits.Get(10))
                 {
-                    // These starts are subtracted without a cast.
-                    str = UploadMemoryPartToString(_ngToc.startOFtext11 - _ngToc.startOFtext1, (uint)_ngToc.lenOFtext11);
+                    str = UploadMemoryPartToString(_ngToc.startOFtext11 - _ngToc.startOFtext1, _ngToc.lenOFtext11);
                 }
                 else
                 {
-                    fileContent = UploadMemoryPart(_ngToc.startOFtext11 - _ngToc.startOFtext1, (uint)_ngToc.lenOFtext11);
+                    fileContent = UploadMemoryPart(_ngToc.startOFtext11 - _ngToc.startOFtext1, _ngToc.lenOFtext11);
                     str = ExtractToString(fileContent);
                 }
             }
@@ -269,11 +268,11 @@ namespace DraleLix.Drive.EASComponents
             {
                 if (bits.Get(11))
                 {
-                    str = UploadMemoryPartToString(_ngToc.startOFtext12 - _ngToc.startOFtext1, (uint)_ngToc.lenOFtext12);
+                    str = UploadMemoryPartToString(_ngToc.startOFtext12 - _ngToc.startOFtext1, _ngToc.lenOFtext12);
                 }
                 else
                 {
-                    fileContent = UploadMemoryPart(_ngToc.startOFtext12 - _ngToc.startOFtext1, (uint)_ngToc.lenOFtext12);
+                    fileContent = UploadMemoryPart(_ngToc.startOFtext12 - _ngToc.startOFtext1, _ngToc.lenOFtext12);
                     str = ExtractToString(fileContent);
                 }
             }
@@ -288,11 +287,11 @@ namespace DraleLix.Drive.EASComponents
             {
                 if (bits.Get(12))
                 {
-                    str = UploadMemoryPartToString(_ngToc.startOFtext13 - _ngToc.startOFtext1, (uint)_ngToc.lenOFtext13);
+                    str = UploadMemoryPartToString(_ngToc.startOFtext13 - _ngToc.startOFtext1, _ngToc.lenOFtext13);
                 }
                 else
                 {
-                    fileContent = UploadMemoryPart(_ngToc.startOFtext13 - _ngToc.startOFtext1, (uint)_ngToc.lenOFtext13);
+                    fileContent = UploadMemoryPart(_ngToc.startOFtext13 - _ngToc.startOFtext1, _ngToc.lenOFtext13);
                     str = ExtractToString(fileContent);
                 }
             }
@@ -307,11 +306,11 @@ namespace DraleLix.Drive.EASComponents
             {
                 if (bits.Get(13))
                 {
-                    str = UploadMemoryPartToString(_ngToc.startOFtext14 - _ngToc.startOFtext1, (uint)_ngToc.lenOFtext14);
+                    str = UploadMemoryPartToString(_ngToc.startOFtext14 - _ngToc.startOFtext1, _ngToc.lenOFtext14);
                 }
                 else
                 {
-                    fileContent = UploadMemoryPart(_ngToc.startOFtext14 - _ngToc.startOFtext1, (uint)_ngToc.lenOFtext14);
+                    fileContent = UploadMemoryPart(_ngToc.startOFtext14 - _ngToc.startOFtext1, _ngToc.lenOFtext14);
                     str = ExtractToString(fileContent);
                 }
             }
@@ -326,11 +325,11 @@ namespace DraleLix.Drive.EASComponents
             {
                 if (bits.Get(14))
                 {
-                    str = UploadMemoryPartToString(_ngToc.startOFtext15 - _ngToc.startOFtext1, (uint)_ngToc.lenOFtext15);
+                    str = UploadMemoryPartToString(_ngToc.startOFtext15 - _ngToc.startOFtext1, _ngToc.lenOFtext15);
                 }
                 else
                 {
-                    fileContent = UploadMemoryPart(_ngToc.startOFtext15 - _ngToc.startOFtext1, (uint)_ngToc.lenOFtext15);
+                    fileContent = UploadMemoryPart(_ngToc.startOFtext15 - _ngToc.startOFtext1, _ngToc.lenOFtext15);
                     str = ExtractToString(fileContent);
                 }
             }
