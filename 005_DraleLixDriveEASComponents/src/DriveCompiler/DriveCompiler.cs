@@ -98,13 +98,13 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
 
         /// <summary>
         /// The order is fixed: lock, checks, folder and files, then launch. _settings must be
-        /// assigned before IsCompilerInUse, because ReleaseInUse and NotifayCallback read _settings
+        /// assigned before IsCompilerInUse, because ReleaseInUse and NotifyCallback read _settings
         /// instead of the argument.
         /// </summary>
         private CompileResponse Compile(CompileSettings settings)
         {
             _settings = settings;
-            NotifayCallback(ResponseType.Info, settings.ToString());
+            NotifyCallback(ResponseType.Info, settings.ToString());
 
             CompileResponse ret = new CompileResponse(settings.Num) { Response = ResponseType.Info };
             // The lock file guards the folder against other processes and instances. The lock
@@ -128,7 +128,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                     return ret;
                 }
 
-                NotifayCallback(new CompileResponse(settings.Num) { Response = ResponseType.Start, Path = settings.ProgramPath, Message = "Compilation Started", Line = -1 });
+                NotifyCallback(new CompileResponse(settings.Num) { Response = ResponseType.Start, Path = settings.ProgramPath, Message = "Compilation Started", Line = -1 });
 
                 //2. Create Compiler folder 
                 ret = CreateCompilerFolder();
@@ -192,7 +192,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                     return true;
                 }
 
-                NotifayCallback(new CompileResponse(settings.Num)
+                NotifyCallback(new CompileResponse(settings.Num)
                 {
                     Response = ResponseType.Info,
                     Message = string.Format("Delta passed - {0} - {1}", lastTime.ToString("hh:mm:ss.FFF"), delta.TotalSeconds)
@@ -239,7 +239,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
             sw.Close();
 
             settings.CreatedUseLock = true;
-            NotifayCallback(ResponseType.Info, string.Format("locking: {0}", settings.CompilerFolder));
+            NotifyCallback(ResponseType.Info, string.Format("locking: {0}", settings.CompilerFolder));
         }
 
         /// <summary>
@@ -251,11 +251,11 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
             try
             {
                 File.Delete(InUseMarkPath(_settings));
-                NotifayCallback(ResponseType.Info, "ReleaseLock");
+                NotifyCallback(ResponseType.Info, "ReleaseLock");
             }
             catch (Exception)
             {
-                NotifayCallback(ResponseType.Info, "Can not ReleaseLock!!");
+                NotifyCallback(ResponseType.Info, "Can not ReleaseLock!!");
             }
         }
 
@@ -394,29 +394,29 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
             // 1. Create CompilerFolder Folder
             if (_settings.ForceRecreationOfCompilerFiles && Directory.Exists(_settings.CompilerFolder))
             {
-                NotifayCallback(ResponseType.Info, string.Format("Deleting folder '{0}' ", _settings.CompilerFolder));
+                NotifyCallback(ResponseType.Info, string.Format("Deleting folder '{0}' ", _settings.CompilerFolder));
                 // CleanFolder can fail, for example while a file is open. Failure is only
                 // reported, and the existing folder is reused.
                 if (Utils.CleanFolder(_settings.CompilerFolder))
                 {
                     if (!Directory.Exists(_settings.CompilerFolder))
                     {
-                        NotifayCallback(ResponseType.Info, string.Format("folder '{0}' was deleted: ", _settings.CompilerFolder));
+                        NotifyCallback(ResponseType.Info, string.Format("folder '{0}' was deleted: ", _settings.CompilerFolder));
                     }
                 }
                 else
                 {
-                    NotifayCallback(ResponseType.Info, string.Format("fail to delete folder '{0}'  ", _settings.CompilerFolder));
+                    NotifyCallback(ResponseType.Info, string.Format("fail to delete folder '{0}'  ", _settings.CompilerFolder));
                 }
             }
             if (!Directory.Exists(_settings.CompilerFolder))
             {
-                NotifayCallback(ResponseType.Info, string.Format("creating folder '{0}' ", _settings.CompilerFolder));
+                NotifyCallback(ResponseType.Info, string.Format("creating folder '{0}' ", _settings.CompilerFolder));
                 Directory.CreateDirectory(_settings.CompilerFolder);
             }
             else
             {
-                NotifayCallback(ResponseType.Info, string.Format("folder '{0}' Exists: ", _settings.CompilerFolder));
+                NotifyCallback(ResponseType.Info, string.Format("folder '{0}' Exists: ", _settings.CompilerFolder));
             }
             // 2. Create Compiler Common files
             DirectoryInfo di = new DirectoryInfo(_settings.CompilerFolder);
@@ -427,7 +427,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
             // files are assumed to be present as well.
             if (!File.Exists(chackPath) || _settings.ForceRecreationOfCompilerFiles)
             {
-                NotifayCallback(ResponseType.Info, string.Format("writing  common compiler files ... ", _settings.CompilerFolder));
+                NotifyCallback(ResponseType.Info, string.Format("writing  common compiler files ... ", _settings.CompilerFolder));
 
                 ret = CreateCommonFiles();
                 // The lock file is written again because the clean-up above may have deleted it
@@ -444,7 +444,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 // forced recreation.
                 if (_settings.ApplyPersonalityInfo && !string.IsNullOrEmpty(_Flags))
                 {
-                    NotifayCallback(ResponseType.Info, string.Format("Apply Personality on compiler files ... ", _settings.CompilerFolder));
+                    NotifyCallback(ResponseType.Info, string.Format("Apply Personality on compiler files ... ", _settings.CompilerFolder));
 
                     string file = Path.Combine(_settings.CompilerFolder, "Flags.h");
                     File.WriteAllText(file, _Flags);
@@ -525,7 +525,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
             {
                 string exeFile = Path.Combine(_settings.CompilerFolder, "DamaCompiler.exe");
 
-                NotifayCallback(ResponseType.Info, string.Format("Compiler path: {0}", exeFile));
+                NotifyCallback(ResponseType.Info, string.Format("Compiler path: {0}", exeFile));
 
                 _compileProc = new Process();
 
@@ -535,7 +535,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 // The lock is released here because no completion handler will run to release it.
                 if (!string.IsNullOrEmpty(cmd))
                 {
-                    NotifayCallback(ResponseType.Info, string.Format("Damma Compliler Commandline: {0}", cmd));
+                    NotifyCallback(ResponseType.Info, string.Format("Damma Compliler Commandline: {0}", cmd));
                     _compileProc.StartInfo = new ProcessStartInfo(exeFile, cmd);
                     _compileProc.StartInfo.UseShellExecute = false;
                     _compileProc.StartInfo.WorkingDirectory = _settings.CompilerFolder;
@@ -557,7 +557,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                         }
                         Directory.SetCurrentDirectory(_settings.CompilerFolder);
                         // start compiling ...
-                        NotifayCallback(ResponseType.Info, "Start compiling ...");
+                        NotifyCallback(ResponseType.Info, "Start compiling ...");
                         {
                             processstarted = _compileProc.Start();
 
@@ -569,7 +569,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                                 bw.RunWorkerAsync(_compileProc);
                             }
                             else
-                                NotifayCallback(ResponseType.Error, "Fail to start compiler");
+                                NotifyCallback(ResponseType.Error, "Fail to start compiler");
                         }
                     }
                     catch (System.IO.FileNotFoundException)
@@ -609,7 +609,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 }
                 else
                 {
-                    NotifayCallback(ResponseType.Error, string.Format("Fail to generate compiler command line "));
+                    NotifyCallback(ResponseType.Error, string.Format("Fail to generate compiler command line "));
                     ReleaseInUse();
                 }
             }
@@ -653,8 +653,8 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
             }
             catch (Exception ex)
             {
-                NotifayCallback(ResponseType.Error, "Fail to create Compiler Command Line");
-                NotifayCallback(ResponseType.Info, ex.ToString());
+                NotifyCallback(ResponseType.Error, "Fail to create Compiler Command Line");
+                NotifyCallback(ResponseType.Info, ex.ToString());
             }
             return ret;
         }
@@ -707,7 +707,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
             {
                 Thread.Sleep(10);
                 // notify work in progress
-                NotifayCallback(ResponseType.Progress, "working...");
+                NotifyCallback(ResponseType.Progress, "working...");
             }
             _compileProc.Dispose();
 
@@ -724,7 +724,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
         {
             try
             {
-                NotifayCallback(ResponseType.Info, "Finish compiling...");
+                NotifyCallback(ResponseType.Info, "Finish compiling...");
                 // parse output file
                 string fileOutput = Path.Combine(_settings.CompilerFolder, "CompileStat.txt");
 
@@ -749,20 +749,20 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                                 }
                             }
 
-                            NotifayCallback(response);
+                            NotifyCallback(response);
 
                         }
                     }
                 }
                 else
                 {
-                    NotifayCallback(ResponseType.Error, string.Format("Fail to get compilation status"));
+                    NotifyCallback(ResponseType.Error, string.Format("Fail to get compilation status"));
                 }
                 Cleanup();
             }
             catch (Exception ex)
             {
-                NotifayCallback(ResponseType.Error, ex.ToString());
+                NotifyCallback(ResponseType.Error, ex.ToString());
             }
             finally
             {
@@ -778,7 +778,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 catch (Exception)
                 {
                 }
-                NotifayCallback(ResponseType.Finish, "Finish ...");
+                NotifyCallback(ResponseType.Finish, "Finish ...");
             }
         }
 
@@ -907,8 +907,8 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
             }
             catch (Exception ex)
             {
-                NotifayCallback(ResponseType.Error, "Fail to create PDB");
-                NotifayCallback(ResponseType.Info, ex.ToString());
+                NotifyCallback(ResponseType.Error, "Fail to create PDB");
+                NotifyCallback(ResponseType.Info, ex.ToString());
             }
         }
 
@@ -957,8 +957,8 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
             catch (Exception ex)
             {
 
-                NotifayCallback(ResponseType.Error, "Fail to create PDB");
-                NotifayCallback(ResponseType.Info, ex.ToString());
+                NotifyCallback(ResponseType.Error, "Fail to create PDB");
+                NotifyCallback(ResponseType.Info, ex.ToString());
             }
             return false;
         }
@@ -986,32 +986,32 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
             }
             catch (Exception ex)
             {
-                NotifayCallback(ResponseType.Info, ex.ToString());
+                NotifyCallback(ResponseType.Info, ex.ToString());
             }
         }
 
         #endregion
 
         #region Callbacks
-        private void NotifayCallback(ResponseType type, string message)
+        private void NotifyCallback(ResponseType type, string message)
         {
             CompileResponse ret = new CompileResponse(_settings.Num) { Response = type, Message = message, Tag = _settings.Tag };
 
-            NotifayCallback(ret);
+            NotifyCallback(ret);
         }
 
-        private void NotifayCallback(ResponseType type, string message, string path, int line)
+        private void NotifyCallback(ResponseType type, string message, string path, int line)
         {
             CompileResponse ret = new CompileResponse(_settings.Num) { Response = type, Message = message, Path = path, Line = line, Tag = _settings.Tag };
 
-            NotifayCallback(ret);
+            NotifyCallback(ret);
         }
 
         /// <summary>
         /// Info responses are dropped unless Verbose is set. All other types always reach the
         /// callback.
         /// </summary>
-        private void NotifayCallback(CompileResponse ret)
+        private void NotifyCallback(CompileResponse ret)
         {
             if (ret.Response == ResponseType.Info)
             {
