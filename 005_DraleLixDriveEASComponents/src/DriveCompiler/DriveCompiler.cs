@@ -421,11 +421,11 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
             // 2. Create Compiler Common files
             DirectoryInfo di = new DirectoryInfo(_settings.CompilerFolder);
             FileInfo[] rgFiles = di.GetFiles();
-            string chackPath = Path.Combine(_settings.CompilerFolder, "DamaCompiler.exe");
+            string checkPath = Path.Combine(_settings.CompilerFolder, "DamaCompiler.exe");
 
             // The executable is the marker for an unpacked folder. If it exists, the other bundled
             // files are assumed to be present as well.
-            if (!File.Exists(chackPath) || _settings.ForceRecreationOfCompilerFiles)
+            if (!File.Exists(checkPath) || _settings.ForceRecreationOfCompilerFiles)
             {
                 NotifyCallback(ResponseType.Info, string.Format("writing  common compiler files ... ", _settings.CompilerFolder));
 
@@ -529,7 +529,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
 
                 _compileProc = new Process();
 
-                string cmd = GenerateCommndLine();
+                string cmd = GenerateCommandLine();
 
                 // An empty command line means the ASCII copy of the program could not be written.
                 // The lock is released here because no completion handler will run to release it.
@@ -627,7 +627,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
         /// Builds the three arguments: the ASCII program path, the compiler folder, and "Debug" or
         /// "Release". Returns null when the ASCII copy cannot be made.
         /// </summary>
-        private string GenerateCommndLine()
+        private string GenerateCommandLine()
         {
             string ret = null;
 
@@ -938,12 +938,12 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 File.Copy(Path.Combine(_settings.CompilerFolder, "CompileCode.img"), _imagePath, true);
 
                 //copy statrus file to program folder
-                string p2 = Path.GetDirectoryName(_imagePath);
+                string imageFolder = Path.GetDirectoryName(_imagePath);
 
                 // Fix Case when setting the paths (Upper Lower case, Relative Full path)
                 string from = Path.Combine(_settings.CompilerFolder, "CompileStat.txt");
                 from = Path.GetFullPath(from);
-                string to = Path.Combine(p2, "CompileStat.txt");
+                string to = Path.Combine(imageFolder, "CompileStat.txt");
                 to = Path.GetFullPath(to);
                 // Paths are compared in full form and ignoring case, as Windows paths are, so the
                 // status file is never copied onto itself when the image folder is the compiler
@@ -965,7 +965,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
 
         /// <summary>
         /// Deletes the ASCII copy and its .pre file. These names are derived with the same rule
-        /// that GenerateCommndLine used.
+        /// that GenerateCommandLine used.
         /// </summary>
         private void Cleanup()
         {
