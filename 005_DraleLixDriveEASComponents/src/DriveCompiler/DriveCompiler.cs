@@ -665,8 +665,7 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
         /// </summary>
         private string BuildAsciiPath(string path)
         {
-            string tempprogpath = Path.GetDirectoryName(path) + "\\" + Path.GetFileNameWithoutExtension(path) + "_ascii" + Path.GetExtension(path);
-            return tempprogpath;
+            return Path.GetDirectoryName(path) + "\\" + Path.GetFileNameWithoutExtension(path) + "_ascii" + Path.GetExtension(path);
         }
 
         private bool GenerateAsciiFile(string source, string target)
@@ -1060,9 +1059,8 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 get { return ulCompilationDone; }
                 set
                 {
-                    uint myVar = value;
                     //--- get all the bytes of a UInt32 --- 
-                    byte[] b = BitConverter.GetBytes(myVar);
+                    byte[] b = BitConverter.GetBytes(value);
                     //--- you need a buffer with the same size: 
                     byte[] b2 = new byte[b.Length];
 
@@ -1083,9 +1081,8 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 get { return ulVirtMachCodeSegAddr; }
                 set
                 {
-                    uint myVar = value;
                     //--- get all the bytes of a UInt32 --- 
-                    byte[] b = BitConverter.GetBytes(myVar);
+                    byte[] b = BitConverter.GetBytes(value);
                     //--- you need a buffer with the same size: 
                     byte[] b2 = new byte[b.Length];
 
@@ -1104,9 +1101,8 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 get { return ulVirtMachCodeSegLeng; }
                 set
                 {
-                    uint myVar = value;
                     //--- get all the bytes of a UInt32 --- 
-                    byte[] b = BitConverter.GetBytes(myVar);
+                    byte[] b = BitConverter.GetBytes(value);
                     //--- you need a buffer with the same size: 
                     byte[] b2 = new byte[b.Length];
 
@@ -1125,9 +1121,8 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 get { return ulTextBackupSegAddr; }
                 set
                 {
-                    uint myVar = value;
                     //--- get all the bytes of a UInt32 --- 
-                    byte[] b = BitConverter.GetBytes(myVar);
+                    byte[] b = BitConverter.GetBytes(value);
                     //--- you need a buffer with the same size: 
                     byte[] b2 = new byte[b.Length];
 
@@ -1146,9 +1141,8 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 get { return ulTextBackupSegLeng; }
                 set
                 {
-                    uint myVar = value;
                     //--- get all the bytes of a UInt32 --- 
-                    byte[] b = BitConverter.GetBytes(myVar);
+                    byte[] b = BitConverter.GetBytes(value);
                     //--- you need a buffer with the same size: 
                     byte[] b2 = new byte[b.Length];
 
@@ -1167,9 +1161,8 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 get { return ulFuncSymTabAddr; }
                 set
                 {
-                    uint myVar = value;
                     //--- get all the bytes of a UInt32 --- 
-                    byte[] b = BitConverter.GetBytes(myVar);
+                    byte[] b = BitConverter.GetBytes(value);
                     //--- you need a buffer with the same size: 
                     byte[] b2 = new byte[b.Length];
 
@@ -1188,9 +1181,8 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 get { return ulFuncSymTabLeng; }
                 set
                 {
-                    uint myVar = value;
                     //--- get all the bytes of a UInt32 --- 
-                    byte[] b = BitConverter.GetBytes(myVar);
+                    byte[] b = BitConverter.GetBytes(value);
                     //--- you need a buffer with the same size: 
                     byte[] b2 = new byte[b.Length];
 
@@ -1209,9 +1201,8 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 get { return ulVarSymTabAddr; }
                 set
                 {
-                    uint myVar = value;
                     //--- get all the bytes of a UInt32 --- 
-                    byte[] b = BitConverter.GetBytes(myVar);
+                    byte[] b = BitConverter.GetBytes(value);
                     //--- you need a buffer with the same size: 
                     byte[] b2 = new byte[b.Length];
 
@@ -1230,9 +1221,8 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 get { return ulVarSymTabLeng; }
                 set
                 {
-                    uint myVar = value;
                     //--- get all the bytes of a UInt32 --- 
-                    byte[] b = BitConverter.GetBytes(myVar);
+                    byte[] b = BitConverter.GetBytes(value);
                     //--- you need a buffer with the same size: 
                     byte[] b2 = new byte[b.Length];
 
@@ -1251,9 +1241,8 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 get { return ulAutoFuncSymTabAddr; }
                 set
                 {
-                    uint myVar = value;
                     //--- get all the bytes of a UInt32 --- 
-                    byte[] b = BitConverter.GetBytes(myVar);
+                    byte[] b = BitConverter.GetBytes(value);
                     //--- you need a buffer with the same size: 
                     byte[] b2 = new byte[b.Length];
 
@@ -1272,9 +1261,8 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 get { return ulAutoFuncSymTabLeng; }
                 set
                 {
-                    uint myVar = value;
                     //--- get all the bytes of a UInt32 --- 
-                    byte[] b = BitConverter.GetBytes(myVar);
+                    byte[] b = BitConverter.GetBytes(value);
                     //--- you need a buffer with the same size: 
                     byte[] b2 = new byte[b.Length];
 
@@ -1293,9 +1281,8 @@ namespace DraleLix.Drive.EASComponents.DriveCompiler
                 get { return ulLastAddr; }
                 set
                 {
-                    uint myVar = value;
                     //--- get all the bytes of a UInt32 --- 
-                    byte[] b = BitConverter.GetBytes(myVar);
+                    byte[] b = BitConverter.GetBytes(value);
                     //--- you need a buffer with the same size: 
                     byte[] b2 = new byte[b.Length];
 
