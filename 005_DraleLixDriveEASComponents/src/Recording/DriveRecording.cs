@@ -901,22 +901,22 @@ namespace DraleLix.Drive.EASComponents.Recording
             {
                 return false;
             }
-            var str = new byte[data.Length - 12];
+            var payload = new byte[data.Length - 12];
             var c = 12;
             var m = 0;
             while (c < data.Length)
             {
-                str[m] = data[c];
+                payload[m] = data[c];
                 c++;
                 m++;
             }
 
-            if (str.Length != bh.dataLength * bh.itemSize)
+            if (payload.Length != bh.dataLength * bh.itemSize)
             {
                 return false;
             }
 
-            FromDataArrayOnTitan(str, bh, ref vx);
+            FormDataArrayOnTitan(payload, bh, ref vx);
 
             return true;
         } 
@@ -966,7 +966,7 @@ namespace DraleLix.Drive.EASComponents.Recording
         /// <summary>
         /// Here itemSize counts bytes, not hex characters. Unmatched types or sizes store nothing.
         /// </summary>
-        private void FromDataArrayOnTitan(byte[] data, BH_HEAD bh, ref double[] vx)
+        private void FormDataArrayOnTitan(byte[] data, BH_HEAD bh, ref double[] vx)
         {
             UnD un;
             un = new UnD();
