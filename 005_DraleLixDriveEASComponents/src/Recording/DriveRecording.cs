@@ -349,7 +349,7 @@ namespace DraleLix.Drive.EASComponents.Recording
             i = i - ((i >> 1) & 0x55555555);        // add pairs of bits
             i = (i & 0x33333333) + ((i >> 2) & 0x33333333);  // quads
             i = (i + (i >> 4)) & 0x0F0F0F0F;        // groups of 8
-            return (int)(i * 0x01010101) >> 24;     // horizontal sum of bytes
+            return (i * 0x01010101) >> 24;     // horizontal sum of bytes
         }
 
         /// <summary>
@@ -886,9 +886,7 @@ namespace DraleLix.Drive.EASComponents.Recording
 
             var len = (headers.dataLength * headers.itemSize) + (int)sizeHeadersToRead;
 
-            var data2 = data.Skip((int)totalSizeHeadersToRead).Take(len).ToArray();
-
-            return data2;
+            return data.Skip((int)totalSizeHeadersToRead).Take(len).ToArray();
         }
 
         /// <summary>
