@@ -349,7 +349,7 @@ namespace DraleLix.Drive.EASComponents.Recording
             i = i - ((i >> 1) & 0x55555555);        // add pairs of bits
             i = (i & 0x33333333) + ((i >> 2) & 0x33333333);  // quads
             i = (i + (i >> 4)) & 0x0F0F0F0F;        // groups of 8
-            return (int)(i * 0x01010101) >> 24;     // horizontal sum of bytes
+            return (i * 0x01010101) >> 24;     // horizontal sum of bytes
         }
 
         /// <summary>
@@ -886,9 +886,7 @@ namespace DraleLix.Drive.EASComponents.Recording
 
             var len = (headers.dataLength * headers.itemSize) + (int)sizeHeadersToRead;
 
-            var data2 = data.Skip((int)totalSizeHeadersToRead).Take(len).ToArray();
-
-            return data2;
+            return data.Skip((int)totalSizeHeadersToRead).Take(len).ToArray();
         }
 
         /// <summary>
@@ -901,22 +899,22 @@ namespace DraleLix.Drive.EASComponents.Recording
             {
                 return false;
             }
-            var str = new byte[data.Length - 12];
+            var payload = new byte[data.Length - 12];
             var c = 12;
             var m = 0;
             while (c < data.Length)
             {
-                str[m] = data[c];
+                payload[m] = data[c];
                 c++;
                 m++;
             }
 
-            if (str.Length != bh.dataLength * bh.itemSize)
+            if (payload.Length != bh.dataLength * bh.itemSize)
             {
                 return false;
             }
 
-            FromDataArrayOnTitan(str, bh, ref vx);
+            FormDataArrayOnTitan(payload, bh, ref vx);
 
             return true;
         } 
@@ -966,7 +964,7 @@ namespace DraleLix.Drive.EASComponents.Recording
         /// <summary>
         /// Here itemSize counts bytes, not hex characters. Unmatched types or sizes store nothing.
         /// </summary>
-        private void FromDataArrayOnTitan(byte[] data, BH_HEAD bh, ref double[] vx)
+        private void FormDataArrayOnTitan(byte[] data, BH_HEAD bh, ref double[] vx)
         {
             UnD un;
             un = new UnD();
