@@ -186,7 +186,7 @@ namespace DraleLix.Drive.EASComponents
                         // A drive-reported error is thrown with the library code NO_ERROR, so
                         // callers can tell a drive rejection from a library failure by checking
                         // which code is set.
-                        DDLException.Throw(this, null, command, response, driveErrCode, driveErrDescription, (int)ErrorCodes.NO_ERROR, String.Empty);
+                        DDLException.Throw(this, null, command, response, driveErrCode, driveErrDescription, ErrorCodes.NO_ERROR, String.Empty);
                     }
                     else
                     {
@@ -223,11 +223,11 @@ namespace DraleLix.Drive.EASComponents
 			}
             catch (Exception ex)
 			{
-                DriveErrorObject dem = new DriveErrorObject();
-                dem.ErrorCode = (int)ErrorCodes.NO_ERROR;
-                dem.LibraryErrorCode = (int)LibraryErrorCodes.UnknownException;
-                dem.LibraryErrorDescription = ex.Message;
-                errorObj = dem;
+                DriveErrorObject libraryError = new DriveErrorObject();
+                libraryError.ErrorCode = ErrorCodes.NO_ERROR;
+                libraryError.LibraryErrorCode = (int)LibraryErrorCodes.UnknownException;
+                libraryError.LibraryErrorDescription = ex.Message;
+                errorObj = libraryError;
                 return false;
 			}
 
@@ -472,8 +472,7 @@ namespace DraleLix.Drive.EASComponents
                 }
             }
 
-            uint res = uint.Parse(val);
-            return res;
+            return uint.Parse(val);
             }
             catch {return 0;}
 
@@ -481,13 +480,11 @@ namespace DraleLix.Drive.EASComponents
 
         internal static string ProceedError(string errData)
         {
-            string ret = String.Empty;
             // The character is cast to short, so values above 32767 wrap to negative numbers; the
             // sign is then dropped.
             short code = (short)errData[0];
             if (code < 0) code *= -1; // avoid DRV issues
-            ret = code.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            return ret;
+            return code.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         internal static string NormalizeHexString(string str)
@@ -504,20 +501,14 @@ namespace DraleLix.Drive.EASComponents
         internal static bool TryParseHexInt32(string str, out int val)
         {
             str = NormalizeHexString(str);
-            int ret;
-            bool success = Int32.TryParse(str, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out ret);
-            val = ret;
-            return success;
+            return Int32.TryParse(str, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out val);
         }
 
         internal static bool TryParseInt32(string str, out int val)
         {
-            int ret;
             // NumberStyles.Any allows signs, thousands separators and currency symbols under the
             // invariant culture.
-            bool success = Int32.TryParse(str, NumberStyles.Any, CultureInfo.InvariantCulture, out ret);
-            val = ret;
-            return success;
+            return Int32.TryParse(str, NumberStyles.Any, CultureInfo.InvariantCulture, out val);
         }
 
 		protected readonly string DOWNLOAD_RESPONSE_ACK_DATA = "ACK_DATA;";
