@@ -17,7 +17,7 @@ namespace DraleLix.Drive.EASComponents
 		/// Returns false with Load_Fail and an error text on timeout, on any other failure, or when
 		/// the transport is not USBCom.
 		/// </summary>
-		internal bool SendSimpliqRecords(string sstring, out UploadsAndDownloads.SimpliqDownloadFirmwareAck ack, out string error, uint timeout)
+		internal bool SendSimpliqRecords(string record, out UploadsAndDownloads.SimpliqDownloadFirmwareAck ack, out string error, uint timeout)
 		{
 			lock (_syncObject)
 			{
@@ -28,7 +28,7 @@ namespace DraleLix.Drive.EASComponents
 				{
 					try
 					{
-						usbCom.SendSimpliqRecords(sstring, out ack,timeout);
+						usbCom.SendSimpliqRecords(record, out ack,timeout);
 						error = null;
 						return true;
 					}

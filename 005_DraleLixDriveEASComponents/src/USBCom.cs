@@ -42,22 +42,22 @@ namespace DraleLix.Drive.EASComponents
                 // Keeps two restart runs from overlapping on this instance.
                 lock (_devconLockObj)
                 {
-                    using (var devconProccess = new Process())
+                    using (var devconProcess = new Process())
                     {
-                        devconProccess.StartInfo = new ProcessStartInfo(devconPath, args);
-                        devconProccess.StartInfo.UseShellExecute = false;
-                        devconProccess.StartInfo.CreateNoWindow = true;
-                        if (devconProccess.Start())
+                        devconProcess.StartInfo = new ProcessStartInfo(devconPath, args);
+                        devconProcess.StartInfo.UseShellExecute = false;
+                        devconProcess.StartInfo.CreateNoWindow = true;
+                        if (devconProcess.Start())
                         {
-                            int sucess = 0;
-                            while (!devconProccess.HasExited)
+                            int waits = 0;
+                            while (!devconProcess.HasExited)
                             {
-                                if (sucess > 400)
+                                if (waits > 400)
                                 {
-                                    devconProccess.Kill();
+                                    devconProcess.Kill();
                                     break;
                                 }
-                                sucess++;
+                                waits++;
                                 Thread.Sleep(50);
                             }
                         }
@@ -108,7 +108,7 @@ namespace DraleLix.Drive.EASComponents
         /// Each char is cast straight to a byte, so only chars up to 0xFF round-trip. An empty
         /// command yields just the carriage return.
         /// </summary>
-        private byte[] ConvertToCommandFormt(string command)
+        private byte[] ConvertToCommandFormat(string command)
         {
             var charArr = command.ToCharArray();
 
@@ -119,7 +119,7 @@ namespace DraleLix.Drive.EASComponents
             {
                 retVal[cnt] = (byte)charArr[cnt];
             }
-            retVal[cnt] = (byte)13;
+            retVal[cnt] = 13;
             return retVal;
         }
 
@@ -191,7 +191,7 @@ namespace DraleLix.Drive.EASComponents
 
             _port = new SerialPort(comPort)
             {
-                BaudRate = baudrate == 0 ? (int)19200 : (int)baudrate,
+                BaudRate = baudrate == 0 ? 19200 : (int)baudrate,
                 Parity = parity,
                 StopBits = System.IO.Ports.StopBits.One,
                 WriteBufferSize = 1024,
@@ -463,7 +463,7 @@ namespace DraleLix.Drive.EASComponents
         /// </summary>
         public void SendCommand(string command, out string response, int timeout)
         {
-            byte[] cmd = ConvertToCommandFormt(command);
+            byte[] cmd = ConvertToCommandFormat(command);
             bool _retry = false;
             try
             {
@@ -507,7 +507,7 @@ namespace DraleLix.Drive.EASComponents
             byte[] sendBytes;
             _port.DiscardInBuffer();
 
-            sendBytes = ConvertToCommandFormt(command);
+            sendBytes = ConvertToCommandFormat(command);
 
             _port.Write(sendBytes, 0, sendBytes.Length);
 
@@ -521,7 +521,7 @@ namespace DraleLix.Drive.EASComponents
         {
             _port.DiscardInBuffer();
 
-            byte[] sendBytes = ConvertToCommandFormt(command);
+            byte[] sendBytes = ConvertToCommandFormat(command);
 
             _port.Write(sendBytes, 0, sendBytes.Length);
 
@@ -534,13 +534,13 @@ namespace DraleLix.Drive.EASComponents
             Disconnect();
         }
 
-        internal void SendSimpliqRecords(string sstring, out SimpliqDownloadFirmwareAck ack, uint timeout)
+        internal void SendSimpliqRecords(string record, out SimpliqDownloadFirmwareAck ack, uint timeout)
         {
             // Sends the record and reads a single reply byte. 'A' to 'F' map to ack codes and
             // anything else counts as Load_Fail. A timeout throws to the caller.
             _port.ReadTimeout = (int)timeout;
             _port.DiscardInBuffer();
-            _port.Write(sstring);
+            _port.Write(record);
 
             char read = (char)_port.ReadByte();
             switch (read)
