@@ -244,12 +244,12 @@ namespace DraleLix.Drive.EASComponents
         private int ReadComBinary(out byte[] result, uint size, int timeout)
         {
             _stopwatch.Start();
-            bool timeoutFlag = false;
+            bool stop = false;
             bool isfinish = false;
             int currTimeout = timeout;
             result = new byte[0];
             var res = new List<byte>();
-            while (!timeoutFlag)
+            while (!stop)
             {
                 byte[] tempres = ActuallyReadBinary(currTimeout, size);
 
@@ -260,14 +260,14 @@ namespace DraleLix.Drive.EASComponents
                 if (res.Count >= size)
                 {
                     result = res.Take((int)size).ToArray();
-                    timeoutFlag = true;
+                    stop = true;
                     isfinish = true;
                 }
                 else
                 {
                     if (_stopwatch.ElapsedMilliseconds >= timeout)
                     {
-                        timeoutFlag = true;
+                        stop = true;
                         if (!isfinish)
                         {
                             // Final 100 ms read after expiry, so data arriving just at the
@@ -301,16 +301,16 @@ namespace DraleLix.Drive.EASComponents
         /// </summary>
         private bool ReadComBinaryBH(out byte[] result, int timeout, int sizeHeaders, int echoSize)
         {
-            int tempSizeHeaders = sizeHeaders;
+            int sizeData = sizeHeaders;
             _stopwatch.Start();
-            bool timeoutFlag = false;
+            bool stop = false;
             bool isfinish = false;
             int currTimeout = timeout;
             result = new byte[0];
             var res = new List<byte>();
-            while (!timeoutFlag)
+            while (!stop)
             {
-                var tempres = ActuallyReadBinary(currTimeout, (uint)tempSizeHeaders);
+                var tempres = ActuallyReadBinary(currTimeout, (uint)sizeData);
                 if (tempres != null)
                 {
                     res = res.Concat(tempres).ToList();
@@ -320,29 +320,29 @@ namespace DraleLix.Drive.EASComponents
                     // The echo of echoSize bytes precedes the header; GetHeaders needs at least 12
                     // bytes after it or it throws.
                     var headers = GetHeaders(res.Skip(echoSize).ToList());
-                    tempSizeHeaders = (headers.dataLength) * (headers.itemSize) + sizeHeaders;
+                    sizeData = (headers.dataLength) * (headers.itemSize) + sizeHeaders;
                 }
-                if (res.Count >= tempSizeHeaders)
+                if (res.Count >= sizeData)
                 {
-                    result = res.Take((int)tempSizeHeaders).ToArray();
-                    timeoutFlag = true;
+                    result = res.Take(sizeData).ToArray();
+                    stop = true;
                     isfinish = true;
                 }
                 else
                 {
                     if (_stopwatch.ElapsedMilliseconds >= timeout)
                     {
-                        timeoutFlag = true;
+                        stop = true;
                         if (!isfinish)
                         {
-                            tempres = ActuallyReadBinary(100, (uint)tempSizeHeaders);
+                            tempres = ActuallyReadBinary(100, (uint)sizeData);
                             if (tempres != null)
                             {
                                 res = res.Concat(tempres).ToList();
                             }
-                            if (res.Count >= tempSizeHeaders)
+                            if (res.Count >= sizeData)
                             {
-                                result = res.Take((int)tempSizeHeaders).ToArray();
+                                result = res.Take(sizeData).ToArray();
                                 isfinish = true;
                             }
                         }
@@ -354,7 +354,7 @@ namespace DraleLix.Drive.EASComponents
                 }
             }
             _stopwatch.Reset();
-            return result.Length == tempSizeHeaders;
+            return result.Length == sizeData;
         }
 
         /// <summary>
