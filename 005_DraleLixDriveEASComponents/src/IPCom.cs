@@ -316,7 +316,7 @@ namespace DraleLix.Drive.EASComponents
         }       
         #endregion
 
-        #region IRecorderCom Members
+        #region IComType Members
         /// <summary>  
         /// check if host is connected to drive        
         /// </summary> 
