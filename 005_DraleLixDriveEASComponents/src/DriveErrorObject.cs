@@ -46,7 +46,7 @@ namespace DraleLix.Drive.EASComponents
                        {
                            ErrorCode = errorCode,
                            ErrorDescription = errorDescription,
-                           LibraryErrorCode = 0,
+                           LibraryErrorCode = ErrorCodes.NO_ERROR,
                            LibraryErrorDescription = string.Empty
                        };
         }    
