@@ -216,18 +216,18 @@ namespace DraleLix.Drive.EASComponents.Personality
 
             // Any line that starts with '}' is cut down to just "}", which drops a typedef alias
             // written after the brace, so the later split on braces sees a clean block end.
-            string[] coutouts = version_h.Split(new char[] { '\n', '\r' });
-            for (int i = 0; i < coutouts.Count(); i++)
+            string[] lines = version_h.Split(new char[] { '\n', '\r' });
+            for (int i = 0; i < lines.Count(); i++)
             {
-                if (coutouts[i].StartsWith("}"))
+                if (lines[i].StartsWith("}"))
                 {
-                    coutouts[i] = "}";
+                    lines[i] = "}";
                 }
             }
 
             // After this split the parts alternate between header text (the enum, struct or
             // typedef name) and body text, so a header always comes just before the body it names.
-            string[] parts = string.Join("\n", coutouts).Split(new char[] { '{', '}' });     // Splitting data to blocks.
+            string[] parts = string.Join("\n", lines).Split(new char[] { '{', '}' });     // Splitting data to blocks.
             if (parts.Count() < 2)
             {
                 throw new Exception("Cannot parse personality file. Node version.h has no data blocks");
@@ -329,10 +329,10 @@ namespace DraleLix.Drive.EASComponents.Personality
             {
                 if (param is DriveStructureArray)
                 {
-                    var tmp = param as DriveStructureArray;
-                    if (tmp.EnumName == structName)
+                    var array = param as DriveStructureArray;
+                    if (array.EnumName == structName)
                     {
-                        return tmp;
+                        return array;
                     }
                 }
             }
@@ -430,47 +430,47 @@ namespace DraleLix.Drive.EASComponents.Personality
                     {
                         // TrimStart with an empty array trims whitespace. This matters because
                         // each part usually starts with a space after the comma.
-                        string part2 = part.TrimStart(new char[] { });
+                        string trimmedPart = part.TrimStart(new char[] { });
 
-                        if (part2.StartsWith("Help") == true)
+                        if (trimmedPart.StartsWith("Help") == true)
                         {
                             // Only the text between the first and second '=' is kept, so a value
                             // that itself holds '=' is cut short. A key with no '=' throws, which
                             // drops the whole line.
-                            argHelp = part2.Split(new char[] { '=' })[1].Replace("\\", " ").Replace("\"", " ").Trim();
+                            argHelp = trimmedPart.Split(new char[] { '=' })[1].Replace("\\", " ").Replace("\"", " ").Trim();
                         }
-                        else if (part2.StartsWith("Group") == true)
+                        else if (trimmedPart.StartsWith("Group") == true)
                         {
-                            argGroup = part2.Split(new char[] { '=' })[1].Replace("\\", " ").Replace("\"", " ").Trim();
+                            argGroup = trimmedPart.Split(new char[] { '=' })[1].Replace("\\", " ").Replace("\"", " ").Trim();
                         }
-                        else if (part2.StartsWith("View") == true)
+                        else if (trimmedPart.StartsWith("View") == true)
                         {
-                            argView = part2.Split(new char[] { '=' })[1].Replace("\\", " ").Replace("\"", " ").Trim();
+                            argView = trimmedPart.Split(new char[] { '=' })[1].Replace("\\", " ").Replace("\"", " ").Trim();
                         }
-                        else if (part2.StartsWith("Edit") == true)
+                        else if (trimmedPart.StartsWith("Edit") == true)
                         {
-                            argEdit = part2.Split(new char[] { '=' })[1].Replace("\\", " ").Replace("\"", " ").Trim();
+                            argEdit = trimmedPart.Split(new char[] { '=' })[1].Replace("\\", " ").Replace("\"", " ").Trim();
                         }
-                        else if (part2.StartsWith("Code") == true)
+                        else if (trimmedPart.StartsWith("Code") == true)
                         {
-                            argCode = part2.Split(new char[] { '=' })[1].Replace("\\", " ").Replace("\"", " ").Trim();
+                            argCode = trimmedPart.Split(new char[] { '=' })[1].Replace("\\", " ").Replace("\"", " ").Trim();
                         }
-                        else if (part2.StartsWith("Enum") == true)
+                        else if (trimmedPart.StartsWith("Enum") == true)
                         {
-                            argEnum = part2.Split(new char[] { '=' })[1].Replace("\\", " ").Replace("\"", " ").Trim();
+                            argEnum = trimmedPart.Split(new char[] { '=' })[1].Replace("\\", " ").Replace("\"", " ").Trim();
                         }
-                        else if (part2.StartsWith("Product") == true)
+                        else if (trimmedPart.StartsWith("Product") == true)
                         {
                             // The product value is parsed but never stored.
-                            string argProduct = part2.Split(new char[] { '=' })[1].Replace("\\", " ").Replace("\"", " ").Trim();
+                            string argProduct = trimmedPart.Split(new char[] { '=' })[1].Replace("\\", " ").Replace("\"", " ").Trim();
                         }
-                        else if (part2.StartsWith("Grade") == true)
+                        else if (trimmedPart.StartsWith("Grade") == true)
                         {
-                            argGrade = part2.Split(new char[] { '=' })[1].Replace("\\", " ").Replace("\"", " ").Trim();
+                            argGrade = trimmedPart.Split(new char[] { '=' })[1].Replace("\\", " ").Replace("\"", " ").Trim();
                         }
-                        else if (part2.StartsWith("Default") == true)
+                        else if (trimmedPart.StartsWith("Default") == true)
                         {
-                            argDefault = part2.Split(new char[] { '=' })[1].Replace("\\", " ").Replace("\"", " ").Trim();
+                            argDefault = trimmedPart.Split(new char[] { '=' })[1].Replace("\\", " ").Replace("\"", " ").Trim();
                         }
                     }
                 }
@@ -564,7 +564,7 @@ namespace DraleLix.Drive.EASComponents.Personality
             // Lines are split only on '\n', so a trailing '\r' is left in and then removed by
             // Trim.
             string[] lines = errors.Split(new char[] { '\n' });
-            int errorCode; ;
+            int errorCode;
             string[] items;
             foreach (string line in lines)
             {
