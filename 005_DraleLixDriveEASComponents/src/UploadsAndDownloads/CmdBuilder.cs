@@ -18,18 +18,18 @@ namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
         {
             string str = cmd.Substring(3);
             int size = Int32.Parse(str);
-            int[] pism = { size };
-            System.Collections.BitArray b = new System.Collections.BitArray(pism);
-            System.Collections.BitArray n2 = new System.Collections.BitArray(32, false);
+            int[] number = { size };
+            System.Collections.BitArray bits = new System.Collections.BitArray(number);
+            System.Collections.BitArray sizeBits = new System.Collections.BitArray(32, false);
             // BitArray built from an int array stores bit 0 as the least significant bit, so index
             // 20 is bit 20 of the number.
             for (int i = 20; i < 28; i++)
             {
-                n2[i - 20] = b[i];
+                sizeBits[i - 20] = bits[i];
             }
-            n2.CopyTo(pism, 0);
+            sizeBits.CopyTo(number, 0);
 
-            return (pism[0]);
+            return (number[0]);
         }
 
         public string GetUploadCommandStringValue(string cmd)
@@ -62,8 +62,8 @@ namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
             UInt16 packetSize; 
             UInt16 fileCheckSum; 
             UInt32 filelength;
-            UInt16 sourthPathLength;
-            byte[] sourthPath = new byte[2];
+            UInt16 sourcePathLength;
+            byte[] sourcePath = new byte[2];
             UInt16 target;
             UInt16 downLoadType;
             UInt16 packetCheckSum;
@@ -93,7 +93,7 @@ namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
                 }
                 fileCheckSum = CmdBuilder.CalculateChecksum(TempBigBuf, (len + 1)/2);
 
-                sourthPathLength = 2; sourthPath[0] = 0; sourthPath[0] = 0;
+                sourcePathLength = 2; sourcePath[0] = 0; sourcePath[0] = 0;
                 target = 0x0000; downLoadType = (UInt16)dt;
 
                 // 0x1234 marks the end of every packet, init and data alike.
@@ -122,11 +122,11 @@ namespace DraleLix.Drive.EASComponents.UploadsAndDownloads
                 packetBuffer[8] = temp[0]; packetBuffer[9] = temp[1]; 
                 packetBuffer[10] = temp[2]; packetBuffer[11] = temp[3];
 
-                temp = BitConverter.GetBytes(sourthPathLength);
+                temp = BitConverter.GetBytes(sourcePathLength);
                 packetBuffer[12] = temp[0];  packetBuffer[13] = temp[1];
                 
-                packetBuffer[14] = sourthPath[0]; 
-                packetBuffer[15] = sourthPath[1];
+                packetBuffer[14] = sourcePath[0]; 
+                packetBuffer[15] = sourcePath[1];
 
                 temp = BitConverter.GetBytes(target);
                 packetBuffer[16] = temp[0];  packetBuffer[17] = temp[1];
