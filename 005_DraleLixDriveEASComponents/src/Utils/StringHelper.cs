@@ -26,8 +26,8 @@ namespace DraleLix.Drive.EASComponents.Utils
         {
             // Each listed character becomes '_'. For example, "a.b-c" becomes "a_b_c". A null
             // source throws.
-            char[] cr = new char[] { '.', '/', '\\', ',', ':', '?', '!', '-' };
-            return cr.Aggregate(source, (current, t) => current.Replace(t, '_'));
+            char[] restrictedChars = new char[] { '.', '/', '\\', ',', ':', '?', '!', '-' };
+            return restrictedChars.Aggregate(source, (current, t) => current.Replace(t, '_'));
         }
 
 
@@ -837,9 +837,7 @@ namespace DraleLix.Drive.EASComponents.Utils
             {
                 return string.Empty;
             }
-            string resultString = inputString.Substring(beginPosition + passedString.Length);
-
-            return resultString;
+            return inputString.Substring(beginPosition + passedString.Length);
         }
 
         /// <summary>
