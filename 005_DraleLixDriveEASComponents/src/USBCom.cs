@@ -42,22 +42,22 @@ namespace DraleLix.Drive.EASComponents
                 // Keeps two restart runs from overlapping on this instance.
                 lock (_devconLockObj)
                 {
-                    using (var devconProccess = new Process())
+                    using (var devconProcess = new Process())
                     {
-                        devconProccess.StartInfo = new ProcessStartInfo(devconPath, args);
-                        devconProccess.StartInfo.UseShellExecute = false;
-                        devconProccess.StartInfo.CreateNoWindow = true;
-                        if (devconProccess.Start())
+                        devconProcess.StartInfo = new ProcessStartInfo(devconPath, args);
+                        devconProcess.StartInfo.UseShellExecute = false;
+                        devconProcess.StartInfo.CreateNoWindow = true;
+                        if (devconProcess.Start())
                         {
-                            int sucess = 0;
-                            while (!devconProccess.HasExited)
+                            int waits = 0;
+                            while (!devconProcess.HasExited)
                             {
-                                if (sucess > 400)
+                                if (waits > 400)
                                 {
-                                    devconProccess.Kill();
+                                    devconProcess.Kill();
                                     break;
                                 }
-                                sucess++;
+                                waits++;
                                 Thread.Sleep(50);
                             }
                         }
@@ -108,7 +108,7 @@ namespace DraleLix.Drive.EASComponents
         /// Each char is cast straight to a byte, so only chars up to 0xFF round-trip. An empty
         /// command yields just the carriage return.
         /// </summary>
-        private byte[] ConvertToCommandFormt(string command)
+        private byte[] ConvertToCommandFormat(string command)
         {
             var charArr = command.ToCharArray();
 
@@ -119,7 +119,7 @@ namespace DraleLix.Drive.EASComponents
             {
                 retVal[cnt] = (byte)charArr[cnt];
             }
-            retVal[cnt] = (byte)13;
+            retVal[cnt] = 13;
             return retVal;
         }
 
@@ -191,7 +191,7 @@ namespace DraleLix.Drive.EASComponents
 
             _port = new SerialPort(comPort)
             {
-                BaudRate = baudrate == 0 ? (int)19200 : (int)baudrate,
+                BaudRate = baudrate == 0 ? 19200 : (int)baudrate,
                 Parity = parity,
                 StopBits = System.IO.Ports.StopBits.One,
                 WriteBufferSize = 1024,
@@ -244,12 +244,12 @@ namespace DraleLix.Drive.EASComponents
         private int ReadComBinary(out byte[] result, uint size, int timeout)
         {
             _stopwatch.Start();
-            bool timeoutFlag = false;
+            bool stop = false;
             bool isfinish = false;
             int currTimeout = timeout;
             result = new byte[0];
             var res = new List<byte>();
-            while (!timeoutFlag)
+            while (!stop)
             {
                 byte[] tempres = ActuallyReadBinary(currTimeout, size);
 
@@ -260,14 +260,14 @@ namespace DraleLix.Drive.EASComponents
                 if (res.Count >= size)
                 {
                     result = res.Take((int)size).ToArray();
-                    timeoutFlag = true;
+                    stop = true;
                     isfinish = true;
                 }
                 else
                 {
                     if (_stopwatch.ElapsedMilliseconds >= timeout)
                     {
-                        timeoutFlag = true;
+                        stop = true;
                         if (!isfinish)
                         {
                             // Final 100 ms read after expiry, so data arriving just at the
@@ -301,16 +301,16 @@ namespace DraleLix.Drive.EASComponents
         /// </summary>
         private bool ReadComBinaryBH(out byte[] result, int timeout, int sizeHeaders, int echoSize)
         {
-            int tempSizeHeaders = sizeHeaders;
+            int sizeData = sizeHeaders;
             _stopwatch.Start();
-            bool timeoutFlag = false;
+            bool stop = false;
             bool isfinish = false;
             int currTimeout = timeout;
             result = new byte[0];
             var res = new List<byte>();
-            while (!timeoutFlag)
+            while (!stop)
             {
-                var tempres = ActuallyReadBinary(currTimeout, (uint)tempSizeHeaders);
+                var tempres = ActuallyReadBinary(currTimeout, (uint)sizeData);
                 if (tempres != null)
                 {
                     res = res.Concat(tempres).ToList();
@@ -320,29 +320,29 @@ namespace DraleLix.Drive.EASComponents
                     // The echo of echoSize bytes precedes the header; GetHeaders needs at least 12
                     // bytes after it or it throws.
                     var headers = GetHeaders(res.Skip(echoSize).ToList());
-                    tempSizeHeaders = (headers.dataLength) * (headers.itemSize) + sizeHeaders;
+                    sizeData = (headers.dataLength) * (headers.itemSize) + sizeHeaders;
                 }
-                if (res.Count >= tempSizeHeaders)
+                if (res.Count >= sizeData)
                 {
-                    result = res.Take((int)tempSizeHeaders).ToArray();
-                    timeoutFlag = true;
+                    result = res.Take(sizeData).ToArray();
+                    stop = true;
                     isfinish = true;
                 }
                 else
                 {
                     if (_stopwatch.ElapsedMilliseconds >= timeout)
                     {
-                        timeoutFlag = true;
+                        stop = true;
                         if (!isfinish)
                         {
-                            tempres = ActuallyReadBinary(100, (uint)tempSizeHeaders);
+                            tempres = ActuallyReadBinary(100, (uint)sizeData);
                             if (tempres != null)
                             {
                                 res = res.Concat(tempres).ToList();
                             }
-                            if (res.Count >= tempSizeHeaders)
+                            if (res.Count >= sizeData)
                             {
-                                result = res.Take((int)tempSizeHeaders).ToArray();
+                                result = res.Take(sizeData).ToArray();
                                 isfinish = true;
                             }
                         }
@@ -354,7 +354,7 @@ namespace DraleLix.Drive.EASComponents
                 }
             }
             _stopwatch.Reset();
-            return result.Length == tempSizeHeaders;
+            return result.Length == sizeData;
         }
 
         /// <summary>
@@ -463,7 +463,7 @@ namespace DraleLix.Drive.EASComponents
         /// </summary>
         public void SendCommand(string command, out string response, int timeout)
         {
-            byte[] cmd = ConvertToCommandFormt(command);
+            byte[] cmd = ConvertToCommandFormat(command);
             bool _retry = false;
             try
             {
@@ -507,7 +507,7 @@ namespace DraleLix.Drive.EASComponents
             byte[] sendBytes;
             _port.DiscardInBuffer();
 
-            sendBytes = ConvertToCommandFormt(command);
+            sendBytes = ConvertToCommandFormat(command);
 
             _port.Write(sendBytes, 0, sendBytes.Length);
 
@@ -521,7 +521,7 @@ namespace DraleLix.Drive.EASComponents
         {
             _port.DiscardInBuffer();
 
-            byte[] sendBytes = ConvertToCommandFormt(command);
+            byte[] sendBytes = ConvertToCommandFormat(command);
 
             _port.Write(sendBytes, 0, sendBytes.Length);
 
@@ -534,13 +534,13 @@ namespace DraleLix.Drive.EASComponents
             Disconnect();
         }
 
-        internal void SendSimpliqRecords(string sstring, out SimpliqDownloadFirmwareAck ack, uint timeout)
+        internal void SendSimpliqRecords(string record, out SimpliqDownloadFirmwareAck ack, uint timeout)
         {
             // Sends the record and reads a single reply byte. 'A' to 'F' map to ack codes and
             // anything else counts as Load_Fail. A timeout throws to the caller.
             _port.ReadTimeout = (int)timeout;
             _port.DiscardInBuffer();
-            _port.Write(sstring);
+            _port.Write(record);
 
             char read = (char)_port.ReadByte();
             switch (read)
