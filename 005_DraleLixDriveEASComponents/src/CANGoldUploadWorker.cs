@@ -33,14 +33,14 @@ namespace DraleLix.Drive.EASComponents
             return res;
         }
 
-        protected override byte[] UploadDataFromAdress(uint address, uint size, int percentageOfTheProcess)
+        protected override byte[] UploadDataFromAddress(uint address, uint size, int percentageOfTheProcess)
         {
             // Odd sizes are rounded up by one byte, so every CAN request asks for whole 16-bit
             // words.
             if ((size % 2) != 0)
-            { return base.UploadDataFromAdress(address, size + 1, percentageOfTheProcess); }
+            { return base.UploadDataFromAddress(address, size + 1, percentageOfTheProcess); }
             else
-            { return base.UploadDataFromAdress(address, size, percentageOfTheProcess); }
+            { return base.UploadDataFromAddress(address, size, percentageOfTheProcess); }
         }
     }
 }

@@ -31,7 +31,7 @@ namespace DraleLix.Drive.EASComponents
             byte[] data = null;
             // The table of contents spans 0x10000..0x100ff inclusive, so 256 bytes, and takes the
             // first 10 percent of progress.
-            data = UploadDataFromAdress(TOC1_start, TOC1_finish - TOC1_start + 1, 10);
+            data = UploadDataFromAddress(TOC1_start, TOC1_finish - TOC1_start + 1, 10);
             if (data == null)
             {
                 return;
@@ -92,7 +92,7 @@ namespace DraleLix.Drive.EASComponents
                         // a stamp, each little-endian after the byte swap.
                         uint paramsVectorSize = 6;
                         byte[] paramsVector = null;
-                        paramsVector = UploadDataFromAdress(paramsStart, paramsVectorSize, 0);
+                        paramsVector = UploadDataFromAddress(paramsStart, paramsVectorSize, 0);
                         if (paramsVector == null)
                         {
                             updownModel.ChangeDescriptionWithoutEvent("Failed to upload data from the Drive");
@@ -122,7 +122,7 @@ namespace DraleLix.Drive.EASComponents
 
             // The main body gets 90 percent of progress, so with the first 10 percent it reaches
             // 100.
-            data = UploadDataFromAdress(address, size, 90);
+            data = UploadDataFromAddress(address, size, 90);
             if (data == null)
             {
                 return;
@@ -136,7 +136,7 @@ namespace DraleLix.Drive.EASComponents
                         // An all-ones startBinar5 means no fifth binary, and a two-byte 0xFF
                         // placeholder is saved instead.
                         if (toc.startBinar5 < 0xFFFFFFFF)
-                        { data2 = UploadDataFromAdress(Personality_start + toc.startBinar5 - toc.startOFtext1, toc.lenBinar5, 0); }
+                        { data2 = UploadDataFromAddress(Personality_start + toc.startBinar5 - toc.startOFtext1, toc.lenBinar5, 0); }
                         else
                         { data2 = new byte[] { 0xff, 0xff }; }
 
@@ -221,7 +221,7 @@ namespace DraleLix.Drive.EASComponents
         /// Reads size bytes in pieces of at most PortionSize (120) bytes; returns null on cancel or
         /// on any failed piece, with the status already set.
         /// </summary>
-        protected virtual byte[] UploadDataFromAdress(uint address, uint size, int percentageOfTheProcess)
+        protected virtual byte[] UploadDataFromAddress(uint address, uint size, int percentageOfTheProcess)
         {
             // Progress is added on top of what earlier reads already reported, so several calls
             // share one 0..100 scale.
@@ -338,7 +338,7 @@ namespace DraleLix.Drive.EASComponents
         /// </summary>
         private bool IsProgramInDebugMode(uint startAddress)
         {
-            byte[] data = UploadDataFromAdress(startAddress + 16, 4, 0);
+            byte[] data = UploadDataFromAddress(startAddress + 16, 4, 0);
 
             if (data == null)
             {

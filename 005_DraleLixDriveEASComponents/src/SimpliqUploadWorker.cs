@@ -110,7 +110,7 @@ namespace DraleLix.Drive.EASComponents
             textToc.startOFtext9 = toc.StartText9; textToc.lenOFtext9 = toc.LengthText9;
             textToc.startOFtext10 = toc.StartText10; textToc.lenOFtext10 = toc.LengthText10;
 
-            byte[] data = UploadDataFromAdress(textStart, textEnd - textStart, 85);
+            byte[] data = UploadDataFromAddress(textStart, textEnd - textStart, 85);
             if (data == null)
             {
                 return;
@@ -119,7 +119,7 @@ namespace DraleLix.Drive.EASComponents
             byte[] bin5Data;
             if (toc.LengthBinary5 != 0 && toc.LengthBinary5 != 0xFFFF)
             {
-                bin5Data = UploadDataFromAdress(toc.StartBinary5, toc.LengthBinary5, 5);
+                bin5Data = UploadDataFromAddress(toc.StartBinary5, toc.LengthBinary5, 5);
                 if (bin5Data == null)
                 {
                     return;
@@ -159,14 +159,14 @@ namespace DraleLix.Drive.EASComponents
         {
             UploadBinSettings settings = updownModel.Settings as UploadBinSettings;
 
-            byte[] pointer = UploadDataFromAdress(ParamsPointerAddress, 4, 0);
+            byte[] pointer = UploadDataFromAddress(ParamsPointerAddress, 4, 0);
             if (pointer == null)
             {
                 return;
             }
             uint address = ToUInt32(pointer, 0);
 
-            byte[] header = UploadDataFromAdress(address, 6, 5);
+            byte[] header = UploadDataFromAddress(address, 6, 5);
             if (header == null)
             {
                 return;
@@ -180,7 +180,7 @@ namespace DraleLix.Drive.EASComponents
                 return;
             }
 
-            byte[] data = UploadDataFromAdress(address + 6, (uint)words * 2, 90);
+            byte[] data = UploadDataFromAddress(address + 6, (uint)words * 2, 90);
             if (data == null)
             {
                 return;
@@ -224,7 +224,7 @@ namespace DraleLix.Drive.EASComponents
             }
             uint address = toc.StartUserProgramPartition;
 
-            byte[] header = UploadDataFromAdress(address, ProgramHeaderSize, 0);
+            byte[] header = UploadDataFromAddress(address, ProgramHeaderSize, 0);
             if (header == null)
             {
                 return;
@@ -238,7 +238,7 @@ namespace DraleLix.Drive.EASComponents
                 return;
             }
 
-            byte[] data = UploadDataFromAdress(address, textOffset + textLength, 90);
+            byte[] data = UploadDataFromAddress(address, textOffset + textLength, 90);
             if (data == null)
             {
                 return;
@@ -276,7 +276,7 @@ namespace DraleLix.Drive.EASComponents
         {
             toc = new SIQ_TOC();
             int size = Marshal.SizeOf(typeof(SIQ_TOC));
-            byte[] data = UploadDataFromAdress(TOC_start, (uint)size, 5);
+            byte[] data = UploadDataFromAddress(TOC_start, (uint)size, 5);
             if (data == null)
             {
                 return false;
@@ -305,7 +305,7 @@ namespace DraleLix.Drive.EASComponents
         /// on a failed portion, with the status already set. The percentage share is added to the
         /// percent reached before the call.
         /// </summary>
-        private byte[] UploadDataFromAdress(uint address, uint size, int percentageOfTheProcess)
+        private byte[] UploadDataFromAddress(uint address, uint size, int percentageOfTheProcess)
         {
             int percentTilNow = updownModel.Percent;
             byte[] data = new byte[size];

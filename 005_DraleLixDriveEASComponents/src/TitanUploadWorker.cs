@@ -21,7 +21,7 @@ namespace DraleLix.Drive.EASComponents
             updownModel.Description = "Uploading";
             updownModel.OperationStatus = OPERATION_STATUS.STARTED;
             byte[] data = null;
-            data = UploadDataFromAdress(TOC1_start, TOC1_finish, 10); //This is 10%
+            data = UploadDataFromAddress(TOC1_start, TOC1_finish, 10); //This is 10%
             if (data == null)
                 return;
 
@@ -51,7 +51,7 @@ namespace DraleLix.Drive.EASComponents
 
             // For operation types other than personality, start and size stay 0, so no chunks are
             // read and an empty array comes back.
-            data = UploadDataFromAdress(start, size, 86); // This is 86%, the last 4% are bin 5
+            data = UploadDataFromAddress(start, size, 86); // This is 86%, the last 4% are bin 5
             if (data == null)
                 return;
 
@@ -60,7 +60,7 @@ namespace DraleLix.Drive.EASComponents
                 case OPERATION_TYPE.UPLOAD_PERSONALITY:
                     byte[] bin5Data = null;
                     // The last share of 4 brings Percent to 100.
-                    bin5Data = UploadDataFromAdress((uint)(TOC1_start + toc.startBinar5), toc.lenBinar5, 4);
+                    bin5Data = UploadDataFromAddress((uint)(TOC1_start + toc.startBinar5), toc.lenBinar5, 4);
                     if (bin5Data == null)
                         return;
                     string version;
@@ -107,7 +107,7 @@ namespace DraleLix.Drive.EASComponents
         /// Reads size bytes from address in PortionSize chunks; returns null on cancel or any chunk
         /// failure, with status already set.
         /// </summary>
-        protected virtual byte[] UploadDataFromAdress(uint address, uint size, int percentageOfTheProcess)
+        protected virtual byte[] UploadDataFromAddress(uint address, uint size, int percentageOfTheProcess)
         {
             int startProgress = updownModel.Percent;
             byte[] data = new byte[size];
