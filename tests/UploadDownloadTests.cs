@@ -481,7 +481,7 @@ namespace DriveTests
         public void FoeParametersFile_TakesEachParameterFromItsOwnBytes()
         {
             byte[] data = Enumerable.Range(100, 80).SelectMany(i => BitConverter.GetBytes(i)).ToArray();
-            new ParametersBinWriter(PathOf("params.xml"), data, "1.0", DriveHardwareType.Gold).WriteFoEParamrtersFile(
+            new ParametersBinWriter(PathOf("params.xml"), data, "1.0", DriveHardwareType.Gold).WriteFoEParametersFile(
                 new DrivePersonalityModel(Path.Combine(AppContext.BaseDirectory, "Personality.xml")), "0");
             System.Xml.Linq.XElement commands = System.Xml.Linq.XDocument.Load(PathOf("FoePrmparams.xml")).Root.Element("Command");
 

@@ -360,7 +360,7 @@ namespace DraleLix.Drive.EASComponents
             UploadBinSettings settings = updownModel.Settings as UploadBinSettings;
             if (settings.CreateFoEXml)
             {
-                pbw.WriteFoEParamrtersFile(updownModel.Communication.PersonalityModel, string.Format("{0:X}", GetCRC()));
+                pbw.WriteFoEParametersFile(updownModel.Communication.PersonalityModel, string.Format("{0:X}", GetCRC()));
             }
         }
 

@@ -73,7 +73,7 @@ namespace DraleLix.Drive.EASComponents
         /// into data depend on that order. Reordering the parameters shifts every value read after
         /// the change.
         /// </summary>
-        internal void WriteFoEParamrtersFile(Personality.DrivePersonalityModel personality, string checksum)
+        internal void WriteFoEParametersFile(Personality.DrivePersonalityModel personality, string checksum)
         {
 
             if (personality == null)
@@ -100,7 +100,7 @@ namespace DraleLix.Drive.EASComponents
                     payloadOffset = payloadOffset + sizeOfParam;
                     if ((parameter as Personality.DriveParameterModel).Edit)
                     {
-                        AddCommandToXml(xmlCommands, parameter.Name + "_1", parameter.Name, "", "1", BytesoString(value, parameter.ValueType));
+                        AddCommandToXml(xmlCommands, parameter.Name + "_1", parameter.Name, "", "1", BytesToString(value, parameter.ValueType));
                     }
                 }
                 else if (parameter is Personality.DriveStructureArray)
@@ -118,7 +118,7 @@ namespace DraleLix.Drive.EASComponents
                         {
                             // Each node name joins the parameter name and subindex, e.g. "XY_2",
                             // so the names stay unique within Command.
-                            AddCommandToXml(xmlCommands, parameter.Name + "_" + i.ToString(), parameter.Name, "", i.ToString(), BytesoString(value, x.ValueType));
+                            AddCommandToXml(xmlCommands, parameter.Name + "_" + i.ToString(), parameter.Name, "", i.ToString(), BytesToString(value, x.ValueType));
                         }
                     }
                 }
@@ -133,7 +133,7 @@ namespace DraleLix.Drive.EASComponents
                         payloadOffset += sizeOfParam;
                         if (item.View && item.Edit)
                         {
-                            AddCommandToXml(xmlCommands, parameter.Name + "_" + i.ToString(), parameter.Name, "", i.ToString(), BytesoString(value, parameter.ValueType));
+                            AddCommandToXml(xmlCommands, parameter.Name + "_" + i.ToString(), parameter.Name, "", i.ToString(), BytesToString(value, parameter.ValueType));
                         }
                     }
                 }
@@ -175,7 +175,7 @@ namespace DraleLix.Drive.EASComponents
         /// Decodes value in the machine byte order. It needs at least as many bytes as the type's
         /// size, or BitConverter throws.
         /// </summary>
-        private string BytesoString(byte[] value, Type type)
+        private string BytesToString(byte[] value, Type type)
         {
             if (type == typeof(Int16))
             {

@@ -42,19 +42,19 @@ namespace DraleLix.Drive.EASComponents
             this.responsesData = responsesData;
         }
         #region Internal Methods
-        internal void WriteParamrtersFile()
+        internal void WriteParametersFile()
         {
 
             string textualFileHeader = GetTextualFileHeader(version, palVersion, crc.ToString());
             // The header is inserted into the shared list itself, so each call adds another header
-            // line. WriteFoEParamrtersFile run after this also sees the header as its first line.
+            // line. WriteFoEParametersFile run after this also sees the header as its first line.
             responsesData.Insert(0, textualFileHeader);
             StreamWriter parametersBundleFileStream = new StreamWriter(path, false);
             responsesData.ForEach(parametersBundleFileStream.WriteLine);
             parametersBundleFileStream.Close();
         }
 
-        internal void WriteFoEParamrtersFile()
+        internal void WriteFoEParametersFile()
         {
             XElement xmlCommands = new XElement("Command");
             // The trailing USB and UDP communication entries are excluded. This needs the list to

@@ -199,7 +199,7 @@ namespace DraleLix.Drive.EASComponents
                 if (settings.CreateFoEXml)
                 {
                     // SimplIQ drives have no OV[52] checksum, so 0 is written as for Gold.
-                    pbw.WriteFoEParamrtersFile(updownModel.Communication.PersonalityModel, string.Format("{0:X}", 0));
+                    pbw.WriteFoEParametersFile(updownModel.Communication.PersonalityModel, string.Format("{0:X}", 0));
                 }
             }
             catch (Exception ex)

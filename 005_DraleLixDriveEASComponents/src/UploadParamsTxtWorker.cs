@@ -292,11 +292,11 @@ namespace DraleLix.Drive.EASComponents
 
                 ParametersTxtWriter writer = new ParametersTxtWriter(model.StorePath, sortedResponses, GetVersion(), GetSerialNumber(), GetPalVersion(), GetCRC());
 
-                writer.WriteParamrtersFile();
+                writer.WriteParametersFile();
                 if ((model.Settings as UploadTxtSettings).CreateFoEXml)
                 {
                     writer.SetResponsesData(responsesData);
-                    writer.WriteFoEParamrtersFile();
+                    writer.WriteFoEParametersFile();
 
                 }
             }
