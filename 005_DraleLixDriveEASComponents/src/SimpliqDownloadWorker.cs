@@ -187,7 +187,7 @@ namespace DraleLix.Drive.EASComponents
             // get address to download
             uint downloadAddress;
             IDriveErrorObject error;
-            if (!GetParamatersAddressToDownload(out downloadAddress, out error))
+            if (!GetParametersAddressToDownload(out downloadAddress, out error))
             {
                 updownModel.ChangeDescriptionWithoutEvent(((DriveErrorObject)error).GetRelevantDescription());
                 updownModel.OperationStatus = OPERATION_STATUS.FAILED;
@@ -250,7 +250,7 @@ namespace DraleLix.Drive.EASComponents
         /// <param name="address">The address of the parameters will be passed here</param>
         /// <param name="error">If there's an error the error object will be passed here</param>
         /// <returns>True if succeed, false if failed</returns>
-        private bool GetParamatersAddressToDownload(out uint address, out IDriveErrorObject error)
+        private bool GetParametersAddressToDownload(out uint address, out IDriveErrorObject error)
         {
             address = 0;
             string strResponse;
@@ -273,9 +273,9 @@ namespace DraleLix.Drive.EASComponents
                 return false;
             }
             // get the address
-            char seperator = '\u001B';
+            char separator = '\u001B';
             int end = -1;
-            end = strResponse.IndexOf(seperator);
+            end = strResponse.IndexOf(separator);
             if (end < 0)
             {
                 error = new DriveErrorObject { LibraryErrorCode = (int)DRIVE_ERRORS.UNEXPECTED_REPLY_FROM_DRIVE, LibraryErrorDescription = "Cannot get the address for download" };
@@ -449,9 +449,9 @@ namespace DraleLix.Drive.EASComponents
             updownModel.Description = "Starting";
             // A percent of -1 is used throughout for steps whose progress is unknown.
             updownModel.Percent = -1;
-            SimpliqFirmwareReader text = new SimpliqFirmwareReader(updownModel.StorePath);
+            SimpliqFirmwareReader fileReader = new SimpliqFirmwareReader(updownModel.StorePath);
 
-            if (!text.Init())
+            if (!fileReader.Init())
             {
                 updownModel.ChangeDescriptionWithoutEvent("The file is corrupted");
                 updownModel.OperationStatus = OPERATION_STATUS.FAILED;
@@ -460,7 +460,7 @@ namespace DraleLix.Drive.EASComponents
 
             // Write the file to DSP1
             
-            if (DownloadFirmwareToDSP1(text) != SimpliqDownloadFirmwareAck.Load_Finish)
+            if (DownloadFirmwareToDSP1(fileReader) != SimpliqDownloadFirmwareAck.Load_Finish)
             {
                 updownModel.ChangeDescriptionWithoutEvent("The Download for DSP1 failed");
                 updownModel.OperationStatus = OPERATION_STATUS.FAILED;
@@ -479,7 +479,7 @@ namespace DraleLix.Drive.EASComponents
             
             // DSP2 is only programmed on absolute-encoder drives; otherwise the flow goes straight
             // from DSP1 to the flash sectors.
-            if (isAbsoluteSimplIq && DownloadFirmwareToDSP2(text) != SimpliqDownloadFirmwareAck.Load_Finish)
+            if (isAbsoluteSimplIq && DownloadFirmwareToDSP2(fileReader) != SimpliqDownloadFirmwareAck.Load_Finish)
             {
                 updownModel.Description = "The Download for DSP2 failed";
                 updownModel.Percent = 0;
@@ -488,7 +488,7 @@ namespace DraleLix.Drive.EASComponents
             }
             
             // DownloadFlashSectors sets the final FINISHED or FAILED status itself.
-            DownloadFlashSectors(text);
+            DownloadFlashSectors(fileReader);
 
         }
 
@@ -653,9 +653,9 @@ namespace DraleLix.Drive.EASComponents
 
             DriveRS232Communication comm = (DriveRS232Communication)updownModel.Communication;
 
-            for (int i2 = 0; i2 < fileReader.DSP2.Count; i2++)
+            for (int line = 0; line < fileReader.DSP2.Count; line++)
             {
-                currentLine = fileReader.DSP2[i2] as string;
+                currentLine = fileReader.DSP2[line] as string;
                 byte[] tempArray = new byte[currentLine.Length];
 
                 for (i = 0; i < currentLine.Length; i++)
@@ -665,9 +665,9 @@ namespace DraleLix.Drive.EASComponents
 
                 strRes = string.Empty;
 
-                if (!comm.SendSimpliqRecords(currentLine, out SimpliqDownloadFirmwareAck ack, out string t, 2000))
+                if (!comm.SendSimpliqRecords(currentLine, out SimpliqDownloadFirmwareAck ack, out string sendError, 2000))
                 {
-                    updownModel.ChangeDescriptionWithoutEvent(t);
+                    updownModel.ChangeDescriptionWithoutEvent(sendError);
                     updownModel.OperationStatus = OPERATION_STATUS.FAILED;
                     return SimpliqDownloadFirmwareAck.Load_Fail;
                 }
@@ -675,7 +675,7 @@ namespace DraleLix.Drive.EASComponents
 
                 if (ack == SimpliqDownloadFirmwareAck.ACK || ack == SimpliqDownloadFirmwareAck.NACK)
                 {
-                    updownModel.Percent = (int)((i2 / (double)fileReader.DSP2.Count) * 100);
+                    updownModel.Percent = (int)((line / (double)fileReader.DSP2.Count) * 100);
                 }
                 else
                 {
@@ -846,37 +846,37 @@ namespace DraleLix.Drive.EASComponents
                 portionMaxSize++;
             }
             uint nextIndex = 0;
-            uint length1 = 0;
+            uint portionLength = 0;
             uint tempAddress = flashAddress;
             byte[] partArray = null;
             while (nextIndex < dataArray.Length)
             {
                 if (dataArray.Length - nextIndex < portionMaxSize)
                 {
-                    length1 = (uint)(dataArray.Length - nextIndex);
+                    portionLength = (uint)(dataArray.Length - nextIndex);
                     
                 }
                 else
                 {
-                    length1 = portionMaxSize;
+                    portionLength = portionMaxSize;
                 }
 
-                partArray = new byte[length1];
+                partArray = new byte[portionLength];
 
-                for (int i = 0; i < length1; i++)
+                for (int i = 0; i < portionLength; i++)
                 {
                     partArray[i] = dataArray[nextIndex + i];
                 }
 
-                if (!DownloadPortion(tempAddress, length1, partArray))
+                if (!DownloadPortion(tempAddress, portionLength, partArray))
                 {
                     updownModel.ChangeDescriptionWithoutEvent("Download Portion Failed");
                     updownModel.OperationStatus = OPERATION_STATUS.FAILED;
                     return false;
                 }
                 // increase pointers
-                tempAddress += length1;
-                nextIndex += length1;
+                tempAddress += portionLength;
+                nextIndex += portionLength;
                 // Progress here restarts from 0 for each image rather than carrying on from the
                 // overall percent.
                 updownModel.Percent = (int)(((double)nextIndex / fullLength) * 100);
