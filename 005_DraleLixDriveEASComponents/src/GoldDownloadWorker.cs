@@ -329,7 +329,7 @@ namespace DraleLix.Drive.EASComponents
                     // Block progress uses the part of the bar that remains after the init steps,
                     // scaled by mulVal. For example, with beforeDwldPrcnt 5, mulVal 40 and 56 of
                     // 112 bytes sent, the result is 5 + 20 = 25.
-                    model.Percent = (int)(beforeDwldPrcnt + (int)(((double)index / (double)fixedData.Length) * mulVal));
+                    model.Percent = beforeDwldPrcnt + (int)(((double)index / (double)fixedData.Length) * mulVal);
                     model.OperationStatus = UploadsAndDownloads.OPERATION_STATUS.PROGRESSED;
                 }
             }

@@ -219,8 +219,8 @@ namespace DraleLix.Drive.EASComponents
 
             for (indexOfByteArray = 0; indexOfByteArray < numOfDataElements; indexOfByteArray += 2)
             {
-                temporaryByteArray[1] = (byte)data[indexOfByteArray];
-                temporaryByteArray[0] = (byte)data[indexOfByteArray + 1];
+                temporaryByteArray[1] = data[indexOfByteArray];
+                temporaryByteArray[0] = data[indexOfByteArray + 1];
                 tmpWord = BitConverter.ToUInt16(temporaryByteArray, 0);
                 str += tmpWord.ToString("X4");
 

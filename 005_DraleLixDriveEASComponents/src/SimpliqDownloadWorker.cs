@@ -80,7 +80,7 @@ namespace DraleLix.Drive.EASComponents
             CheckSumArray[3] = 0x23;   //#
             for (int i = 0; i < data.Length; i++)
             {
-                CheckSumArray[i + 4] = (byte)data[i];
+                CheckSumArray[i + 4] = data[i];
             }
 
             // The checksum covers the "DL##" prefix bytes followed by the raw data, not the hex
@@ -149,7 +149,7 @@ namespace DraleLix.Drive.EASComponents
                 }
                 else
                 {
-                    PortionDownloadSize = (uint)data.Length - (uint)nextIndex;
+                    PortionDownloadSize = (uint)data.Length - nextIndex;
                     // The last short chunk gets its own exactly sized buffer, because
                     // DownloadPortion sends the whole buffer; reusing the full-size buffer would
                     // send stale bytes from the previous chunk.
@@ -158,7 +158,7 @@ namespace DraleLix.Drive.EASComponents
 
                 for (int i = 0; i < PortionDownloadSize; i++)
                 {
-                    partArray[i] = data[(uint)(nextIndex) + i];
+                    partArray[i] = data[nextIndex + i];
                 }
                     
 

@@ -39,7 +39,7 @@ namespace DraleLix.Drive.EASComponents
                     start = TOC1_finish;
                     // Personality data lies between the end of the TOC and the first binary area,
                     // so its length is startBinar1 minus 512.
-                    size = (uint)(toc.startBinar1 - TOC1_finish);
+                    size = toc.startBinar1 - TOC1_finish;
                     break;
                 case OPERATION_TYPE.UPLOAD_BIN_PARAMS:
                     break;
@@ -60,7 +60,7 @@ namespace DraleLix.Drive.EASComponents
                 case OPERATION_TYPE.UPLOAD_PERSONALITY:
                     byte[] bin5Data = null;
                     // The last share of 4 brings Percent to 100.
-                    bin5Data = UploadDataFromAddress((uint)(TOC1_start + toc.startBinar5), toc.lenBinar5, 4);
+                    bin5Data = UploadDataFromAddress(TOC1_start + toc.startBinar5, toc.lenBinar5, 4);
                     if (bin5Data == null)
                         return;
                     string version;
@@ -125,7 +125,7 @@ namespace DraleLix.Drive.EASComponents
                 }
                 else
                 {
-                    sizeToSend = (ushort)PortionSize;
+                    sizeToSend = PortionSize;
                 }
                 var cmd = UploadDownloadHelper.CreateTitanUploadCmd(TitanUploadTypes.TOCAndPersonality, address + offset,
                     sizeToSend, true);
