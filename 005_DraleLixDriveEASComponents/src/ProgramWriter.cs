@@ -34,17 +34,17 @@ namespace DraleLix.Drive.EASComponents
                 File.Delete(this.Path);
             }
             // Bytes 12 and 16 hold the start offset and length of the text backup section in data.
-            UInt32 sec_4 = BitConverter.ToUInt32(data, 12);
-            UInt32 sec_5 = BitConverter.ToUInt32(data, 16);
+            UInt32 textBackupOffset = BitConverter.ToUInt32(data, 12);
+            UInt32 textBackupLength = BitConverter.ToUInt32(data, 16);
             if (isSimpliq)
             {
-                sec_4 = DataConverter.convertBig2LittelEndian(sec_4);
-                sec_4 = DataConverter.InvertSwap_4(sec_4);
-                sec_5 = DataConverter.convertBig2LittelEndian(sec_5);
-                sec_5 = DataConverter.InvertSwap_4(sec_5);
+                textBackupOffset = DataConverter.convertBig2LittelEndian(textBackupOffset);
+                textBackupOffset = DataConverter.InvertSwap_4(textBackupOffset);
+                textBackupLength = DataConverter.convertBig2LittelEndian(textBackupLength);
+                textBackupLength = DataConverter.InvertSwap_4(textBackupLength);
             }
             // A length of 0 or all ones means no text backup is stored.
-            if (sec_5 == 0 || sec_5 == 0xffffffff)
+            if (textBackupLength == 0 || textBackupLength == 0xffffffff)
             {
                 throw new Exception("Program is in Release mode or not exist");
             }
@@ -52,11 +52,11 @@ namespace DraleLix.Drive.EASComponents
             string programContent;
             if (isSimpliq)
             {
-                programContent = BinaryToStringSimpliq(sec_4, sec_5);
+                programContent = BinaryToStringSimpliq(textBackupOffset, textBackupLength);
             }
             else
             {
-                programContent = BinaryToStringGold(sec_4, sec_5);
+                programContent = BinaryToStringGold(textBackupOffset, textBackupLength);
             }
 
 
@@ -88,10 +88,10 @@ namespace DraleLix.Drive.EASComponents
             ProgramText = ProgramText + programContent;
             ProgramText = ProgramText.TrimEnd();
 
-            TextWriter Programtext = null;
-            Programtext = new StreamWriter(this.Path);
-            Programtext.Write(ProgramText);
-            Programtext.Close();
+            TextWriter programWriter = null;
+            programWriter = new StreamWriter(this.Path);
+            programWriter.Write(ProgramText);
+            programWriter.Close();
             return;
         }
         /// <summary>
