@@ -869,7 +869,7 @@ namespace DraleLix.Drive.EASComponents
 
 
                 // The image checksum is passed so the drive can be sent CC= after the final block.
-                if (!DownloadDataArray(reader.Parameters, INTERNAL_DOWNLOAD_TYPE.DOWNLOAD_PROGRAM_SECTOR_DIRECTLY, reader.Checksum))
+                if (!DownloadDataArray(reader.Image, INTERNAL_DOWNLOAD_TYPE.DOWNLOAD_PROGRAM_SECTOR_DIRECTLY, reader.Checksum))
                 {
                     return;
                 }

@@ -8,7 +8,7 @@ namespace DraleLix.Drive.EASComponents
         private string _path;
         private int _checksum;
         private long _length;
-        private byte[] _parameters;
+        private byte[] _image;
         /// <summary>
         /// Builds a copy of the file with the two bytes of every 16-bit word swapped, e.g. 12 34 56
         /// 78 becomes 34 12 78 56.
@@ -17,7 +17,7 @@ namespace DraleLix.Drive.EASComponents
         {
             _path = path;
             byte[] fileData = File.ReadAllBytes(_path);
-            _parameters = new byte[fileData.Length];
+            _image = new byte[fileData.Length];
             byte[] tempBuffer = new byte[2];
             // The loop stops before a trailing odd byte, so that last byte stays 0 in the swapped
             // copy.
@@ -25,11 +25,11 @@ namespace DraleLix.Drive.EASComponents
             {
                 tempBuffer[0] = fileData[i + 1];
                 tempBuffer[1] = fileData[i + 0];
-                _parameters[i] = tempBuffer[0];
-                _parameters[i+1] = tempBuffer[1];
+                _image[i] = tempBuffer[0];
+                _image[i+1] = tempBuffer[1];
             }
 
-            _length = _parameters.Length;
+            _length = _image.Length;
             string message;
             // The checksum is taken over the file bytes as read, not the swapped copy. A failed
             // check throws and no reader object is produced.
@@ -42,9 +42,9 @@ namespace DraleLix.Drive.EASComponents
 
         public int Checksum { get { return _checksum; } }
 
-        public long ParametersLength { get { return _length; } }
+        public long ImageLength { get { return _length; } }
 
-        public byte[] Parameters { get { return _parameters; } }
+        public byte[] Image { get { return _image; } }
 
     }
 }
