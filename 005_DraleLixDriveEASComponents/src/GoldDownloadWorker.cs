@@ -357,9 +357,9 @@ namespace DraleLix.Drive.EASComponents
             // Over RS232 or CAN, only the DSP firmware part is written and the later burn
             // validation is skipped. Other links choose a path from the drive's status bits, and
             // fail when the status cannot be read or matches neither.
-            bool isDevicesReady = model.Communication is DriveRS232Communication || model.Communication is DriveCANCommunication;
+            bool isDspPartOnly = model.Communication is DriveRS232Communication || model.Communication is DriveCANCommunication;
 
-            if (isDevicesReady)
+            if (isDspPartOnly)
             {
                 success = DownloadFirmwareDSPPart();
             }
@@ -413,7 +413,7 @@ namespace DraleLix.Drive.EASComponents
                 string burnError;
                 // The burn check is skipped on the DSP-only path, because DownloadFirmwareDSPPart
                 // already waited for the drive to answer VR.
-                if(isDevicesReady||IsBurnSuccess(500, 100, out burnError))
+                if(isDspPartOnly||IsBurnSuccess(500, 100, out burnError))
                 {
 
                     model.Percent = 100;
