@@ -49,13 +49,10 @@ namespace DraleLix.Drive.EASComponents
             XmlTextWriter xmlTextWriter = new XmlTextWriter(path, Encoding.Default);
             xmlTextWriter.Formatting = Formatting.Indented;
             xmlTextWriter.WriteStartDocument();
-            string type = "";
             xmlTextWriter.WriteStartElement("ROOT");
             xmlTextWriter.WriteElementString("VERSION", version);
 
-            type = "USER_PARAM_DATA";
-
-            xmlTextWriter.WriteElementString("TYPE", type);
+            xmlTextWriter.WriteElementString("TYPE", "USER_PARAM_DATA");
             xmlTextWriter.WriteElementString("DATA_LENGTH", StringConverter.ToString(data.Length));
             xmlTextWriter.WriteElementString("CHECKSUM", StringConverter.ToString(checksum));
 
