@@ -65,25 +65,25 @@ namespace DraleLix.Drive.EASComponents
                 // "KP[2]=5" splits to KP, 2, 5 (a subindexed value), and "KP=5" splits to KP, 5
                 // (subindex 1). Lines with any other part count, such as header comments, are
                 // dropped.
-                var tmp = line.Split('[', ']', '=').ToList();
-                tmp.RemoveAll(line1 => string.IsNullOrWhiteSpace(line1));
-                if (tmp.Count == 3)
+                var parts = line.Split('[', ']', '=').ToList();
+                parts.RemoveAll(part => string.IsNullOrWhiteSpace(part));
+                if (parts.Count == 3)
                 {
-                    xmlCommands.Add(new XElement(string.Format("{0}_{1}", tmp[0], tmp[1]),
-                        new XElement("Name", tmp[0]),
+                    xmlCommands.Add(new XElement(string.Format("{0}_{1}", parts[0], parts[1]),
+                        new XElement("Name", parts[0]),
                         new XElement("Index", ""),
-                        new XElement("Subindex", tmp[1]),
-                        new XElement("Value", tmp[2])
+                        new XElement("Subindex", parts[1]),
+                        new XElement("Value", parts[2])
                         )
                     );
                 }
-                else if (tmp.Count == 2)
+                else if (parts.Count == 2)
                 {
-                    xmlCommands.Add(new XElement(string.Format("{0}_{1}", tmp[0], "1"),
-                        new XElement("Name", tmp[0]),
+                    xmlCommands.Add(new XElement(string.Format("{0}_{1}", parts[0], "1"),
+                        new XElement("Name", parts[0]),
                         new XElement("Index", ""),
                         new XElement("Subindex", "1"),
-                        new XElement("Value", tmp[1])
+                        new XElement("Value", parts[1])
                         )
                     );
                 }
