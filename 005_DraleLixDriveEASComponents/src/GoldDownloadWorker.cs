@@ -329,7 +329,7 @@ namespace DraleLix.Drive.EASComponents
                     // Block progress uses the part of the bar that remains after the init steps,
                     // scaled by mulVal. For example, with beforeDwldPrcnt 5, mulVal 40 and 56 of
                     // 112 bytes sent, the result is 5 + 20 = 25.
-                    model.Percent = (int)(beforeDwldPrcnt + (int)(((double)index / (double)fixedData.Length) * mulVal));
+                    model.Percent = beforeDwldPrcnt + (int)(((double)index / (double)fixedData.Length) * mulVal);
                     model.OperationStatus = UploadsAndDownloads.OPERATION_STATUS.PROGRESSED;
                 }
             }
@@ -357,9 +357,9 @@ namespace DraleLix.Drive.EASComponents
             // Over RS232 or CAN, only the DSP firmware part is written and the later burn
             // validation is skipped. Other links choose a path from the drive's status bits, and
             // fail when the status cannot be read or matches neither.
-            bool isDevicesReady = model.Communication is DriveRS232Communication || model.Communication is DriveCANCommunication;
+            bool isDspPartOnly = model.Communication is DriveRS232Communication || model.Communication is DriveCANCommunication;
 
-            if (isDevicesReady)
+            if (isDspPartOnly)
             {
                 success = DownloadFirmwareDSPPart();
             }
@@ -413,7 +413,7 @@ namespace DraleLix.Drive.EASComponents
                 string burnError;
                 // The burn check is skipped on the DSP-only path, because DownloadFirmwareDSPPart
                 // already waited for the drive to answer VR.
-                if(isDevicesReady||IsBurnSuccess(500, 100, out burnError))
+                if(isDspPartOnly||IsBurnSuccess(500, 100, out burnError))
                 {
 
                     model.Percent = 100;
@@ -869,7 +869,7 @@ namespace DraleLix.Drive.EASComponents
 
 
                 // The image checksum is passed so the drive can be sent CC= after the final block.
-                if (!DownloadDataArray(reader.Parameters, INTERNAL_DOWNLOAD_TYPE.DOWNLOAD_PROGRAM_SECTOR_DIRECTLY, reader.Checksum))
+                if (!DownloadDataArray(reader.Image, INTERNAL_DOWNLOAD_TYPE.DOWNLOAD_PROGRAM_SECTOR_DIRECTLY, reader.Checksum))
                 {
                     return;
                 }

@@ -42,19 +42,19 @@ namespace DraleLix.Drive.EASComponents
             this.responsesData = responsesData;
         }
         #region Internal Methods
-        internal void WriteParamrtersFile()
+        internal void WriteParametersFile()
         {
 
             string textualFileHeader = GetTextualFileHeader(version, palVersion, crc.ToString());
             // The header is inserted into the shared list itself, so each call adds another header
-            // line. WriteFoEParamrtersFile run after this also sees the header as its first line.
+            // line. WriteFoEParametersFile run after this also sees the header as its first line.
             responsesData.Insert(0, textualFileHeader);
             StreamWriter parametersBundleFileStream = new StreamWriter(path, false);
             responsesData.ForEach(parametersBundleFileStream.WriteLine);
             parametersBundleFileStream.Close();
         }
 
-        internal void WriteFoEParamrtersFile()
+        internal void WriteFoEParametersFile()
         {
             XElement xmlCommands = new XElement("Command");
             // The trailing USB and UDP communication entries are excluded. This needs the list to
@@ -65,25 +65,25 @@ namespace DraleLix.Drive.EASComponents
                 // "KP[2]=5" splits to KP, 2, 5 (a subindexed value), and "KP=5" splits to KP, 5
                 // (subindex 1). Lines with any other part count, such as header comments, are
                 // dropped.
-                var tmp = line.Split('[', ']', '=').ToList();
-                tmp.RemoveAll(line1 => string.IsNullOrWhiteSpace(line1));
-                if (tmp.Count == 3)
+                var parts = line.Split('[', ']', '=').ToList();
+                parts.RemoveAll(part => string.IsNullOrWhiteSpace(part));
+                if (parts.Count == 3)
                 {
-                    xmlCommands.Add(new XElement(string.Format("{0}_{1}", tmp[0], tmp[1]),
-                        new XElement("Name", tmp[0]),
+                    xmlCommands.Add(new XElement(string.Format("{0}_{1}", parts[0], parts[1]),
+                        new XElement("Name", parts[0]),
                         new XElement("Index", ""),
-                        new XElement("Subindex", tmp[1]),
-                        new XElement("Value", tmp[2])
+                        new XElement("Subindex", parts[1]),
+                        new XElement("Value", parts[2])
                         )
                     );
                 }
-                else if (tmp.Count == 2)
+                else if (parts.Count == 2)
                 {
-                    xmlCommands.Add(new XElement(string.Format("{0}_{1}", tmp[0], "1"),
-                        new XElement("Name", tmp[0]),
+                    xmlCommands.Add(new XElement(string.Format("{0}_{1}", parts[0], "1"),
+                        new XElement("Name", parts[0]),
                         new XElement("Index", ""),
                         new XElement("Subindex", "1"),
-                        new XElement("Value", tmp[1])
+                        new XElement("Value", parts[1])
                         )
                     );
                 }
