@@ -16,7 +16,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
         /// <summary>
         /// Zero means not connected; Connect resets it to zero on failure.
         /// </summary>
-        int handel;
+        int handle;
 
         private IPAddress CANBoardIP { get; set; }
         private IPAddress CANBoardIPHost { get; set; }
@@ -29,9 +29,9 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
             CANBoardIPHost = canBusInfo.CANBoardIPHost;
         }
 
-        public CANBusGMAS(int gmasHandel, IPAddress gmasIP, IPAddress gmasHostIP)
+        public CANBusGMAS(int gmasHandle, IPAddress gmasIP, IPAddress gmasHostIP)
         {
-            handel = gmasHandel;
+            handle = gmasHandle;
             CANBoardIP = gmasIP;
             CANBoardIPHost = gmasHostIP;
         }
@@ -50,7 +50,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
 
             // The axis is bound to the handle current at this moment; Connect binds the axes
             // again when it obtains a new handle.
-            Nodes.Add(canNode.AxisName, new MMCSingleAxis(canNode.AxisName, handel));
+            Nodes.Add(canNode.AxisName, new MMCSingleAxis(canNode.AxisName, handle));
         }
 
         public override void RemoveDevice(CANDriveBase canNode)
@@ -83,7 +83,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
 
             //connect over ethernet
 
-            if ((handel != 0) && (MMCConnection.IsOnline(handel))) return true;
+            if ((handle != 0) && (MMCConnection.IsOnline(handle))) return true;
 
             int h = 0;
             // Port 5001 is fixed here; a nonzero status counts as failure.
@@ -91,16 +91,16 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
 
             if (status == 0)
             {
-                handel = h;
+                handle = h;
                 foreach (String axisName in new List<String>(Nodes.Keys))
                 {
-                    Nodes[axisName] = new MMCSingleAxis(axisName, handel);
+                    Nodes[axisName] = new MMCSingleAxis(axisName, handle);
                 }
                 return true;
             }
             else
             {
-                handel = 0;
+                handle = 0;
                 return false;
             }
         }
