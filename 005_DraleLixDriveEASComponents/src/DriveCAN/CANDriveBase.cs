@@ -608,16 +608,16 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
         /// Prepares the data to communicate by PDO
         /// </summary>
         /// <param name="cmd">The command.</param>
-        /// <param name="flag">if set to <c>true</c> [flag].</param>
+        /// <param name="isIndex">if set to <c>true</c> [is index].</param>
         /// <param name="data">The data.</param>
         /// <param name="sndLength">Length of the SND.</param>
-        private void PrepareCommandToSendByPDO2(string cmd, out bool flag, out byte[] data, out UInt16 sndLength) {
+        private void PrepareCommandToSendByPDO2(string cmd, out bool isIndex, out byte[] data, out UInt16 sndLength) {
             // Frame layout: bytes 0..1 hold the two command letters, bytes 2..3 hold the index
             // with bit 15 set for float, and bytes 4..7 hold the value when an '=' is present.
-            int ia, ib, ie, @if;
+            int ia, ib, ie, idot;
             int iData = 0;
 
-            flag = false;
+            isIndex = false;
             sndLength = 4;
 
             char[] tmp = cmd.ToCharArray();
@@ -629,18 +629,18 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
             ia = cmd.IndexOf('[');
             ib = cmd.IndexOf(']');
             ie = cmd.IndexOf('=');
-            @if = cmd.IndexOf('.');
+            idot = cmd.IndexOf('.');
 
             string tmpstr = string.Empty;
             if (ia != -1 && ib != -1) {
                 tmpstr = cmd.Substring(ia + 1, ib - ia - 1);
                 iData = tmpstr.ParseInt16();
-                flag = true;
+                isIndex = true;
             }
 
             // Any '.' anywhere in the command marks a float, both for the address flag and for how
             // the value after '=' is parsed.
-            if (@if != -1)
+            if (idot != -1)
                 iData |= (0x8000);//if the address contains dot, treat it as float address
 
             //adding address
@@ -654,7 +654,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
                 tmpstr = cmd.Substring(ie + 1);
                 byte[] val;
 
-                if (@if != -1) {
+                if (idot != -1) {
                     //set float if the address contains dot
                     float fVal = tmpstr.ParseFloat();
                     val = BitConverter.GetBytes(fVal);
