@@ -128,9 +128,9 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
             updownModel.Percent = -1;
             Thread.Sleep(7000);            
             byte bSegTransfer = 8;
-            var resp = new CANFrame();
+            var request = new CANFrame();
             var buff = new byte[bSegTransfer];
-            resp.InitializeFrame(CANFunctionCode.SDO_rx, CANnodeID, buff, bSegTransfer);
+            request.InitializeFrame(CANFunctionCode.SDO_rx, CANnodeID, buff, bSegTransfer);
 
             CANFrame rxedframe;
             int trSize = 0;
@@ -141,20 +141,20 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
                 // The last-segment flag is set when this segment reaches the end. A final short
                 // segment also records its 7 - n unused bytes.
                 if (trSize + sendLength >= data.Length) {
-                    SetCompleted(ref resp, true);
+                    SetCompleted(ref request, true);
                 }
                 //if final bytes or segment lengths is less than 7 - send less
                 if (data.Length - trSize < 7) {
                     sendLength = data.Length - trSize;
                     //then set the bits in first byte to represent valid bytes in segment
-                    SetSegmentedValid((byte)(7 - sendLength), ref resp);
+                    SetSegmentedValid((byte)(7 - sendLength), ref request);
                 }
                 var arrToSend = new byte[sendLength];
                 for (int i = 0; i < arrToSend.Length; i++) {
                     arrToSend[i] = data[trSize + i];
                 }
-                SetSegmentedData(arrToSend, ref resp);
-                SDOTrRx(resp, out rxedframe, timeout);
+                SetSegmentedData(arrToSend, ref request);
+                SDOTrRx(request, out rxedframe, timeout);
 
                 if (rxedframe == null) {
                     updownModel.Description = "Send Data Error";
@@ -170,9 +170,9 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
 
                 // The frame is reused, so the data is cleared each round and the toggle is set
                 // opposite to the drive's last reply, as segmented SDO requires.
-                resp.ClearData();
+                request.ClearData();
                 //rewersing toggle
-                SetToggle(ref resp, !GetToggle(rxedframe));
+                SetToggle(ref request, !GetToggle(rxedframe));
                 trSize += sendLength;
                 curThresh += sendLength;
                 if (curThresh >= thresh) {
