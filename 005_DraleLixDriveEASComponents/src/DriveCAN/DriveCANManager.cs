@@ -152,8 +152,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
             string cmdName = cmd;
             bool bRead = true;
 
-            string digitists = "0123456789";
-            char[] digit = digitists.ToCharArray();
+            char[] digit = "0123456789".ToCharArray();
 
             // This only matches when the first digit in the text sits right after "BH=", for
             // example "BH=4".
