@@ -181,7 +181,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
         public bool SendCommand(string command, out string response, UInt16 timeout) {
             // The reply is rebuilt in the echoed form "cmd\r<answer>;". For example, "PX"
             // answering 100 gives "PX\r100;".
-            string cmd = command + '\r'; ;
+            string cmd = command + '\r';
             string resp_ce;
             if (SendCommandEchoOFF(command, out resp_ce, timeout)) {
                 response = cmd + resp_ce + ';';
