@@ -210,7 +210,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
 
         private CANFrame CreateSDORequest(byte byte0, UInt16 index, byte subIndex)
         {
-            byte[] data = new byte[8];
+            byte[] data = new byte[CANFrame.MAX_DATA_LENGTH];
             data[0] = byte0;
             data[1] = (byte)(index & 0xFF);
             data[2] = (byte)(index >> 8);

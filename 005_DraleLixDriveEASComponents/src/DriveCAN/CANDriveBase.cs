@@ -328,7 +328,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
         protected virtual bool SDORxRecord(UInt16 timeout, ref string resp, int format) {
 
             int uploaded = 0;
-            byte dataSize = 8;
+            byte dataSize = CANFrame.MAX_DATA_LENGTH;
             byte[] data = new byte[dataSize];
 
             CANFrame rxedFrame = new CANFrame();
@@ -525,7 +525,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
                 UInt16 sndLength;
                 byte[] data;
                 PrepareCommandToSendByPDO2(cmd, out isIndex, out data, out sndLength);//initializing CAN frame
-                byte[] dataRecv = new byte[8];
+                byte[] dataRecv = new byte[CANFrame.MAX_DATA_LENGTH];
                 //writing and receiving synchroniuosly
                 bool success = SyncWriteAndReadPDO2(2, data, sndLength, ref dataRecv, timeout);
 
@@ -621,7 +621,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
             sndLength = 4;
 
             char[] tmp = cmd.ToCharArray();
-            data = new byte[8];
+            data = new byte[CANFrame.MAX_DATA_LENGTH];
             data.Initialize();
             // The command must be at least two characters long; a shorter one throws here.
             data[0] = (byte)tmp[0];

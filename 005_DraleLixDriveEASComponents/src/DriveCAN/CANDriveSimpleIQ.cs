@@ -19,7 +19,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
         /// </summary>
         protected override bool SDORxRecord(ushort timeout, ref string resp, int format) {
 
-            byte dataSize = 8;
+            byte dataSize = CANFrame.MAX_DATA_LENGTH;
             byte[] data = new byte[dataSize];
 
             CANFrame rxedFrame = new CANFrame();
@@ -127,7 +127,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
             // initiate presumably lets the drive prepare before any segment arrives.
             updownModel.Percent = -1;
             Thread.Sleep(7000);            
-            byte bSegTransfer = 8;
+            byte bSegTransfer = CANFrame.MAX_DATA_LENGTH;
             var request = new CANFrame();
             var buff = new byte[bSegTransfer];
             request.InitializeFrame(CANFunctionCode.SDO_rx, CANnodeID, buff, bSegTransfer);
