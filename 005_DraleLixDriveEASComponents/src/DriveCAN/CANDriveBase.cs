@@ -181,7 +181,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
         public bool SendCommand(string command, out string response, UInt16 timeout) {
             // The reply is rebuilt in the echoed form "cmd\r<answer>;". For example, "PX"
             // answering 100 gives "PX\r100;".
-            string cmd = command + '\r'; ;
+            string cmd = command + '\r';
             string resp_ce;
             if (SendCommandEchoOFF(command, out resp_ce, timeout)) {
                 response = cmd + resp_ce + ';';
@@ -328,7 +328,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
         protected virtual bool SDORxRecord(UInt16 timeout, ref string resp, int format) {
 
             int uploaded = 0;
-            byte dataSize = 8;
+            byte dataSize = CANFrame.MAX_DATA_LENGTH;
             byte[] data = new byte[dataSize];
 
             CANFrame rxedFrame = new CANFrame();
@@ -525,7 +525,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
                 UInt16 sndLength;
                 byte[] data;
                 PrepareCommandToSendByPDO2(cmd, out isIndex, out data, out sndLength);//initializing CAN frame
-                byte[] dataRecv = new byte[8];
+                byte[] dataRecv = new byte[CANFrame.MAX_DATA_LENGTH];
                 //writing and receiving synchroniuosly
                 bool success = SyncWriteAndReadPDO2(2, data, sndLength, ref dataRecv, timeout);
 
@@ -608,20 +608,20 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
         /// Prepares the data to communicate by PDO
         /// </summary>
         /// <param name="cmd">The command.</param>
-        /// <param name="flag">if set to <c>true</c> [flag].</param>
+        /// <param name="isIndex">if set to <c>true</c> [is index].</param>
         /// <param name="data">The data.</param>
         /// <param name="sndLength">Length of the SND.</param>
-        private void PrepareCommandToSendByPDO2(string cmd, out bool flag, out byte[] data, out UInt16 sndLength) {
+        private void PrepareCommandToSendByPDO2(string cmd, out bool isIndex, out byte[] data, out UInt16 sndLength) {
             // Frame layout: bytes 0..1 hold the two command letters, bytes 2..3 hold the index
             // with bit 15 set for float, and bytes 4..7 hold the value when an '=' is present.
-            int ia, ib, ie, @if;
+            int ia, ib, ie, idot;
             int iData = 0;
 
-            flag = false;
+            isIndex = false;
             sndLength = 4;
 
             char[] tmp = cmd.ToCharArray();
-            data = new byte[8];
+            data = new byte[CANFrame.MAX_DATA_LENGTH];
             data.Initialize();
             // The command must be at least two characters long; a shorter one throws here.
             data[0] = (byte)tmp[0];
@@ -629,18 +629,18 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
             ia = cmd.IndexOf('[');
             ib = cmd.IndexOf(']');
             ie = cmd.IndexOf('=');
-            @if = cmd.IndexOf('.');
+            idot = cmd.IndexOf('.');
 
             string tmpstr = string.Empty;
             if (ia != -1 && ib != -1) {
                 tmpstr = cmd.Substring(ia + 1, ib - ia - 1);
                 iData = tmpstr.ParseInt16();
-                flag = true;
+                isIndex = true;
             }
 
             // Any '.' anywhere in the command marks a float, both for the address flag and for how
             // the value after '=' is parsed.
-            if (@if != -1)
+            if (idot != -1)
                 iData |= (0x8000);//if the address contains dot, treat it as float address
 
             //adding address
@@ -654,7 +654,7 @@ namespace DraleLix.Drive.EASComponents.DriveCAN {
                 tmpstr = cmd.Substring(ie + 1);
                 byte[] val;
 
-                if (@if != -1) {
+                if (idot != -1) {
                     //set float if the address contains dot
                     float fVal = tmpstr.ParseFloat();
                     val = BitConverter.GetBytes(fVal);
