@@ -18,10 +18,10 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
         protected static readonly char[] ws_symbols = { '\0', ' ', '\t', '\r', '\n' };
 
         /// <summary>
-        /// The OS interpreter object: the CiA 301 "OS command" object 0x1023. The command text is
-        /// SDO-downloaded to sub 1 (expedited up to 4 bytes, else segmented), then the reply text
-        /// is SDO-uploaded from sub 3. The drive reports a failed command in the reply text
-        /// itself, as the character with the error code's value followed by '?'.
+        /// The OS interpreter object, decided here: the CiA 301 "OS command" object 0x1023. The
+        /// command text is SDO-downloaded to sub 1 (expedited up to 4 bytes, else segmented), then
+        /// the reply text is SDO-uploaded from sub 3. The drive reports a failed command in the
+        /// reply text itself, as the character with the error code's value followed by '?'.
         /// </summary>
         private const UInt16 OS_COMMAND_INDEX = 0x1023;
 
@@ -419,8 +419,8 @@ namespace DraleLix.Drive.EASComponents.DriveCAN
 
         #region SimplIQ record header
 
-        // Layout of the first upload segment of a SimplIQ record (BH); the header fits in the
-        // segment's 7 data bytes:
+        // Layout of the first upload segment of a SimplIQ record (BH), decided here; the header fits
+        // in the segment's 7 data bytes:
         //   byte 1    : bits 0..3 variable type, bits 4..7 represent code (0 = 2-byte samples,
         //               else 4-byte samples)
         //   bytes 2..3: record length (number of samples), Int16 LE

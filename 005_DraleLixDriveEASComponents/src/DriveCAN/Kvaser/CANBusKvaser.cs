@@ -98,8 +98,8 @@ namespace DraleLix.Drive.EASComponents.DriveCAN.Kvaser
 
         /// <summary>
         /// The bit rate text as typed: kbit/s as a number ("500"), with a K or M suffix ("500K",
-        /// "1M"), or bit/s when the number is above 10000 ("500000"). Only the board's standard
-        /// rates are accepted.
+        /// "1M"), or bit/s when the number is above 10000 ("500000"), as decided here. Only the
+        /// board's standard rates are accepted.
         /// </summary>
         private static bool TryGetBitrateConstant(string text, out int bitrate)
         {
